@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Solretor.Desktop.Views;
+
+public partial class SessionView : UserControl
+{
+}
