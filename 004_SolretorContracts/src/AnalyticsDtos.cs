@@ -3,11 +3,6 @@ using System.ComponentModel.DataAnnotations;
 namespace Solretor.Contracts;
 
 /// <summary>
-/// Revenue is kept as whole cents in a long, so summing buckets involves no fractional rounding.
-/// </summary>
-public sealed record HourBucket(int Hour, long RevenueCents, int Bills);
-
-/// <summary>
 /// Every money field is whole cents. Reference and average-ticket figures are nullable, so a null
 /// must be handled before dividing or comparing.
 /// </summary>

@@ -49,3 +49,46 @@ public sealed record SetCredentialRequest(
         return true;
     }
 }
+
+/// <summary>
+/// ClientId identifies the device; ClientKind and ClientLabel are kept on the session for the
+/// roster. A unit may be named to sign in to it directly.
+/// </summary>
+public sealed record LoginRequest(
+    [property: Required, MaxLength(120)] string Login,
+    [property: Required, MaxLength(200)] string Password,
+    Guid? RestaurantUnitId,
+    Guid ClientId,
+    [property: Required, MaxLength(20)] string ClientKind,
+    [property: MaxLength(120)] string? ClientLabel)
+{
+    private bool PrintMembers(StringBuilder builder)
+    {
+        builder.Append("Login = ").Append(Login);
+        builder.Append(", Password = ***");
+        builder.Append(", ClientKind = ").Append(ClientKind);
+        return true;
+    }
+}
+
+public sealed record UnitSummary(
+    Guid Id,
+    string Slug,
+    string Name,
+    string Timezone,
+    string Currency,
+    int ProductionSlaMinutes,
+    bool ShowTableValues,
+    string KitchenNotice,
+    decimal ServiceFeeRate);
+
+public sealed record MeResponse(
+    Guid UserId,
+    string Subject,
+    string DisplayName,
+    Guid OrganizationId,
+    string? OrganizationTradeName,
+    Guid? RestaurantUnitId,
+    IReadOnlyList<UnitSummary> AvailableUnits,
+    IReadOnlyList<string> Roles,
+    IReadOnlyList<string> Permissions);

@@ -19,3 +19,15 @@ public sealed record ServerInfoResponse(
     string Edition = "REAL",
     bool SetupRequired = false,
     DemoAccessResponse? Demo = null);
+
+/// <summary>
+/// The server's local certificate authority, offered for pinning: its fingerprint (hex SHA-256 of
+/// the DER bytes) and the short code an operator compares. PairingQr holds the QR code's rows.
+/// </summary>
+public sealed record TlsInfoResponse(
+    bool Enabled,
+    int? HttpsPort,
+    string? Fingerprint,
+    string? ShortCode,
+    string? PairingUrl,
+    IReadOnlyList<string>? PairingQr);

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace Solretor.Contracts;
 
 public static class SessionKinds
@@ -35,3 +37,23 @@ public static class SplitMethods
     public const string ByTab = "BY_TAB";
     public const string ByAmount = "BY_AMOUNT";
 }
+
+public sealed record OpenSessionRequest(
+    [property: WireValues(typeof(SessionKinds))] string? Kind,
+    IReadOnlyList<Guid>? TableIds,
+    [property: Range(0, 999)] int? GuestCount,
+    [property: MaxLength(1000)] string? Notes,
+    [property: MaxLength(120)] string? FirstTabLabel);
+
+public sealed record AttachTableRequest([property: Required] Guid? TableId);
+
+public sealed record TransferTableRequest(
+    [property: Required] Guid? FromTableId,
+    [property: Required] Guid? ToTableId);
+
+/// <summary>A null waiter takes the assignment away.</summary>
+public sealed record AssignWaiterRequest(Guid? WaiterUserId);
+
+public sealed record CreateTabRequest(
+    [property: Required, MaxLength(120)] string Label,
+    bool? Group = null);

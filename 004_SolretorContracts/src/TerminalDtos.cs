@@ -26,3 +26,8 @@ public sealed record TerminalWelcomeResponse(
     TerminalSignedInResponse? SignedIn,
     int OpenServiceSessions,
     int PendingPrintJobs);
+
+public sealed record TerminalOperatorResponse(
+    string Login,
+    string DisplayName,
+    string RoleCode);

@@ -27,5 +27,8 @@ namespace Solretor.Licensing
         ExpiringSoon,
         Grace,
         Restricted,
+        Blocked,
+        Demo,
+        Unlicensed,
     }
 }

@@ -145,7 +145,7 @@ public static class LicensePolicy
         LicenseContext context, DateTimeOffset effectiveNow, LicensePolicyOptions options, List<string> warnings)
     {
         // Demo is checked first and ignores any trial dates.
-        if (context.Demo)
+        if (context.DemoMode)
         {
             return new LicenseEvaluation(LicenseState.Demo, true,
                 "Demonstração: todos os recursos liberados, sem prazo e sem licença.", null, false, warnings);

@@ -15,6 +15,9 @@ public static class LicenseStateNames
         LicenseState.ExpiringSoon => "EXPIRING_SOON",
         LicenseState.Grace => "GRACE",
         LicenseState.Restricted => "RESTRICTED",
+        LicenseState.Blocked => "BLOCKED",
+        LicenseState.Demo => "DEMO",
+        LicenseState.Unlicensed => "UNLICENSED",
         _ => throw new ArgumentOutOfRangeException(nameof(state)),
     };
 }

@@ -96,7 +96,7 @@ public sealed class ApiExceptionHandler : IExceptionHandler
                 // A constraint listed in the catalog gets its own code and message; unnamed or
                 // unlisted constraints fall back to the generic conflict reply.
                 return pg.ConstraintName is { } constraint && _catalog.KnownConstraints.TryGetValue(constraint, out var known)
-                    ? Error(correlationId, known.Code, known.Message, 409)
+                    ? Error(correlationId, known.Code, $"Já existe um registro com este valor de {known.Column}.", 409)
                     : Error(correlationId, "conflict", "A operação conflita com um registro existente.", 409);
             }
             // Foreign-key and check failures share one code and are logged as warnings, unlike

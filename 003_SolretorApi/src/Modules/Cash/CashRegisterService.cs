@@ -356,7 +356,7 @@ public sealed class CashRegisterService(
         /// Courtesy is reported but never asked for.
         public ConferenceLine CourtesyLine() => new(
             WireEnum.ToWire(PaymentMethod.Courtesy), CourtesyCents, null, null,
-            SystemOf(PaymentMethod.Courtesy).Id, SystemOf(PaymentMethod.Courtesy).Name, Active: false);
+            SystemOf(PaymentMethod.Courtesy).Id, SystemOf(PaymentMethod.Courtesy).Name, Countable: false);
     }
 
     /// <summary>
