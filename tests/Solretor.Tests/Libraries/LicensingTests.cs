@@ -56,4 +56,31 @@ public class LicensingTests
         Assert.Equal(Now.AddMinutes(1), ClockGuard.BoundedAdvance(Now, Now.AddDays(3), TimeSpan.FromMinutes(1)));
         Assert.Equal(Now, ClockGuard.BoundedAdvance(Now, Now.AddDays(-3), TimeSpan.FromMinutes(1)));
     }
+
+    [Fact]
+    public void A_license_runs_from_valid_through_expiring_and_grace_to_restricted()
+    {
+        var installation = Guid.NewGuid();
+        var context = new LicenseContext(installation, "abc", null, null, null, false);
+        LicenseVerification Verified(DateTimeOffset expires, string? fingerprint = null) => new(true,
+            new LicensePayload(1, Guid.NewGuid(), Now.AddDays(-100), Now.AddDays(-100), expires, 15, null,
+                new LicensedOrganization(Guid.NewGuid(), "Restaurante", null),
+                new LicensedInstallation(installation, fingerprint), "LOCAL", "basic", LicenseModules.Core,
+                new LicenseLimits()), "k1", null);
+
+        Assert.Equal(LicenseState.Valid, LicensePolicy.Evaluate(Verified(Now.AddDays(60)), context, Now, false).State);
+        Assert.Equal(LicenseState.ExpiringSoon, LicensePolicy.Evaluate(Verified(Now.AddDays(10)), context, Now, false).State);
+        var grace = LicensePolicy.Evaluate(Verified(Now.AddDays(-10)), context, Now, false);
+        Assert.Equal(LicenseState.Grace, grace.State);
+        Assert.True(grace.CanStartNewWork);
+        var restricted = LicensePolicy.Evaluate(Verified(Now.AddDays(-16)), context, Now, false);
+        Assert.Equal(LicenseState.Restricted, restricted.State);
+        Assert.False(restricted.CanStartNewWork);
+
+        var moved = LicensePolicy.Evaluate(Verified(Now.AddDays(60), "other"), context with { HardwareMismatchSince = Now.AddDays(-31) }, Now, false);
+        Assert.Equal(LicenseState.Restricted, moved.State);
+        Assert.True(moved.HardwareChanged);
+        var foreign = LicensePolicy.Evaluate(Verified(Now.AddDays(60)), context with { InstallationId = Guid.NewGuid() }, Now, false);
+        Assert.Equal(LicenseState.Blocked, foreign.State);
+    }
 }
