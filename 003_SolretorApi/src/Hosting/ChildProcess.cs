@@ -115,7 +115,7 @@ public sealed class ChildProcess : IDisposable
         }
         // The timeout delay also completes on cancellation, so the token decides which outcome
         // applies.
-        return ct.IsCancellationRequested ? ChildOutcome.Cancelled : ChildOutcome.TimedOut;
+        return ct.IsCancellationRequested ? ChildOutcome.Stopping : ChildOutcome.TimedOut;
     }
 
     /// <summary>Espera o filho terminar; devolve <c>null</c> se for cancelado antes.</summary>

@@ -139,6 +139,12 @@ public sealed class UpdatesOptions
     /// <summary>Hours between checks of the release manifest.</summary>
     public int CheckIntervalHours { get; set; } = 6;
 
+    /// <summary>
+    /// The release feed (a JSON list of published packages); unset, the online check is off and
+    /// updates arrive only as uploaded packages.
+    /// </summary>
+    public string? FeedUrl { get; set; }
+
     /// <summary>Releases kept beside the running one, so a bad update has somewhere to roll back to.</summary>
     public int KeepVersions { get; set; } = 2;
 

@@ -177,9 +177,9 @@ public sealed class Supervisor(SupervisorSettings settings, ILogger log)
     async Task<int> RunToEndAsync(
         string executable, IReadOnlyList<string> arguments, TimeSpan timeout, CancellationToken ct)
     {
-        // startedInService is false because this is a one-off admin command, not the supervised
+        // supervised is false because this is a one-off admin command, not the supervised
         // server.
-        using var child = ChildProcess.Start(executable, arguments, settings.DataDirectory, log, startedInService: false);
+        using var child = ChildProcess.Start(executable, arguments, settings.DataDirectory, log, supervised: false);
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
         limit.CancelAfter(timeout);
         var exit = await child.WaitExitAsync(limit.Token);

@@ -42,11 +42,11 @@ public static class SupervisorHost
         // The install root is the parent of the executable's folder; trailing separators are
         // trimmed first, or GetDirectoryName would return the executable's folder itself.
         var settings = new SupervisorSettings(
-            InstallRoot: Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))!,
-            ServerVersion: Modules.Licensing.LicenseService.ServerVersion,
+            BundledRoot: Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))!,
+            BundledVersion: Modules.Licensing.LicenseService.ServerVersion,
             DataDirectory: paths.DataDirectory,
             ReadyTimeout: TimeSpan.FromSeconds(options.Updates.ReadyTimeoutSeconds),
-            ExitTimeout: TimeSpan.FromSeconds(60),
+            StopTimeout: TimeSpan.FromSeconds(60),
             ChildArguments: arguments);
 
         // A factory is used because the supervisor needs settings built here, not values from the

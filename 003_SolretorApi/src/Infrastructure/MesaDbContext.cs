@@ -459,6 +459,10 @@ public sealed class MesaDbContext(DbContextOptions<MesaDbContext> options, Field
             .HasForeignKey(l => l.BillSplitPartId).OnDelete(DeleteBehavior.Cascade);
         model.Entity<BillSplitPartLine>().HasOne<BillLine>().WithMany()
             .HasForeignKey(l => l.BillLineId).OnDelete(DeleteBehavior.Cascade);
+        // The ambient loop took UserId for a relationship without navigation; binding Membership.User
+        // to that same key here keeps it one foreign key (otherwise EF adds a shadow user_id1).
+        model.Entity<Membership>().HasOne(m => m.User).WithMany().HasForeignKey(m => m.UserId)
+            .OnDelete(DeleteBehavior.NoAction);
 
         // Encrypted PII (CLAUDE.md §4). See class remarks for the converter scheme.
         Encrypted<AppUser>(model, u => u.DisplayName, "app_user", "display_name");

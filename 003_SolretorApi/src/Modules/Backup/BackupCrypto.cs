@@ -17,7 +17,7 @@ public static class BackupCrypto
     private const int TagSize = 16;
 
     public static async Task EncryptAsync(string plainPath, string encryptedPath, byte[] backupKey,
-        string keyId, RecoveryWrap recovery, CancellationToken ct)
+        string keyId, RecoveryWrap? recovery, CancellationToken ct)
     {
         var header = new EncryptedBackupHeader("solretor-backup-enc/v1", keyId, recovery,
             ChunkSize, Convert.ToBase64String(RandomNumberGenerator.GetBytes(8)));

@@ -36,13 +36,13 @@ public sealed partial class BillingService
         // Pending changes are saved first because the queries below read with AsNoTracking
         // straight from the database, and unsaved line or adjustment edits would otherwise be
         // missed.
-        await cjp.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
         var subtotal = Money.Zero;
         var itemDiscount = Money.Zero;
         // Each line contributes unit price times quantity; its discount is summed separately so it
         // can be reported apart from the bill-level discount.
-        var parts = await cjp.BillLines.AsNoTracking().Where(l => l.BillId == bill.Id).ToListAsync(ct);
+        var parts = await db.BillLines.AsNoTracking().Where(l => l.BillId == bill.Id).ToListAsync(ct);
         foreach (var item in parts)
         {
             var unit = Money.OfCents(item.UnitPriceCents);
@@ -55,7 +55,7 @@ public sealed partial class BillingService
         // adjustment is ignored to avoid counting the same charge twice.
         var billDiscount = Money.Zero;
         var surcharge = Money.Zero;
-        var adjustments = await cjp.BillAdjustments.AsNoTracking().Where(a => a.BillId == bill.Id).ToListAsync(ct);
+        var adjustments = await db.BillAdjustments.AsNoTracking().Where(a => a.BillId == bill.Id).ToListAsync(ct);
         foreach (var adj in adjustments)
         {
             switch (adj.Kind)
@@ -83,7 +83,7 @@ public sealed partial class BillingService
 
         // Voided payments are dropped here once, so paid, refunded, balance and per-part
         // settlement all see the same set.
-        var payments = await cjp.Payments.AsNoTracking()
+        var payments = await db.Payments.AsNoTracking()
             .Where(p => p.BillId == bill.Id && p.Status != PaymentStatus.Voided)
             .ToListAsync(ct);
         var confirmed = payments.Aggregate(Money.Zero, (acc, p) => acc.Plus(Money.OfCents(p.NetCents)));
@@ -106,7 +106,7 @@ public sealed partial class BillingService
         var paidByPart = PaidByPart(payments);
         // This query is tracked, unlike the others, so the Settled flags set below are persisted
         // by the caller's next save.
-        var splitParts = await cjp.BillSplitParts.Where(p => p.BillId == bill.Id).ToListAsync(ct);
+        var splitParts = await db.BillSplitParts.Where(p => p.BillId == bill.Id).ToListAsync(ct);
         foreach (var part in splitParts)
             part.Settled = paidByPart.GetValueOrDefault(part.Id) >= part.AmountCents;
     }
@@ -123,7 +123,7 @@ public sealed partial class BillingService
     /// <summary>Couvert policy footnote (CouvertSettings.printNotice) for receipts.</summary>
     private async Task<string?> CouvertNoticeAsync(Bill bill, CancellationToken ct)
     {
-        var settings = await cjp.CouvertSettings.AsNoTracking()
+        var settings = await db.CouvertSettings.AsNoTracking()
             .FirstOrDefaultAsync(c => c.RestaurantUnitId == bill.RestaurantUnitId, ct);
         // A missing settings row and a row with PrintNotice off both produce no notice.
         if (settings is not { PrintNotice: true }) return null;
@@ -142,7 +142,7 @@ public sealed partial class BillingService
     /// Queue the bill for synchronization with the client.
     /// </summary>
     public void Publish(Bill bill, string eventType) =>
-        cjv.Record(bill.OrganizationId, bill.RestaurantUnitId, Aggregate, bill.Id, eventType, new
+        outbox.Record(bill.OrganizationId, bill.RestaurantUnitId, Aggregate, bill.Id, eventType, new
         {
             bill.Id,
             serviceSessionId = bill.ServiceSessionId,
@@ -163,7 +163,7 @@ public sealed partial class BillingService
         // categorised payments.
         if (ids.Count == 0) return [];
 
-        return await cjp.PaymentCategories.AsNoTracking()
+        return await db.PaymentCategories.AsNoTracking()
             .Where(c => ids.Contains(c.Id))
             .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
     }

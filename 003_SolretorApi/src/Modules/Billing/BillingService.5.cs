@@ -2,6 +2,7 @@ using Solretor.Api.Modules.Ordering;
 using Solretor.Api.Modules.Payments;
 using Solretor.Api.Modules.Restaurant;
 using Solretor.Api.Modules.Service;
+using Solretor.Api.Shared;
 using Solretor.ServiceDefaults;
 using Microsoft.EntityFrameworkCore;
 
@@ -46,23 +47,23 @@ public sealed partial class BillingService
         {
             // Void payments are left out; the rest are listed oldest first.
             var payments = await db.Payments.AsNoTracking()
-                .Where(p => p.BillId == bill.Id && p.Status != PaymentStatus.Void)
+                .Where(p => p.BillId == bill.Id && p.Status != PaymentStatus.Voided)
                 .OrderBy(p => p.CreatedAt)
                 .ToListAsync(ct);
             var categoryNames = await CategoryNamesAsync(payments, ct);
             paymentsView = payments.Select(p => new
             {
-                Method = p.Method is null ? "guest" : p.Method.Value.ToString(),
-                Category = categoryNames.GetValueOrDefault(p.Id),
+                Method = p.Method.ToWire(),
+                CategoryName = p.PaymentCategoryId is { } category ? categoryNames.GetValueOrDefault(category) : null,
                 p.AmountCents,
-                p.TipCents,
+                p.ChangeCents,
                 PaidAt = p.CreatedAt.ToUnixTimeMilliseconds(),
             }).ToList();
         }
 
         return new
         {
-            session.Code,
+            SessionCode = session.Code,
             Tables = tables,
             Lines = lines.Select(l => new { l.Description, l.Quantity, l.UnitPriceCents, l.TotalCents }),
             bill.SubtotalCents,

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Solretor.Api.Infrastructure.Tenancy;
 using Solretor.Api.Modules.Couvert;
 using Solretor.Api.Modules.Ordering;
 using Solretor.Api.Modules.Restaurant;
@@ -20,13 +19,13 @@ public sealed partial class BillingService
     tenant.RequireSameUnit(session.RestaurantUnitId);
     // Only open sessions get a partial statement; closed or canceled ones fail with a conflict
     // instead of a bill.
-    if (session.Status is ServiceSessionStatus.Closed or ServiceSessionStatus.Canceled)
+    if (session.Status is ServiceSessionStatus.Closed or ServiceSessionStatus.Cancelled)
       throw new ConflictException("session_not_open", "O atendimento já foi encerrado; o extrato parcial vale enquanto a mesa está aberta.");
 
     // Every order item from placed to delivered bills; drafts and canceled lines don't.
     var items = await db.OrderItems.AsNoTracking()
         .Join(db.CustomerOrders.AsNoTracking(), item => item.OrderId, order => order.Id, (item, order) => new { item, order })
-        .Where(x => x.order.ServiceSessionId == sessionId && x.item.Status != OrderStatus.Draft && x.item.Status != OrderStatus.Canceled)
+        .Where(x => x.order.ServiceSessionId == sessionId && x.item.Status != OrderStatus.Draft && x.item.Status != OrderStatus.Cancelled)
         .OrderBy(x => x.item.CreatedAt).ThenBy(x => x.item.Id)
         .Select(x => x.item)
         .ToListAsync(ct);
@@ -39,7 +38,7 @@ public sealed partial class BillingService
       return new StatementLineResponse(
           name, item.Quantity, unit.Cents,
           unit.Times(item.Quantity).Cents,
-          IsPending: item.Status != OrderStatus.Delivered);
+          Pending: item.Status != OrderStatus.Delivered);
     }).ToList();
     var subtotal = lines.Aggregate(Money.Zero, (total, line) => total.Plus(Money.OfCents(line.TotalCents)));
 
@@ -55,8 +54,8 @@ public sealed partial class BillingService
     };
     // The fiscal step fills in couvert details on a Bill that is never saved, so the cover charge
     // is computed from the same rules as a real issue.
-    await fiscal.ApplyOnIssueAsync(bill, session, ct);
-    var couvert = Money.OfCents(CouvertService.ChargeOf(bill));
+    await couvert.ApplyOnIssueAsync(bill, session, ct);
+    var couvertCharge = Money.OfCents(CouvertService.ChargeOf(bill));
 
     // Only tables not yet released are listed, in the order they joined the session.
     var attached = await db.ServiceSessionTables.AsNoTracking()
@@ -67,19 +66,19 @@ public sealed partial class BillingService
         .ToListAsync(ct);
 
     var statement = new ConsumptionStatementResponse(
-        SessionId: session.Id,
+        ServiceSessionId: session.Id,
         SessionCode: session.Code,
-        TableLabels: attached,
+        Tables: attached,
         GuestCount: session.GuestCount,
         OpenedAt: session.OpenedAt,
-        IssuedAt: clock.GetUtcNow(),
+        PrintedAt: time.GetUtcNow(),
         Lines: lines,
         SubtotalCents: subtotal.Cents,
         ServiceFeeRate: unitRow.ServiceFeeRate,
         ServiceFeeCents: serviceFee.Cents,
-        CouvertCents: couvert.Cents,
+        CouvertCents: couvertCharge.Cents,
         CouvertAttraction: bill.CouvertAttraction,
-        TotalCents: subtotal.Plus(serviceFee).Plus(couvert).Cents,
+        TotalCents: subtotal.Plus(serviceFee).Plus(couvertCharge).Cents,
         false);
     // The transaction runs a no-op delegate and nothing is written here; the statement is already
     // built, so its result does not depend on this call.

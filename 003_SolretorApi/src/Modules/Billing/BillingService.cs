@@ -94,7 +94,7 @@ public sealed partial class BillingService(
                 await print.EnqueueAsync(bill.OrganizationId, bill.RestaurantUnitId,
                     Printing.PrintDocumentType.PreBill, null, Aggregate, bill.Id,
                     await PrintPayloadAsync(bill, session, false, token), token,
-                    registerId: await cash.RegisterOfCurrentOperatorAsync(token));
+                    cashRegisterId: await cash.RegisterOfCurrentOperatorAsync(token));
             Publish(bill, "bill.generated");
             return await ToResponseAsync(bill, token);
         }, ct);
@@ -208,57 +208,120 @@ public sealed partial class BillingService(
             return await ToResponseAsync(bill, token);
         }, ct);
 
+    /// <summary>
+    /// Divide o saldo em aberto em partes: iguais, por item, por comanda ou por valores informados.
+    /// Uma divisão que já recebeu pagamento não é refeita.
+    /// </summary>
     public Task<BillResponse> SplitAsync(Guid billId, SplitRequest request, CancellationToken ct) =>
         unitOfWork.RunAsync<BillResponse>(async token =>
         {
+            var method = WireEnum.Parse<SplitMethod>(request.Method);
             var bill = await LoadOpenForUpdateAsync(billId, token);
-            await RequireNoWaitingChargeAsync(bill, "alterar a divisão da conta", token);
             await RecalculateAsync(bill, token);
-            // Equal mode is refused before existing parts are removed, so a rejected request
-            // leaves the current split intact.
-            if (WireEnum.Parse<BillSplitMode>(request.Mode) == BillSplitMode.Equal)
-                throw new BusinessRuleException("Divisão igualitária é uma consulta, não uma configuração: use o cálculo de divisões.");
-            var balance = Money.OfCents(bill.BalanceCents);
 
-            var lines = await db.BillLines.Where(l => l.BillId == bill.Id).ToListAsync(token);
-            var existing = await db.BillSplitParts.Where(p => p.BillId == bill.Id).ToListAsync(token);
-            db.BillSplitParts.RemoveRange(existing);
+            // Only payments tied to a split part and not voided block a new split.
+            var anyPayment = await db.Payments.AnyAsync(p => p.BillId == bill.Id
+                && p.BillSplitPartId != null && p.Status != PaymentStatus.Voided, token);
+            if (anyPayment)
+                throw new ConflictException("split_locked", "A divisão já recebeu pagamentos e não pode mais ser refeita.");
 
-            BillSplitPart Part(string label, Guid? personId, long total)
+            await RequireNoWaitingChargeAsync(bill, "refazer a divisão", token);
+
+            // Old parts are deleted and saved before the new ones are built, so a bill never holds two
+            // sets of parts at once.
+            var oldParts = db.BillSplitParts.Where(p => p.BillId == bill.Id);
+            db.BillSplitParts.RemoveRange(await oldParts.ToListAsync(token));
+            await db.SaveChangesAsync(token);
+
+            var now = time.GetUtcNow();
+            var left = Money.OfCents(bill.BalanceCents);
+            var lines = await OrderedLinesAsync(bill.Id, false, token);
+            var parts = new List<BillSplitPart>();
+
+            // Creates a part for the chosen method, stages it in the context and keeps it in the local
+            // list. Each new part gets CreatedAt advanced by ten ticks per earlier part, so creation
+            // order gives a stable part order even though all share one clock reading.
+            BillSplitPart Add(string label, Guid? tabId, long amount)
             {
                 var part = new BillSplitPart
                 {
                     Id = Guid.CreateVersion7(),
                     OrganizationId = bill.OrganizationId,
                     BillId = bill.Id,
+                    Method = method,
                     Label = label,
-                    PersonId = personId,
-                    TotalCents = total,
+                    TabId = tabId,
+                    AmountCents = amount,
+                    CreatedAt = now.AddTicks(parts.Count * 10),
                 };
+                parts.Add(part);
                 db.BillSplitParts.Add(part);
                 return part;
             }
 
-            switch (WireEnum.Parse<BillSplitMode>(request.Mode))
+            switch (method)
             {
-                case BillSplitMode.ByItem:
-                    SplitByItem(bill, balance, lines, request.People!, Part);
+                case SplitMethod.Equal:
+                    // When no share count is given, the balance is split between two people.
+                    var count = request.Shares ?? 2;
+                    var amounts = left.SplitEvenly(count);
+                    for (var index = 0; index < amounts.Length; index++)
+                        Add($"Pessoa {index + 1}", null, amounts[index]);
                     break;
 
-                case BillSplitMode.ByPercentage:
-                    if (request.Shares is null || request.Shares.Count == 0)
-                        throw new BusinessRuleException("A divisão por porcentagem precisa de ao menos uma fração.");
-                    // Shares are ratios of the current balance. The number of parts equals the
-                    // number of shares given.
-                    var parts = balance.SplitByRatios(request.Shares);
-                    for (var i = 0; i < parts.Length; i++)
-                        Part("Parte " + (i + 1), null, parts[i].Cents);
+                case SplitMethod.ByItem:
+                    SplitByItem(bill, left, lines, request.People!, Add);
                     break;
 
-                default:
-                    throw new BusinessRuleException("Parâmetros de divisão inválidos.");
+                case SplitMethod.ByTab:
+                    var tabGroups = lines
+                        .GroupBy(line => line.TabId)
+                        .Select(group => (TabId: group.Key, Cents: group.Sum(line => line.TotalCents)))
+                        .ToList();
+                    if (tabGroups.Count == 0)
+                        throw new BusinessRuleException("Não há itens para dividir.");
+
+                    var tabIds = tabGroups.Where(group => group.TabId is not null)
+                        .Select(group => group.TabId!.Value).ToList();
+                    var tabNames = await db.Tabs.AsNoTracking()
+                        .Where(t => tabIds.Contains(t.Id))
+                        .ToDictionaryAsync(t => t.Id, t => t.CustomerName ?? t.Label, token);
+
+                    var tabTotal = tabGroups.Sum(group => group.Cents);
+                    var tabLeft = Money.Zero;
+                    for (var index = 0; index < tabGroups.Count; index++)
+                    {
+                        // The last tab takes whatever the earlier proportional shares left over, so
+                        // the parts always add up to the open balance. For example, 1000 cents over
+                        // tabs of 1 and 2 gives about 333, then 1000 - 333 = 667 for the last tab.
+                        var portion = index == tabGroups.Count - 1
+                            ? left.Minus(tabLeft)
+                            : left.Proportion(tabGroups[index].Cents, tabTotal);
+                        tabLeft = tabLeft.Plus(portion);
+                        var group = tabGroups[index];
+                        // Lines with no tab, or whose tab is not found, are labelled "Sem comanda"
+                        // and carry a null tab id.
+                        Add(group.TabId is { } tabId && tabNames.TryGetValue(tabId, out var name)
+                            ? name : "Sem comanda", group.TabId, Math.Max(0, portion.Cents));
+                    }
+                    break;
+
+                case SplitMethod.ByAmount:
+                    if (request.Parts is not { Count: > 0 })
+                        throw new BusinessRuleException("A divisão por valor precisa das partes.");
+                    var sum = request.Parts.Aggregate(Money.Zero, (acc, part) => acc.Plus(Money.OfCents(part.AmountCents)));
+                    // Amounts given by the client must match the open balance exactly; any difference
+                    // is rejected, not spread across the parts.
+                    if (sum != left)
+                        throw new BusinessRuleException("split_mismatch",
+                            $"As partes somam {sum.Display()}, mas o saldo em aberto é {left.Display()}.");
+                    foreach (var part in request.Parts)
+                        Add(part.Label.Trim(), null, part.AmountCents);
+                    break;
             }
 
+            // Recalculated again so the bill reflects the new parts before the update is broadcast.
+            await RecalculateAsync(bill, token);
             Publish(bill, "bill.updated");
             return await ToResponseAsync(bill, token);
         }, ct);
@@ -334,41 +397,70 @@ public sealed partial class BillingService(
         }
     }
 
+    /// <summary>
+    /// Closes the bill. The total is recomputed against the current lines, and the bill must carry
+    /// no waiting charge and no balance either way. Closing also closes the settled session, records
+    /// the fiscal document and the couvert owed to the attraction, and queues the receipt at the
+    /// register that took the last payment, or else at the current operator's register.
+    /// </summary>
     public Task<BillResponse> CloseAsync(Guid billId, CancellationToken ct) =>
         unitOfWork.RunAsync<BillResponse>(async token =>
         {
+            // The session id is read without tracking so the session can be locked before the
+            // bill, keeping the lock order the same as other session operations.
+            var sessionId = await db.Bills.AsNoTracking()
+                .Where(b => b.Id == billId)
+                .Select(b => (Guid?)b.ServiceSessionId)
+                .FirstOrDefaultAsync(token)
+                ?? throw NotFoundException.Of("Conta", billId);
+            var session = await sessions.LoadForUpdateAsync(sessionId, token);
             var bill = await LoadOpenForUpdateAsync(billId, token);
+
+            // The total the pre-bill showed must still hold once the lines are rebuilt. The first
+            // recalculation sets the baseline from the lines as the pre-bill left them, so any item
+            // posted or cancelled since then shows up as a different total after the rebuild.
             await RecalculateAsync(bill, token);
+            var totalBefore = bill.TotalCents;
+            await RebuildLinesAsync(bill, session.Id, token);
+            await RecalculateAsync(bill, token);
+            if (bill.TotalCents != totalBefore)
+                throw new BusinessRuleException("bill_outdated",
+                    "Itens foram lançados ou cancelados depois da pré-conta: atualize a conta antes de fechar.");
+
+            // A pending charge could still change the paid amount, so it is refused before the
+            // balance is trusted.
+            await RequireNoWaitingChargeAsync(bill, "fechar a conta", token);
             // The settled check runs before the status changes, so an unpaid bill stays open.
             bill.EnsureSettled();
 
+            // The payload is built before the status changes, so the receipt reflects the bill as
+            // it was settled.
+            var payload = await PrintPayloadAsync(bill, session, true, token);
             bill.Status = BillStatus.Closed;
             bill.ClosedAt = time.GetUtcNow();
-            var session = await sessions.LoadForUpdateAsync(bill.ServiceSessionId, token);
-            // Whether the tables are announced as freed depends on ShouldSuppressFreeTablesAsync
-            // for this session.
-            sessions.Close(session, suppressTablesFreed: await ShouldSuppressFreeTablesAsync(session, token));
+            // The settled close sends the tables to cleaning; each becomes free when marked clean.
+            await sessions.CloseSettledAsync(session, token);
 
-            var subtotal = Money.OfCents(bill.SubtotalCents).Minus(Money.OfCents(bill.ItemDiscountCents));
-            var fiscalReceipt = await fiscal.IssueSaleReceiptAsync(bill, session, token);
-            outbox.Write(Aggregate, bill, "bill.closed", new
-            {
-                billId = bill.Id, sessionId = session.Id,
-                organizationId = bill.OrganizationId, restaurantUnitId = bill.RestaurantUnitId,
-                customerId = session.CustomerId,
-                subtotalCents = bill.SubtotalCents, itemDiscountCents = bill.ItemDiscountCents,
-                serviceAmountCents = subtotal.ApplyRate(bill.ServiceFeeRate).Cents,
-                discountCents = bill.BillDiscountCents, surchargeCents = bill.SurchargeCents,
-                totalCents = bill.TotalCents,
-                fiscalReceiptId = fiscalReceipt?.Id,
-                saleReceiptSeries = fiscalReceipt?.SeriesNumber,
-            });
+            // The receipt prints at the register of the latest payment's cash session. Voided
+            // payments and payments without a cash session are skipped; when none remain, the
+            // receipt goes to the current operator's register.
+            var cashSessionId = await db.Payments.AsNoTracking()
+                .Where(p => p.BillId == bill.Id && p.Status != PaymentStatus.Voided && p.CashSessionId != null)
+                .OrderByDescending(p => p.CreatedAt)
+                .Select(p => p.CashSessionId)
+                .FirstOrDefaultAsync(token);
             await print.EnqueueAsync(bill.OrganizationId, bill.RestaurantUnitId,
-                Printing.PrintDocumentType.CheckoutReceipt, null, Aggregate, bill.Id,
-                await PrintPayloadAsync(bill, session, true, token), token,
-                key: $"checkout:{bill.Id}",
-                registerId: await cash.RegisterOfCurrentOperatorAsync(token));
+                Printing.PrintDocumentType.Receipt, null, Aggregate, bill.Id, payload, token,
+                cashRegisterId: await cash.RegisterOfSessionAsync(cashSessionId, token)
+                    ?? await cash.RegisterOfCurrentOperatorAsync(token));
+
+            // Fiscal recording and the couvert accrual run inside the same transaction, so a
+            // failure in either also undoes the closing.
+            await fiscal.RecordForBillAsync(bill, token);
+            await couvert.AccrueAsync(bill, token);
+            audit.Record("CLOSE", Aggregate, bill.Id, null, null, new { bill.TotalCents, bill.PaidCents });
             Publish(bill, "bill.closed");
+            Telemetry.BillsClosed.Add(1);
             return await ToResponseAsync(bill, token);
         }, ct);
 

@@ -139,7 +139,7 @@ public sealed class CashRegisterService(
             var kind = WireEnum.Parse<CashMovementKind>(request.Kind);
             // These kinds are written only by the payment flow through AddMovement with a payment
             // id; letting them through here would add cash with no payment behind it.
-            if (kind is CashMovementKind.Sale or CashMovementKind.Refund or CashMovementKind.ServiceFee)
+            if (kind is CashMovementKind.Payment or CashMovementKind.Refund or CashMovementKind.ServiceFee)
             {
                 throw new BusinessRuleException("Pagamentos, estornos e acertos de taxa geram seus próprios movimentos.");
             }
@@ -303,7 +303,7 @@ public sealed class CashRegisterService(
                 session.OrganizationId,
                 session.RestaurantUnitId,
                 PrintDocumentType.CashReport,
-                printerId: null,
+                stationCode: null,
                 Aggregate,
                 session.Id,
                 new
@@ -606,7 +606,7 @@ public sealed class CashRegisterService(
             {
                 var category = affordance.Categories.FirstOrDefault(c => c.Id == row.PaymentCategoryId);
                 lines.Add(new ConferenceLine(WireEnum.ToWire(row.Method), row.ExpectedCents, row.CountedCents,
-                    row.DifferenceCents, category?.Id, category?.Name, Active: true));
+                    row.DifferenceCents, category?.Id, category?.Name, Countable: true));
             }
             totalDifferenceCents = counts
                 .Aggregate(Money.Zero, (total, c) => total.Plus(Money.OfCents(c.DifferenceCents)))
@@ -631,7 +631,7 @@ public sealed class CashRegisterService(
         }
 
         var payments = await db.Payments.AsNoTracking()
-            .Where(p => p.CashSessionId == session.Id && p.Status != PaymentStatus.Voided && p.Method != PaymentMethod.Change)
+            .Where(p => p.CashSessionId == session.Id && p.Status != PaymentStatus.Voided)
             .ToListAsync(ct);
         var sales = payments.Aggregate(Money.Zero, (total, p) => total.Plus(Money.OfCents(p.NetCents))).Cents;
 

@@ -3,7 +3,6 @@ using Solretor.Api.Modules.Cash;
 using Solretor.Api.Modules.Couvert;
 using Solretor.Api.Modules.Payments;
 using Solretor.Api.Modules.Stock;
-using Solretor.Api.Modules.Units;
 using Solretor.Api.Shared;
 
 namespace Solretor.Api.Modules.Fiscal;

@@ -250,7 +250,7 @@ public sealed class FiscalService
 
         // Only charges from a non-manual provider count as bank-backed; manual PIX charges are
         // left out.
-        var bankBacked = new HashSet<Guid>(await db.PixCharges
+        var bankBacked = new HashSet<Guid>(await db.PaymentCharges
             .Where(c => chargeIds.Contains(c.Id) && c.Provider != PixProvider.Manual)
             .Select(c => c.Id)
             .ToListAsync(ct));
@@ -349,7 +349,7 @@ public sealed class FiscalService
                 // When blocked, the document stays Pending with the reasons joined into LastError,
                 // so it can be issued again once the gaps are closed.
                 outcome = new IssueOutcome(FiscalDocumentStatus.Pending,
-                    Error: string.Join(" ", blockers));
+                    Message: string.Join(" ", blockers));
             }
 
             Apply(document, outcome);
@@ -388,7 +388,7 @@ public sealed class FiscalService
             // document is left unchanged as Authorized.
             if (outcome.Status != FiscalDocumentStatus.Cancelled)
                 throw new BusinessRuleException("fiscal_cancel_refused",
-                    outcome.Error ?? "A SEFAZ recusou o cancelamento.");
+                    outcome.Message ?? "A SEFAZ recusou o cancelamento.");
 
             document.Status = FiscalDocumentStatus.Cancelled;
             document.CancelledAt = time.GetUtcNow();
@@ -403,17 +403,17 @@ public sealed class FiscalService
 
     private static void Apply(FiscalDocument document, IssueOutcome outcome)
     {
-        document.LastError = outcome.Error;
+        document.LastError = outcome.Message;
         document.Status = outcome.Status;
         // Issuer data is copied only for Authorized or Contingency, and a null field keeps the
         // earlier value, so a later failed retry never wipes a key or protocol that was already
         // received.
         if (outcome.Status is FiscalDocumentStatus.Authorized or FiscalDocumentStatus.Contingency)
         {
-            document.AccessKey = outcome.AccessKey ?? document.AccessKey;
+            document.AccessKey = outcome.Key ?? document.AccessKey;
             document.Protocol = outcome.Protocol ?? document.Protocol;
-            document.QrCode = outcome.QrCode ?? document.QrCode;
-            document.Xml = outcome.Xml ?? document.Xml;
+            document.QrCode = outcome.QrCodeUrl ?? document.QrCode;
+            document.Xml = outcome.XmlUrl ?? document.Xml;
         }
 
         if (outcome.Status == FiscalDocumentStatus.Authorized)

@@ -204,8 +204,8 @@ public sealed class FocusNfeIssuer : IFiscalIssuer
             var row = new Dictionary<string, object?>
             {
                 ["numero_item"] = item.GetProperty("number").GetInt32(),
-                ["codigo_produto"] = Text(item, "sku"),
-                ["descricao"] = Text(item, "description"),
+                ["codigo_produto"] = Text(item, "code"),
+                ["descricao"] = Text(item, "name"),
                 ["codigo_ncm"] = Text(item, "ncm"),
                 ["cest"] = Text(item, "cest"),
                 ["cfop"] = Text(item, "cfop"),
@@ -244,7 +244,7 @@ public sealed class FocusNfeIssuer : IFiscalIssuer
     static Dictionary<string, object?> Payment(JsonElement payment)
     {
         // A missing method text falls into the default "99" branch of FocusPaymentMethod.
-        var method = FocusPaymentMethod(Text(payment, "method"), Flag(payment, "dynamicPix"));
+        var method = FocusPaymentMethod(Text(payment, "method"), Flag(payment, "bankCredited"));
         var entry = new Dictionary<string, object?>
         {
             ["forma_pagamento"] = method,

@@ -1,5 +1,4 @@
 using Dapper;
-using Solretor.Api.Modules.Catalog;
 using Microsoft.Extensions.Hosting;
 
 namespace Solretor.Api.Modules.Menu;

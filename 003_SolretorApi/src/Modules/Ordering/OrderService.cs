@@ -426,6 +426,7 @@ public sealed class OrderService
         {
             Id = Guid.CreateVersion7(),
             OrganizationId = order.OrganizationId,
+            RestaurantUnitId = order.RestaurantUnitId,
             OrderId = order.Id,
             TabId = ResolveTab(tabs, request.TabId ?? order.TabId),
             ProductId = pricedSelection.ProductId,

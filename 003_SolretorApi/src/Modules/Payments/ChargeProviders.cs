@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Options;
 using System.Text.Json;
-using Solretor.Api.Generated;
 using Solretor.Api.Hosting;
 
 namespace Solretor.Api.Modules.Payments;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Extensions.Options;
-using Solretor.Api.Generated;
 using Solretor.Api.Hosting;
 
 namespace Solretor.Api.Modules.Payments;

@@ -60,7 +60,7 @@ public sealed class PaymentChargeService(
         // recebeu o erro, por outro lado, refaz o pedido todo: a maquininha e o banco guardam
         // cada iniciação por si e seguram a cobrança de outra forma.
         var response = await unitOfWork.RunIdempotentAsync("POST /api/v1/bills/{id}/charges", idempotencyKey,
-            new { billId, request }, suppressCache: true, token => CreateAsync(billId, request, token), ct);
+            new { billId, request }, requiresKey: true, token => CreateAsync(billId, request, token), ct);
 
         // Only terminal-bound pending charges need the live send here; a static Pix QR charge is
         // complete once stored, since its payload was built in the transaction.
@@ -187,7 +187,7 @@ public sealed class PaymentChargeService(
                 return (bank.IsReady() ? bank.Provider!.Value : ChargeProvider.PixQr, receiver);
 
             case "TERMINAL":
-                if (method is not (PaymentMethod.Debit or PaymentMethod.Credit or PaymentMethod.MealVoucher))
+                if (method is not (PaymentMethod.Debit or PaymentMethod.Credit or PaymentMethod.Voucher))
                     throw new BusinessRuleException("charge_method_invalid",
                         "A maquininha cobra débito, crédito ou vale.");
                 var blockers = terminal.Blockers();
@@ -272,7 +272,7 @@ public sealed class PaymentChargeService(
 
     public Task<BillResponse> ConfirmAsync(Guid chargeId, string idempotencyKey, CancellationToken ct) =>
         unitOfWork.RunIdempotentAsync("POST /api/v1/payment-charges/{id}/confirm", idempotencyKey,
-            new { chargeId }, suppressCache: true, async token =>
+            new { chargeId }, requiresKey: true, async token =>
             {
                 var read = await ReadAsync(chargeId, token);
                 if (!read.IsPixQr)
@@ -364,7 +364,7 @@ public sealed class PaymentChargeService(
             return;
         }
 
-        var outcome = await provider.StatusAsync(ToProvider(charge, "", null), ct);
+        var outcome = await provider.CheckAsync(ToProvider(charge, "", null), ct);
         // Computed before the transaction from the unlocked read; the handlers relock and recheck
         // the pending state themselves.
         var expired = charge.ExpiresAt is { } expiresAt && now > expiresAt;
@@ -475,12 +475,12 @@ public sealed class PaymentChargeService(
             method == charge.Method ? charge.PaymentCategoryId : null,
             charge.BillSplitPartId,
             shift ? charge.CashSessionId : null,
-            ProviderReference: charge.IsPixQr ? $"Pix {outcome?.Nsu ?? charge.Reference}" : charge.ProviderReference ?? charge.Reference,
+            Reference: charge.IsPixQr ? $"Pix {outcome?.Nsu ?? charge.Reference}" : charge.ProviderReference ?? charge.Reference,
             CardBrand: outcome?.CardBrand,
             AuthorizationCode: outcome?.AuthorizationCode
                 ?? (method == PaymentMethod.Pix ? outcome?.Nsu : null),
             Nsu: outcome?.Nsu,
-            FiscallyEligible: outcome is not null,
+            Integrated: outcome is not null,
             ChargeId: charge.Id,
             AcquirerCnpj: outcome?.AcquirerCnpj,
             TerminalId: outcome?.TerminalId),

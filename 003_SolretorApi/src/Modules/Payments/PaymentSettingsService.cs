@@ -140,15 +140,15 @@ public sealed class PaymentSettingsService(
             PixMerchantCity: settings?.PixMerchantCity,
             PixReady: pixBlockers.Count == 0,
             PixBlockers: pixBlockers,
-            TerminalProvider: terminal.Provider?.ToWire(),
-            TerminalDisplayName: terminal.DisplayName,
-            CardCheckoutReady: cardIds.Count == 0 && terminal.IsReady(),
+            Terminal: terminal.Provider?.ToWire(),
+            TerminalName: terminal.DisplayName,
+            TerminalReady: cardIds.Count == 0 && terminal.IsReady(),
             TerminalBlockers: terminalBlockers,
-            BankProvider: bank.Provider?.ToWire(),
-            BankDisplayName: bank.DisplayName,
-            PixLiveReady: cardIds.Count == 0 && bank.IsReady(),
+            PixBank: bank.Provider?.ToWire(),
+            PixBankName: bank.DisplayName,
+            PixBankReady: cardIds.Count == 0 && bank.IsReady(),
             bankBlockers,
-            Devices: [.. terminal.Devices.Select(d => new TerminalDeviceResponse(d.Serial, d.Name))]);
+            TerminalDevices: [.. terminal.Devices.Select(d => new TerminalDeviceResponse(d.Serial, d.Name))]);
     }
 
     /// <summary>

@@ -1,6 +1,3 @@
-using Solretor.Api.Modules.BillSplitParts;
-using Solretor.Api.Modules.BillSplits;
-using Solretor.Api.Modules.Bills;
 using Solretor.Api.Modules.Security;
 using Microsoft.EntityFrameworkCore;
 

@@ -246,7 +246,7 @@ public sealed class ServiceFeeService
                 {
                     // The shift is non-null here because RequireOpenSessionAsync was used for
                     // drawer payouts. The negative amount takes the cash out of the drawer.
-                    cash.AddMovement(shift!, CashMovementKind.ServiceFeePaid, -request.AmountCents,
+                    cash.AddMovement(shift!, CashMovementKind.ServiceFee, -request.AmountCents,
                         null, $"Acerto da taxa de serviço - {name}");
                 }
 

@@ -95,7 +95,7 @@ public sealed class PrintDispatch(MesaDbContext db, NpgsqlDataSource dataSource,
         // acknowledgement is rejected.
         if (job.Status != PrintJobStatus.Claimed || job.ClaimedBy != claimant)
             throw new ConflictException("print_job_not_claimed", "Este trabalho não está reservado para quem confirma.");
-        job.Status = success ? PrintJobStatus.Done : PrintJobStatus.Failed;
+        job.Status = success ? PrintJobStatus.Printed : PrintJobStatus.Failed;
         job.CompletedAt = time.GetUtcNow();
         job.LastError = success ? null : Truncate(error ?? "falha sem detalhe", 2000);
         if (!success) Telemetry.PrintJobsFailed.Add(1);

@@ -106,7 +106,7 @@ public sealed class PrintQueue(
             // conflict, not a second completion.
             if (job.Status != PrintJobStatus.Claimed)
                 throw new ConflictException("print_job_not_claimed", "Só um trabalho reservado pode ser confirmado.");
-            job.Status = request.Success ? PrintJobStatus.Done : PrintJobStatus.Failed;
+            job.Status = request.Success ? PrintJobStatus.Printed : PrintJobStatus.Failed;
             job.CompletedAt = time.GetUtcNow();
             // On failure a null error becomes a fixed text so Failed rows always carry a
             // LastError; success clears it.

@@ -51,7 +51,7 @@ public sealed class ProductionService(
         var unitId = tenant.UnitId;
         var unit = await db.RestaurantUnits.AsNoTracking().FirstAsync(u => u.Id == unitId, ct);
         var now = time.GetUtcNow();
-        var zone = TimeZoneInfo.FindSystemTimeZoneById(unit.TimeZone);
+        var zone = TimeZoneInfo.FindSystemTimeZoneById(unit.Timezone);
         // The day starts at local midnight in the unit's own zone, so the summary resets at the
         // restaurant's midnight, not at UTC midnight.
         var startOfDay = StartOfLocalDay(now, zone);
@@ -74,10 +74,9 @@ public sealed class ProductionService(
         var peak = byHour.OrderByDescending(bucket => bucket.Items).ThenBy(bucket => bucket.Hour).FirstOrDefault();
 
         return new ProductionSummaryResponse(
-            startOfDay,
-            rows.Sum(row => row.Quantity),
             peak?.Hour,
-            peak?.Items ?? 0);
+            peak?.Items ?? 0,
+            rows.Sum(row => row.Quantity));
     }
 
     // Início do dia na zona da unidade, devolvido já em UTC — só serve de filtro.

@@ -11,7 +11,7 @@ public static class ReportingEndpoints
     /// report.read permission.
     /// </summary>
     public static void MapReporting(this RouteGroupBuilder api) =>
-        api.MapGet("/reports/day-view", (string period, DayViewService service, CancellationToken ct) => service.BuildAsync(period, ct))
+        api.MapGet("/reports/day-view", (string? period, DayViewService service, CancellationToken ct) => service.BuildAsync(period, ct))
             .WithTags("Reporting")
             .RequirePermission("report.read");
 }

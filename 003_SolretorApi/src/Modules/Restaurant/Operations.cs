@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Dapper;
 using Solretor.Api.Infrastructure;
-using Solretor.Api.Modules.Orders;
 using Solretor.Api.Shared;
 using Solretor.Contracts;
 using Solretor.ServiceDefaults;

@@ -43,7 +43,7 @@ public sealed class ComandaService(
                 // than given a second tab; any non-cancelled item, including a draft, counts as
                 // live and forces a new tab.
                 if (open is [{ CardNumber: null } only] && !await db.OrderItems.AnyAsync(
-                        i => i.TabId == only.Id && i.Status != OrderItemStatus.Cancelled, token))
+                        i => i.TabId == only.Id && i.Status != OrderStatus.Cancelled, token))
                 {
                     // Audited before the fields change so the old label is captured as the prior
                     // state.
@@ -159,7 +159,7 @@ public sealed class ComandaService(
     {
         var (name, phone, document, violations) = GuestContact.Normalize(request?.Name, request?.Phone, request?.Document);
         if (violations.Count > 0)
-            throw new RequestValidationException([.. violations.Select(v => new FieldViolation(v.Field, v.Code))]);
+            throw new RequestValidationException([.. violations.Select(v => new FieldViolation(v.Param, v.Issue))]);
         return (name, phone, document);
     }
 

@@ -30,5 +30,5 @@ public sealed class ServiceSession : IVersioned
     public long Version { get; set; }
 
     /// Conta aberta — não encerrada nem cancelada.
-    public bool IsLive => Status is ServiceSessionStatus.Open or ServiceSessionStatus.Paying;
+    public bool IsLive => Status is ServiceSessionStatus.Open or ServiceSessionStatus.AwaitingPayment;
 }

@@ -197,7 +197,8 @@ public sealed class ServiceSessionService
             async token =>
             {
                 var session = await LoadLiveAsync(sessionId, token);
-                var waiter = await staff.RequireServingStaffAsync(request.WaiterUserId!.Value, token);
+                var waiter = await staff.RequireServingStaffAsync(request.WaiterUserId!.Value, token)
+                    ?? throw new BusinessRuleException("waiter_not_staff", "Esta pessoa não pode ser a responsável pela mesa nesta unidade.");
 
                 if (session.WaiterUserId != waiter.UserId)
                 {

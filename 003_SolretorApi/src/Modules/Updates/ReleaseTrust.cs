@@ -20,7 +20,7 @@ public sealed record ReleaseTrust(LicenseKeyRing Keys)
                 // The key id is the file name with ".public.pem" removed, so "dev.public.pem"
                 // becomes "dev". The match is case-sensitive.
                 var keyId = Path.GetFileName(file).Replace(".public.pem", "", StringComparison.Ordinal);
-                var resolved = KeyFiles.Resolve(file, contentRoot: null);
+                var resolved = KeyFiles.Resolve(file, baseDirectory: null);
                 // A listed file that does not exist is skipped without any warning.
                 if (!File.Exists(resolved))
                     continue;

@@ -249,7 +249,7 @@ public sealed class UpdateService
                     included,
                     Path.Combine(paths.BackupDirectory, backup.FileName),
                     time.GetUtcNow(),
-                    RetriesRemaining: 0),
+                    Attempts: 0),
             });
 
             if (restartNow)
