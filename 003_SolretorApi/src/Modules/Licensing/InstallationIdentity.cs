@@ -56,7 +56,7 @@ public sealed class InstallationIdentity
             installation = new Installation
             {
                 Id          = Guid.NewGuid(),
-                Name        = _options.Value.InstallationName,
+                Name        = _options.Value.InstallationName ?? Environment.MachineName,
                 Mode        = configuredMode,
                 CreatedAt   = _time.GetUtcNow(),
                 Fingerprint = Fingerprint
