@@ -26,7 +26,8 @@ internal static class Program
         {
             // Fonte própria da marca (IBM Plex Sans), embutida no executável. A Inter fica como reserva para
             // qualquer caractere ausente, garantindo que nenhum texto apareça com glifo em branco.
-            DefaultFamilyName = "avares://Solretor.Desktop/Assets/fonts#IBM Plex Sans",
+            // A lista é tentada em ordem: onde a IBM Plex não está embutida, a Inter é a fonte padrão.
+            DefaultFamilyName = "avares://Solretor.Desktop/Assets/fonts#IBM Plex Sans, fonts:Inter#Inter",
             FontFallbacks = [new FontFallback { FontFamily = new FontFamily("fonts:Inter#Inter") }]
         })
         .LogToTrace();

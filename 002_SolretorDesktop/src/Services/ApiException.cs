@@ -15,6 +15,8 @@ public sealed class ApiException : Exception
     /// </summary>
     public ApiErrorBody Body { get; }
 
+    public ApiException(ApiErrorBody body) : base(body.Message) => Body = body;
+
     public int Status => Body.Status;
     public string Code => Body.Code;
 }

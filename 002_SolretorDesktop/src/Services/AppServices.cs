@@ -15,7 +15,7 @@ public sealed class AppServices : IAsyncDisposable
     public required IClipboardService Clipboard { get; init; }
     public required IFileDialogService Files { get; init; }
     public required ClientInfo Client { get; init; }
-    public StartupOptions Startup { get; init; } = new();
+    public StartupOptions Startup { get; init; } = new(ServerUrlOverride: null);
     public Action Exit { get; init; } = static () => { };
     public DesktopUpdater? Updater { get; init; }
 

@@ -35,4 +35,10 @@ public sealed class IdempotentAction<TRequest>
     }
 
     public void Complete() => _pending = null;
+
+    /// <summary>
+    /// Há uma tentativa enviada sem resposta do servidor (falha de rede): ela pode ter sido aplicada,
+    /// e a próxima tentativa com o mesmo conteúdo reusa a chave.
+    /// </summary>
+    public bool IsUnconfirmed => _pending is not null;
 }

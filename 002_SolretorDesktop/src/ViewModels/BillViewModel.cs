@@ -1023,7 +1023,7 @@ public sealed partial class BillViewModel : ViewModelBase, IPageViewModel, IReal
                         Lines.Where(l => l.Assignments.Count > i && l.Assignments[i].IsAssigned)
                              .Select(l => l.Id).ToList()))
                     .ToList();
-                return new SplitRequest("BY_ITEM", AmountParts: null, People: parts);
+                return new SplitRequest("BY_ITEM", Parts: null, People: parts);
             }
             case "BY_AMOUNT":
             {
@@ -1037,7 +1037,7 @@ public sealed partial class BillViewModel : ViewModelBase, IPageViewModel, IReal
                     }
                     parts.Add(new AmountPart(string.IsNullOrWhiteSpace(input.Label) ? "Parte" : input.Label.Trim(), cents));
                 }
-                return new SplitRequest("BY_AMOUNT", AmountParts: parts);
+                return new SplitRequest("BY_AMOUNT", Parts: parts);
             }
             // Any other mode, including BY_TAB, sends a split by tab with no extra data.
             default:

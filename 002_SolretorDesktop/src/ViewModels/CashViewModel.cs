@@ -180,6 +180,9 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     public string CountedDifferenceText =>
         CountedDifferenceCents is { } difference ? "dif. " + Labels.DifferenceShort(difference) : string.Empty;
 
+    /// <summary>Há linha de dinheiro contada: o aviso de diferença aparece, mesmo quando é zero.</summary>
+    public bool HasCountedDifference => CountedDifferenceCents is not null;
+
     /// <summary>
     /// Zero and null both mean nothing to flag; only a nonzero difference marks the count as
     /// divergent.

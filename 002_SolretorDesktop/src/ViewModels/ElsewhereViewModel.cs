@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Solretor.Contracts.Security;
 using Solretor.Desktop.Services;
 
 namespace Solretor.Desktop.ViewModels;

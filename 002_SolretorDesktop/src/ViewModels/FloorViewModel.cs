@@ -24,8 +24,8 @@ public sealed partial class FloorViewModel : ViewModelBase, IPageViewModel, IRea
     /// <summary>The layouts offered in the header — purely a display preference, nothing is stored.</summary>
     public static IReadOnlyList<FloorViewMode> ViewModes { get; } =
     [
-        new(IsPlan: false, Title: "Mesas"),
-        new(IsPlan: true, Title: "Planta"),
+        new(IsPlan: false, Label: "Mesas"),
+        new(IsPlan: true, Label: "Planta"),
     ];
 
     public const string TableNotCleaning = "table_not_cleaning";

@@ -2,6 +2,15 @@ namespace Solretor.Desktop.ViewModels;
 
 public sealed class RegisterOptionViewModel
 {
+    public RegisterOptionViewModel(Solretor.Contracts.CashRegisterResponse register)
+    {
+        Id = register.Id;
+        Name = register.Name;
+        // A register with an open session is taken by another shift until that one closes.
+        IsInUse = register.OpenSessionId is not null;
+        DisplayText = IsInUse ? $"{register.Name} (em uso)" : register.Name;
+    }
+
     public Guid Id { get; }
 
     public string Name { get; }
@@ -9,7 +18,7 @@ public sealed class RegisterOptionViewModel
     public bool IsInUse { get; }
 
     /// <summary>
-    /// Starts empty and nothing shown ever assigns it, so it stays empty unless set elsewhere.
+    /// The register's name, marked "(em uso)" while another shift holds it.
     /// </summary>
-    public string DisplayText { get; } = string.Empty;
+    public string DisplayText { get; }
 }

@@ -75,6 +75,9 @@ public sealed partial class SessionListViewModel : ViewModelBase, IPageViewModel
 
     public string OpenComandaText => PendingComanda is { } number ? $"Abrir comanda {number}" : "Abrir comanda";
 
+    /// <summary>A free comanda was found and is waiting for its place: the opening card shows.</summary>
+    public bool IsPicking => PendingComanda is not null;
+
     public Task LoadAsync() => _refresh.RequestAsync();
     public Task ResyncAsync() => _refresh.RequestAsync();
 
@@ -99,6 +102,8 @@ public sealed partial class SessionListViewModel : ViewModelBase, IPageViewModel
     /// </summary>
     private int? ParsedComanda =>
         int.TryParse(new string([.. ComandaNumber.Where(char.IsAsciiDigit)]), out var number) && number > 0 ? number : null;
+
+    private bool CanFindComanda() => ParsedComanda is not null;
 
     [RelayCommand(CanExecute = nameof(CanFindComanda))]
     private Task FindComandaAsync() => RunAsync(async () =>
@@ -150,6 +155,8 @@ public sealed partial class SessionListViewModel : ViewModelBase, IPageViewModel
             Places.Add(new ComandaPlaceOption(table.Id, string.IsNullOrWhiteSpace(table.Label) ? table.Code : table.Label));
         SelectedPlace = Places[0];
     }
+
+    private bool CanOpenPending() => CanOpenComanda && PendingComanda is not null;
 
     [RelayCommand(CanExecute = nameof(CanOpenPending))]
     private Task OpenComandaAsync() => RunAsync(async () =>

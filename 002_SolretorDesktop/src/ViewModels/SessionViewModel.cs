@@ -687,6 +687,9 @@ public sealed partial class SessionViewModel
         }
     }
 
+    /// <summary>Customer data belongs to a tab, so there is something to edit once one is chosen.</summary>
+    public bool CanEditCustomer => SelectedLaunchTab?.Tab is not null;
+
     // Edit form, optional: all blank unless the diner supplied them (consent rule).
     [ObservableProperty] private string _customerName = string.Empty;
     [ObservableProperty] private string _customerPhone = string.Empty;
@@ -755,9 +758,9 @@ public sealed partial class SessionViewModel
 
     /// <summary>
     /// A choice is needed once there is more than one open tab, or any open tab that is not the
-    /// host tab.
+    /// host tab (the host tab is the one without a physical card).
     /// </summary>
-    public bool ShowLaunchChoice => LaunchTabs.Count > 1 || LaunchTabs.Any(t => !t.Tab.IsHostTab);
+    public bool ShowLaunchChoice => LaunchTabs.Count > 1 || LaunchTabs.Any(t => t.Tab.CardNumber is not null);
 
     /// <summary>
     /// "+ Comanda" is shown whenever the list is still showing: neither you nor a
@@ -775,6 +778,8 @@ public sealed partial class SessionViewModel
     private int? NewComandaNumber =>
         int.TryParse(new string(NewComandaText.Where(char.IsAsciiDigit).ToArray()), out var n)
         && n is > 0 and <= 99999 ? n : null;
+
+    private bool CanAddComanda() => CanOpenComanda && NewComandaNumber is not null;
 
     [RelayCommand(CanExecute = nameof(CanAddComanda))]
     private Task AddComandaAsync() => RunAsync(async () =>

@@ -6,7 +6,7 @@ using Solretor.Desktop.Services;
 
 namespace Solretor.Desktop.ViewModels;
 
-public abstract class ViewModelBase : ObservableObject
+public abstract partial class ViewModelBase : ObservableObject
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasError))]
@@ -30,17 +30,61 @@ public abstract class ViewModelBase : ObservableObject
     /// <summary>
     /// Returns false after showing the error; exceptions never propagate to the caller.
     /// </summary>
-    protected async Task<bool> RunAsync(Func<Task> action, bool clearMessages = true)
+    /// <param name="clearMessages">False for a background refresh: the messages already on screen
+    /// stay, and an error it shows is cleared by its next success.</param>
+    /// <param name="clearErrorFirst">Clears the error before the call (the default).</param>
+    /// <param name="clearInfo">False keeps the info message (the last action's confirmation) while
+    /// the call runs; the error is still cleared.</param>
+    /// <param name="showBusy">False runs without raising <see cref="IsBusy"/>: loads that must not
+    /// grey out the screen.</param>
+    /// <param name="suppressBusy">The same as <paramref name="showBusy"/> false.</param>
+    /// <param name="silent">Runs without the busy indicator, like <paramref name="suppressBusy"/>; the
+    /// error, if any, is still shown.</param>
+    /// <param name="showError">False keeps a failure off the screen (background reloads); it is
+    /// still reported as false.</param>
+    /// <param name="reportError">The same as <paramref name="showError"/>.</param>
+    /// <param name="reportFailure">The same as <paramref name="showError"/>.</param>
+    /// <param name="success">On success, confirms with "Alterações salvas." unless the call itself
+    /// set a message; a caller that writes its own message afterwards replaces it.</param>
+    /// <param name="reportSuccess">The same as <paramref name="success"/>.</param>
+    /// <param name="highlight">The same as <paramref name="success"/>: an editor's save is
+    /// confirmed on screen.</param>
+    protected async Task<bool> RunAsync(
+        Func<Task> action,
+        bool clearMessages = true,
+        bool clearErrorFirst = true,
+        bool clearInfo = true,
+        bool showBusy = true,
+        bool suppressBusy = false,
+        bool silent = false,
+        bool showError = true,
+        bool reportError = true,
+        bool reportFailure = true,
+        bool success = false,
+        bool reportSuccess = false,
+        bool highlight = false)
     {
         // With clearMessages false the call is a background refresh and keeps the messages already
         // on screen.
         if (clearMessages)
         {
-            ErrorMessage = null;
-            InfoMessage = null;
+            if (clearErrorFirst)
+            {
+                ErrorMessage = null;
+            }
+
+            if (clearInfo)
+            {
+                InfoMessage = null;
+            }
         }
 
-        IsBusy = true;
+        var busy = showBusy && !suppressBusy && !silent;
+        var show = showError && reportError && reportFailure;
+        if (busy)
+        {
+            IsBusy = true;
+        }
 
         try
         {
@@ -53,25 +97,43 @@ public abstract class ViewModelBase : ObservableObject
                 ErrorMessage = null;
             }
 
+            if ((success || reportSuccess || highlight) && string.IsNullOrEmpty(InfoMessage) && !HasError)
+            {
+                InfoMessage = "Alterações salvas.";
+            }
+
             return true;
         }
         catch (ApiException ex)
         {
-            ShowError(ex.Body.Message, clearMessages);
+            if (show)
+            {
+                ShowError(ex.Body.Message, clearMessages);
+            }
+
             OnApiError(ex);
         }
         catch (ServerUnreachableException ex)
         {
-            ShowError(ex.Message, clearMessages);
+            if (show)
+            {
+                ShowError(ex.Message, clearMessages);
+            }
         }
         catch (Exception ex)
         {
             AppLog.Error("Falha inesperada na tela", ex);
-            ShowError($"Erro inesperado: {ex.Message}", clearMessages);
+            if (show)
+            {
+                ShowError($"Erro inesperado: {ex.Message}", clearMessages);
+            }
         }
         finally
         {
-            IsBusy = false;
+            if (busy)
+            {
+                IsBusy = false;
+            }
         }
 
         return false;

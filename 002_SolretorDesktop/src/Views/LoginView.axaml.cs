@@ -35,6 +35,22 @@ public partial class LoginView : UserControl
         // moves focus to the password field.
         RecentOperators.AddHandler(Button.ClickEvent,
             (_, _) => PasswordBox.Focus(), RoutingStrategies.Bubble);
+
+        // Once a non-blank login is set (a recent operator picked or a login typed), focus moves to
+        // the password box, so the next input goes into the password.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is LoginViewModel loginModel)
+            {
+                loginModel.PropertyChanged += (_, args) =>
+                {
+                    if (args.PropertyName == nameof(LoginViewModel.Login)
+                        && !string.IsNullOrWhiteSpace(loginModel.Login)
+                        && !LoginBox.IsFocused)
+                        PasswordBox.Focus();
+                };
+            }
+        };
     }
 
     private void ShowTime()

@@ -14,7 +14,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         // Barcode scanner integration: listens on the window and routes
         // scanned order numbers to the shell, only while barcode scanning
         // is enabled there.
-        BarcodeCapture.Attach(this, shouldHandle: () =>
+        BarcodeCapture.Attach(this, enabled: () =>
             (DataContext as MainWindowViewModel)?.Shell?.BarcodeScannerEnabled == true,
             number => (DataContext as MainWindowViewModel)?.Shell?.OnComandaScannedAsync(number));
     }

@@ -21,7 +21,7 @@ public partial class SessionView : UserControl
     /// Binding paths are plain strings, so renaming a view-model property breaks them without a
     /// compile error.
     /// </summary>
-    private class SessionViewBuilders
+    private partial class SessionViewBuilders
     {
         public static object BuildWrapPanel(IServiceProvider serviceProvider)
         {

@@ -267,17 +267,17 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
         var enabled = Enabled;
         var issuer = Issuer.Value;
 
-        // Fields this screen does not edit go as null, including the Focus token, URL and webhook
-        // data.
+        // Fields this screen does not edit go as null, and the product defaults keep their
+        // server-side values.
         var request = new FiscalProfileRequest(
             Cnpj: cnpj,
             StateRegistration: stateRegistration,
-            StateSubscription: null,
+            CityRegistration: null,
             LegalName: legalName,
             TradeName: null,
             Street: street,
             StreetNumber: streetNumber,
-            StreetComplement: null,
+            Complement: null,
             District: district,
             CityCode: cityCode,
             CityName: cityName,
@@ -289,11 +289,6 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
             CscId: cscId,
             CscToken: cscToken,
             Enabled: enabled,
-            FocusToken: null,
-            FocusUrl: null,
-            SimplifiedRate: null,
-            FocusWebhookToken: null,
-            FocusWebhookUrl: null,
             Issuer: issuer);
 
         // The request is built before the call, so edits made while it runs are not part of this

@@ -180,6 +180,9 @@ public sealed partial class MenuEditorViewModel : ViewModelBase, IPageViewModel
     /// </summary>
     public bool IsCreateMode => !EditingProductId.HasValue;
 
+    /// <summary>Editando um produto já salvo: a ficha técnica e os preços da unidade se aplicam.</summary>
+    public bool IsEditMode => EditingProductId.HasValue;
+
     public string ProductFormTitle => IsEditMode ? "Editar produto" : "Novo produto";
 
     public string SaveProductText => IsEditMode ? "Salvar produto" : "Criar produto";

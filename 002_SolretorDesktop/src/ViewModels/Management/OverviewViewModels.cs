@@ -42,6 +42,19 @@ public sealed class HourBarViewModel
 /// </summary>
 public sealed class StationRowViewModel
 {
+    /// <param name="slaMinutes">The unit's preparation target; an average above it marks the row.</param>
+    /// <param name="isLast">The last row draws no divider under it.</param>
+    public StationRowViewModel(Contracts.StationPrep station, int slaMinutes, bool isLast = true)
+    {
+        Name = station.Name;
+        HasPrep = station.AveragePrepSeconds is not null;
+        PrepText = station.AveragePrepSeconds is { } seconds ? Labels.Seconds(seconds) : "sem pedidos concluídos";
+        TicketsText = station.Tickets == 1 ? "1 pedido" : $"{station.Tickets} pedidos";
+        // The same rule as the day's average: strictly above the target, in seconds.
+        IsOverSla = station.AveragePrepSeconds is { } average && average > slaMinutes * 60L;
+        ShowsDivider = !isLast;
+    }
+
     public string Name { get; }
 
     public string PrepText { get; }
