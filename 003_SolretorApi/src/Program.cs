@@ -66,7 +66,8 @@ public partial class Program
         return Supervision.RestartRequested ? Supervision.RestartExitCode : 0;
     }
 
-    public static WebApplication Build(string[] args)
+    /// <param name="configure">Registrations a test adds over the server's own (a clock of its own, say).</param>
+    public static WebApplication Build(string[] args, Action<IServiceCollection>? configure = null)
     {
         var builder = WebApplication.CreateBuilder(args);
         var options = builder.Configuration.GetSection(SolretorOptions.Section).Get<SolretorOptions>() ?? new SolretorOptions();
@@ -210,6 +211,7 @@ public partial class Program
 
         if (options.Tls.Enabled) ListenWithTls(builder, options.Tls);
 
+        configure?.Invoke(services);
         var app = builder.Build();
         app.UseMiddleware<CorrelationIdMiddleware>();
         app.UseExceptionHandler();
@@ -242,6 +244,7 @@ public partial class Program
         api.MapPayments();
         api.MapCouvert();
         api.MapCash();
+        api.MapFiscal();
         api.MapReporting();
         api.MapPrinting();
         api.MapRealtime();
@@ -249,6 +252,7 @@ public partial class Program
         api.MapSecurity();
         api.MapBackups();
         api.MapUpdates();
+        api.MapDiagnostics();
         return app;
     }
 

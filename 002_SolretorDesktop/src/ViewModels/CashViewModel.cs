@@ -192,7 +192,8 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     /// <summary>Mantém o aviso de diferença da gaveta em dia, conforme a digitação.</summary>
     private void UpdateCountedDifference()
     {
-        var cash = Counts.Where(c => c.IsDrawer).ToList();
+        // Só as linhas de dinheiro já contadas: uma gaveta ainda em branco não tem diferença.
+        var cash = Counts.Where(c => c.IsDrawer && c.DifferenceCents is not null).ToList();
         // Sums the difference of every drawer row, so a shift with two drawer rows shows their
         // combined gap. Null, not zero, when there is no drawer row, so "no cash line" is not
         // shown as "no difference". The ! assumes a drawer row always has a DifferenceCents value.

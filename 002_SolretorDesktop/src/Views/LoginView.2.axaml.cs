@@ -37,21 +37,19 @@ public partial class LoginView : UserControl
     private Button BackspaceKey = null!;
     private StackPanel TerminalPanel = null!;
 
-    public LoginView() { InitializeComponent(); }
-
-    public LoginView(LicenseViewModel vm) : this()
+    public LoginView(LoginViewModel vm) : this()
     {
         DataContext = vm;
 
         // This check always passes for the vm passed in. Once a non-blank login code is set, focus
         // moves to the password box, so picking a recent operator or typing a login leads straight
         // into the password. The handler stays attached for as long as the view model lives.
-        if (DataContext is LicenseViewModel loginModel)
+        if (DataContext is LoginViewModel loginModel)
         {
             loginModel.PropertyChanged += (_, args) =>
             {
-                if (args.PropertyName == nameof(LicenseViewModel.LoginCode)
-                    && !string.IsNullOrWhiteSpace(loginModel.LoginCode))
+                if (args.PropertyName == nameof(LoginViewModel.Login)
+                    && !string.IsNullOrWhiteSpace(loginModel.Login))
                     PasswordBox.Focus();
             };
         }
@@ -67,12 +65,12 @@ public partial class LoginView : UserControl
         KeyBindings.Add(new KeyBinding
         {
             Gesture = KeyGesture.Parse("Enter"),
-            [!KeyBinding.CommandProperty] = new Binding("LoginCommand"),
+            [!KeyBinding.CommandProperty] = new Binding("DataContext.LoginCommand") { Source = this }, // a KeyBinding has no DataContext
         });
         KeyBindings.Add(new KeyBinding
         {
             Gesture = KeyGesture.Parse("F9"),
-            [!KeyBinding.CommandProperty] = new Binding("ChangeServerCommand"),
+            [!KeyBinding.CommandProperty] = new Binding("DataContext.ChangeServerCommand") { Source = this }, // a KeyBinding has no DataContext
         });
 
         Content = new DockPanel
@@ -136,7 +134,7 @@ public partial class LoginView : UserControl
                 {
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("DesktopUpdateMessage"),
+                        [!TextBlock.TextProperty] = new Binding("DesktopUpdateText"),
                         Foreground = Brushes.White,
                         TextWrapping = TextWrapping.Wrap,
                     },
@@ -144,7 +142,7 @@ public partial class LoginView : UserControl
                     {
                         Classes = { "chrome", "primary" },
                         Content = "Atualizar caixa agora",
-                        [!Button.CommandProperty] = new Binding("ApplyDesktopUpdateCommand"),
+                        [!Button.CommandProperty] = new Binding("UpdateDesktopCommand"),
                         [AutomationProperties.NameProperty] = "Atualizar caixa agora",
                     },
                     new TextBlock
@@ -166,12 +164,12 @@ public partial class LoginView : UserControl
         };
         // BindClass toggles the "ok" and "bad" style classes from two separate flags. If both
         // flags are false, the status shows neither colour.
-        ServerStatus.BindClass("ok", new Binding("IsServerOnline"), null!);
-        ServerStatus.BindClass("bad", new Binding("IsServerOffline"), null!);
+        ServerStatus.BindClass("ok", new Binding("IsServerConnected"), null!);
+        ServerStatus.BindClass("bad", new Binding("IsServerUnreachable"), null!);
 
         // Only the status word is bound, and the "licença" prefix stays fixed, so the "warn" class
         // below restyles the whole line.
-        var licenseRun = new Run { [!Run.TextProperty] = new Binding("LicenseStatusText") };
+        var licenseRun = new Run { [!Run.TextProperty] = new Binding("LicenseText") };
         var license = new TextBlock
         {
             Classes = { "status" },
@@ -182,7 +180,7 @@ public partial class LoginView : UserControl
         var sync = new TextBlock
         {
             Classes = { "status" },
-            [!TextBlock.TextProperty] = new Binding("SyncStatusText"),
+            [!TextBlock.TextProperty] = new Binding("ClientVersion"),
         };
 
         var statusLine = new Border
@@ -260,9 +258,9 @@ public partial class LoginView : UserControl
                     Children =
                     {
                         InfoRow("Terminal", InfoValue("TerminalName")),
-                        InfoRow("Servidor", InfoValue("ServerAddress")),
-                        InfoRow("Turno", ShiftRow, "IsConnected"),
-                        InfoRow("Atração de hoje", AttractionRow, "IsConnected"),
+                        InfoRow("Servidor", InfoValue("ServerAddressText")),
+                        InfoRow("Turno", ShiftRow, "HasHouse"),
+                        InfoRow("Atração de hoje", AttractionRow, "HasHouse"),
                     },
                 },
             },
@@ -345,7 +343,7 @@ public partial class LoginView : UserControl
         {
             Name = "DemoNote",
             Kind = BannerKind.Warning,
-            [!MessageBanner.TextProperty] = new Binding("DemoMessage"),
+            [!MessageBanner.TextProperty] = new Binding("DemoNote"),
             Margin = new Thickness(0, 0, 0, 10),
         };
 
@@ -354,7 +352,7 @@ public partial class LoginView : UserControl
         RecentOperators = new ItemsControl
         {
             Name = "RecentOperators",
-            [!ItemsControl.ItemsSourceProperty] = new Binding("RecentOperators"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("People"),
             ItemsPanel = new FuncTemplate<Panel?>(BuildRecentOperatorsPanel),
             ItemTemplate = new FuncDataTemplate<RecentOperatorViewModel>((item, _) => BuildRecentOperatorItem(item)),
         };
@@ -363,14 +361,14 @@ public partial class LoginView : UserControl
         {
             MaxHeight = 228,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            [!Visual.IsVisibleProperty] = new Binding("HasRecentOperators"),
+            [!Visual.IsVisibleProperty] = new Binding("HasPeople"),
             Content = RecentOperators,
         };
 
         LoginBox = new TextBox
         {
             Name = "LoginBox",
-            [!TextBox.TextProperty] = new Binding("LoginCode"),
+            [!TextBox.TextProperty] = new Binding("Login"),
             FontSize = 16,
             Padding = new Thickness(12, 10),
             [AutomationProperties.NameProperty] = "Usuário",
@@ -490,7 +488,7 @@ public partial class LoginView : UserControl
                 new MessageBanner
                 {
                     Kind = BannerKind.Warning,
-                    [!MessageBanner.TextProperty] = new Binding("WarningMessage"),
+                    [!MessageBanner.TextProperty] = new Binding("LicenseWarning"),
                 },
                 new ProgressBar
                 {
@@ -551,7 +549,7 @@ public partial class LoginView : UserControl
             Name = "BackspaceKey",
             Classes = { "key" },
             Content = "⌫",
-            [!Button.CommandProperty] = new Binding("KeypadBackspaceCommand"),
+            [!Button.CommandProperty] = new Binding("BackspaceCommand"),
             [AutomationProperties.NameProperty] = "Apagar o último caractere da senha",
         };
         Keypad.Children.Add(BackspaceKey);
@@ -602,8 +600,8 @@ public partial class LoginView : UserControl
                         new FieldRow
                         {
                             Label = "Em uso por",
-                            [!FieldRow.ValueProperty] = new Binding("CurrentOperatorName"),
-                            [!Visual.IsVisibleProperty] = new Binding("HasCurrentOperator"),
+                            [!FieldRow.ValueProperty] = new Binding("SignedInText"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasSignedIn"),
                         },
                         new FieldRow
                         {
@@ -614,19 +612,19 @@ public partial class LoginView : UserControl
                         new FieldRow
                         {
                             Label = "Caixa",
-                            [!FieldRow.ValueProperty] = new Binding("CashRegisterText"),
+                            [!FieldRow.ValueProperty] = new Binding("ShiftRowText"),
                         },
                         new FieldRow
                         {
                             Label = "Atendimentos",
-                            [!FieldRow.ValueProperty] = new Binding("ServiceCountText"),
+                            [!FieldRow.ValueProperty] = new Binding("HouseText"),
                         },
                         new FieldRow
                         {
                             Label = "Impressão",
-                            [!FieldRow.ValueProperty] = new Binding("PrinterStatusText"),
-                            [!FieldRow.IsWarningProperty] = new Binding("HasPrinterWarning"),
-                            [!Visual.IsVisibleProperty] = new Binding("HasPrinterWarning"),
+                            [!FieldRow.ValueProperty] = new Binding("PendingPrintText"),
+                            [!FieldRow.IsWarningProperty] = new Binding("HasPendingPrint"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasPendingPrint"),
                         },
                     },
                 },
@@ -636,8 +634,8 @@ public partial class LoginView : UserControl
                     FontSize = 11.5,
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 8, 0, 0),
-                    [!Visual.IsVisibleProperty] = new Binding("HasTerminalNote"),
-                    [!TextBlock.TextProperty] = new Binding("TerminalNote"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasTakeoverNote"),
+                    [!TextBlock.TextProperty] = new Binding("TakeoverNote"),
                 },
             },
         };
@@ -647,7 +645,7 @@ public partial class LoginView : UserControl
         var terminalInfo = new Border
         {
             Classes = { "panel" },
-            [!Visual.IsVisibleProperty] = new Binding("IsConnected"),
+            [!Visual.IsVisibleProperty] = new Binding("HasHouse"),
             Child = new DockPanel
             {
                 Children =
@@ -680,7 +678,7 @@ public partial class LoginView : UserControl
         [Grid.ColumnProperty] = column,
         Classes = { "key" },
         Content = digit,
-        [!Button.CommandProperty] = new Binding("KeypadDigitCommand"),
+        [!Button.CommandProperty] = new Binding("AppendDigitCommand"),
         CommandParameter = digit,
     };
 
@@ -732,15 +730,71 @@ public partial class LoginView : UserControl
             : null;
 
     /// <summary>
-    /// The view model gets the first chance at every key press that reaches this view. If it
-    /// reports the key as consumed, the event is marked handled and the base class does not run. If
-    /// DataContext is not a LicenseViewModel, the key passes through unchanged.
+    /// Up to two columns of shortcuts, each at least 200 pixels wide.
     /// </summary>
-    protected override void OnKeyDown(KeyEventArgs e)
+    private static Panel BuildRecentOperatorsPanel() =>
+        new AdaptiveGrid { MinItemWidth = 200, MaxColumns = 2, Spacing = 8 };
+
+    /// <summary>
+    /// One shortcut: the initial in an avatar, then the name and the login with the role. The
+    /// command is the list's view model's, and the operator travels as its parameter.
+    /// </summary>
+    private Button BuildRecentOperatorItem(RecentOperatorViewModel item)
     {
-        if (DataContext is LicenseViewModel vm && vm.HandleLoginKey(e.Key))
-            e.Handled = true;
-        else
-            base.OnKeyDown(e);
+        var button = new Button
+        {
+            Classes = { "operator" },
+            CommandParameter = item,
+            [!Button.CommandProperty] = new Binding("DataContext.SelectOperatorCommand") { Source = RecentOperators },
+            [!AutomationProperties.NameProperty] = new Binding("AccessibleName"),
+        };
+        button.BindClass("selected", new Binding("IsSelected"), null!);
+
+        var avatar = new Border
+        {
+            [DockPanel.DockProperty] = Dock.Left,
+            Classes = { "avatar" },
+            Margin = new Thickness(0, 0, 10, 0),
+            Child = new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Initial"),
+                FontSize = 13,
+                FontWeight = FontWeight.Bold,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+            },
+        };
+        avatar.BindClass("selected", new Binding("IsSelected"), null!);
+
+        button.Content = new DockPanel
+        {
+            Children =
+            {
+                avatar,
+                new StackPanel
+                {
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Children =
+                    {
+                        new TextBlock
+                        {
+                            [!TextBlock.TextProperty] = new Binding("DisplayName"),
+                            FontSize = 13.5,
+                            FontWeight = FontWeight.SemiBold,
+                            TextTrimming = TextTrimming.CharacterEllipsis,
+                        },
+                        new TextBlock
+                        {
+                            Classes = { "muted", "num" },
+                            [!TextBlock.TextProperty] = new Binding("DetailsText"),
+                            FontWeight = FontWeight.Normal,
+                            FontSize = 10.5,
+                            TextTrimming = TextTrimming.CharacterEllipsis,
+                        },
+                    },
+                },
+            },
+        };
+        return button;
     }
 }

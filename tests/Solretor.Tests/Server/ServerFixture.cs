@@ -28,6 +28,12 @@ public class ServerFixture : IAsyncLifetime
     /// <summary>Settings a fixture adds to the server's own, as <c>Key=Value</c>.</summary>
     protected virtual IEnumerable<string> Settings => [];
 
+    /// <summary>False leaves the installation new, for a test that runs the first-run setup itself.</summary>
+    protected virtual bool RunsSetup => true;
+
+    /// <summary>Registrations a fixture adds over the server's own (e.g. a clock of its own).</summary>
+    protected virtual void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services) { }
+
     public virtual async Task InitializeAsync()
     {
         await using (var connection = new NpgsqlConnection(Admin))
@@ -44,11 +50,12 @@ public class ServerFixture : IAsyncLifetime
             "--Solretor:Tls:Enabled=false",
             "--Serilog:MinimumLevel:Default=Warning",
             .. Settings.Select(s => "--" + s),
-        ]);
+        ], ConfigureServices);
         await Api.Program.BootAsync(App, CancellationToken.None);
         await App.StartAsync();
         Client = new HttpClient { BaseAddress = new Uri(App.Urls.First()) };
 
+        if (!RunsSetup) return;
         var code = (await File.ReadAllTextAsync(Path.Combine(DataDirectory, "setup-code.txt"))).Trim();
         var setup = await Client.PostAsJsonAsync("api/v1/setup",
             new InitialSetupRequest(code, "Bar do Porto", "Matriz", "Dona Rosa", OwnerLogin, OwnerPassword));

@@ -163,7 +163,7 @@ public sealed partial class MenuEditorViewModel : ViewModelBase, IPageViewModel
             CategoryName = string.Empty;
             // Reload first, then select by Id. Selecting earlier would target the old collection
             // instance.
-            await RunAsync(ReloadAsync);
+            await RunAsync(ReloadAsync, clearInfo: false);
             // A new category becomes the selection, so the next product is created in it.
             SelectedCategory = Categories.FirstOrDefault(c => c.Id == created.Id);
         }
@@ -438,7 +438,7 @@ public sealed partial class MenuEditorViewModel : ViewModelBase, IPageViewModel
             // The form is reset before reloading. SelectedProduct is then null, and the reload
             // does not switch to edit mode on the product just created.
             NewProduct();
-            await RunAsync(ReloadAsync);
+            await RunAsync(ReloadAsync, clearInfo: false);
         }
     }
 
@@ -463,7 +463,7 @@ public sealed partial class MenuEditorViewModel : ViewModelBase, IPageViewModel
                 updated = await _api.UpdateProductAsync(productId, request)) && updated is not null)
         {
             InfoMessage = $"Produto \"{updated.Name}\" atualizado.";
-            await RunAsync(ReloadAsync);
+            await RunAsync(ReloadAsync, clearInfo: false);
             // Re-selecting reloads the detail, so the form shows what the server stored.
             SelectedProduct = Products.FirstOrDefault(p => p.Id == updated.Id);
         }
@@ -615,7 +615,7 @@ public sealed partial class MenuEditorViewModel : ViewModelBase, IPageViewModel
             InfoMessage = price is null
                 ? $"{updated.Name} voltou ao preço do catálogo ({Money.Format(updated.PriceCents)}) nesta unidade. Alteração registrada na auditoria."
                 : $"{updated.Name}: {Money.Format(updated.PriceCents)} nesta unidade. Alteração registrada na auditoria.";
-            await RunAsync(ReloadAsync);
+            await RunAsync(ReloadAsync, clearInfo: false);
             // Re-select by Id after reload so the status texts show the stored override.
             SelectedProduct = Products.FirstOrDefault(p => p.Id == updated.Id);
         }

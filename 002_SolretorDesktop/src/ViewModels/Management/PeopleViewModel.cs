@@ -134,7 +134,7 @@ public sealed partial class PeopleViewModel : ViewModelBase, IPageViewModel
          NewDisplayName = string.Empty;
          NewPhone = string.Empty;
          NewLogin = string.Empty;
-         await RunAsync(ReloadAsync);
+         await RunAsync(ReloadAsync, clearInfo: false);
          // The reload has already restored the previous selection by id. This switches to the
          // newly created person, matched by display name, and with duplicate names the first one
          // wins. If no row matches, the restored selection stays.
@@ -261,7 +261,7 @@ public sealed partial class PeopleViewModel : ViewModelBase, IPageViewModel
          if (await RunAsync(async () => { granted = await _api.GrantAccessAsync(member.UserId, new AccessRequest(AccessRole.Code, access)); }, showBusy: true) && granted is not null)
          {
             InfoMessage = $"{granted.DisplayName} liberado como {Labels.Role(granted.RoleCode)}. {AccessSentence(granted)}";
-            await RunAsync(ReloadAsync);
+            await RunAsync(ReloadAsync, clearInfo: false);
          }
       }
 
@@ -279,7 +279,7 @@ public sealed partial class PeopleViewModel : ViewModelBase, IPageViewModel
          if (await RunAsync(async () => { saved = await _api.UpdatePersonAsync(member.UserId, request); }, showBusy: true) && saved is not null)
          {
             InfoMessage = "Dados de " + saved.DisplayName + " salvos.";
-            await RunAsync(ReloadAsync);
+            await RunAsync(ReloadAsync, clearInfo: false);
          }
       }
 
@@ -378,7 +378,7 @@ public sealed partial class PeopleViewModel : ViewModelBase, IPageViewModel
                if (await RunAsync(async () => { removed = await _api.RevokeAccessAsync(member.UserId); }, showBusy: true) && removed is not null)
                {
                   InfoMessage = "Acesso de " + removed.DisplayName + " removido. O cadastro continua para quando voltar.";
-                  await RunAsync(ReloadAsync);
+                  await RunAsync(ReloadAsync, clearInfo: false);
                }
             });
       }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Solretor.Contracts;
@@ -39,7 +40,7 @@ namespace Solretor.Desktop.Views.Management
             banners.Children.Add(errorBanner);
 
             var noticeBanner = new MessageBanner { Kind = BannerKind.Success };
-            BindPath(noticeBanner, MessageBanner.TextProperty, "Notice");
+            BindPath(noticeBanner, MessageBanner.TextProperty, "InfoMessage");
             banners.Children.Add(noticeBanner);
 
             // The layout has three panels in columns 0, 2 and 4. Columns 1 and 3 are fixed 8-pixel
@@ -73,7 +74,7 @@ namespace Solretor.Desktop.Views.Management
             // of the header.
             DockPanel.SetDock(newProductButton, Dock.Right);
             newProductButton.Classes.Add("ghost");
-            BindPath(newProductButton, Button.CommandProperty, "StartCreateCommand");
+            BindPath(newProductButton, Button.CommandProperty, "NewProductCommand");
             AutomationProperties.SetName(newProductButton, "Novo produto");
             productHeadDock.Children.Add(newProductButton);
 
@@ -82,8 +83,8 @@ namespace Solretor.Desktop.Views.Management
             productHeadDock.Children.Add(productsTitle);
 
             var productList = Named(nameScope, "ProductList", new ListBox());
-            BindPath(productList, ItemsControl.ItemsSourceProperty, "Rows");
-            BindPath(productList, SelectingItemsControl.SelectedItemProperty, "Selected");
+            BindPath(productList, ItemsControl.ItemsSourceProperty, "Products");
+            BindPath(productList, SelectingItemsControl.SelectedItemProperty, "SelectedProduct");
             AutomationProperties.SetName(productList, "Produtos");
             // The template ignores both arguments. Each row's controls bind by path against the
             // row's DataContext, which is a MenuProductRowViewModel.
@@ -118,7 +119,7 @@ namespace Solretor.Desktop.Views.Management
 
             var formTitle = Named(nameScope, "ProductFormTitle", new TextBlock());
             formTitle.Classes.Add("eyebrow");
-            BindPath(formTitle, TextBlock.TextProperty, "FormTitle");
+            BindPath(formTitle, TextBlock.TextProperty, "ProductFormTitle");
             formTitle.VerticalAlignment = VerticalAlignment.Center;
             formHeadDock.Children.Add(formTitle);
 
@@ -135,8 +136,8 @@ namespace Solretor.Desktop.Views.Management
             var saveProductButton = Named(nameScope, "SaveProductButton", new Button());
             DockPanel.SetDock(saveProductButton, Dock.Right);
             saveProductButton.Classes.Add("primary");
-            BindPath(saveProductButton, ContentControl.ContentProperty, "SaveButtonText");
-            BindPath(saveProductButton, Button.CommandProperty, "SaveCommand");
+            BindPath(saveProductButton, ContentControl.ContentProperty, "SaveProductText");
+            BindPath(saveProductButton, Button.CommandProperty, "SaveProductCommand");
             AutomationProperties.SetName(saveProductButton, "Salvar produto");
             formFootDock.Children.Add(saveProductButton);
 
@@ -169,7 +170,7 @@ namespace Solretor.Desktop.Views.Management
 
             var categoryBox = new ComboBox();
             BindPath(categoryBox, ItemsControl.ItemsSourceProperty, "Categories");
-            BindPath(categoryBox, SelectingItemsControl.SelectedItemProperty, "EditCategory");
+            BindPath(categoryBox, SelectingItemsControl.SelectedItemProperty, "SelectedCategory");
             categoryBox.HorizontalAlignment = HorizontalAlignment.Stretch;
             AutomationProperties.SetName(categoryBox, "Categoria do produto");
             // Only the Name of each CategoryResponse is shown. Selection still binds the whole
@@ -196,7 +197,7 @@ namespace Solretor.Desktop.Views.Management
             nameStack.Children.Add(CreateFieldLabel("Nome"));
 
             var nameBox = new TextBox();
-            BindPath(nameBox, TextBox.TextProperty, "Name");
+            BindPath(nameBox, TextBox.TextProperty, "ProductName");
             nameBox.MaxLength = 200;
             AutomationProperties.SetName(nameBox, "Nome do produto");
             nameStack.Children.Add(nameBox);
@@ -207,7 +208,7 @@ namespace Solretor.Desktop.Views.Management
 
             var descriptionBox = new TextBox();
             BindPath(descriptionBox, TextBox.TextProperty, "Description");
-            descriptionBox.PlaceholderText = "Opcional";
+            descriptionBox.Watermark = "Opcional";
             descriptionBox.MaxLength = 1000;
             AutomationProperties.SetName(descriptionBox, "Descrição");
             descriptionStack.Children.Add(descriptionBox);
@@ -232,8 +233,8 @@ namespace Solretor.Desktop.Views.Management
             // The money mask formats typed input. The placeholder shows the expected shape, for
             // example "R$ 0,00".
             InputMask.SetKind(catalogPriceBox, MaskKind.Money);
-            BindPath(catalogPriceBox, TextBox.TextProperty, "Price");
-            catalogPriceBox.PlaceholderText = "R$ 0,00";
+            BindPath(catalogPriceBox, TextBox.TextProperty, "PriceText");
+            catalogPriceBox.Watermark = "R$ 0,00";
             AutomationProperties.SetName(catalogPriceBox, "Preço de catálogo");
             catalogPriceStack.Children.Add(catalogPriceBox);
 
@@ -242,7 +243,7 @@ namespace Solretor.Desktop.Views.Management
             priceGrid.Children.Add(unitPriceStack);
             unitPriceStack.Children.Add(CreateFieldLabel("Preço nesta unidade"));
 
-            var unitPriceBox = new TextBox { PlaceholderText = "R$ 0,00" };
+            var unitPriceBox = new TextBox { Watermark = "R$ 0,00" };
             InputMask.SetKind(unitPriceBox, MaskKind.Money);
             // Named's return value is ignored here because the control is already held in
             // unitPriceBox. The call is made only to set and register the name.
@@ -260,7 +261,7 @@ namespace Solretor.Desktop.Views.Management
             defaultStationStack.Children.Add(CreateFieldLabel("Estação padrão"));
 
             var defaultStationBox = new ComboBox();
-            BindPath(defaultStationBox, ItemsControl.ItemsSourceProperty, "Stations");
+            BindPath(defaultStationBox, ItemsControl.ItemsSourceProperty, "DefaultStationOptions");
             BindPath(defaultStationBox, SelectingItemsControl.SelectedItemProperty, "DefaultStation");
             defaultStationBox.HorizontalAlignment = HorizontalAlignment.Stretch;
             AutomationProperties.SetName(defaultStationBox, "Estação padrão");
@@ -275,7 +276,7 @@ namespace Solretor.Desktop.Views.Management
             unitStationStack.Children.Add(CreateFieldLabel("Estação nesta unidade"));
 
             var unitStationBox = new ComboBox();
-            BindPath(unitStationBox, ItemsControl.ItemsSourceProperty, "UnitStations");
+            BindPath(unitStationBox, ItemsControl.ItemsSourceProperty, "StationOptions");
             BindPath(unitStationBox, SelectingItemsControl.SelectedItemProperty, "UnitStation");
             unitStationBox.HorizontalAlignment = HorizontalAlignment.Stretch;
             AutomationProperties.SetName(unitStationBox, "Estação de produção nesta unidade");
@@ -284,7 +285,7 @@ namespace Solretor.Desktop.Views.Management
 
             var unitSettingPanel = Named(nameScope, "UnitSettingPanel", new Border());
             unitSettingPanel.Classes.Add("card");
-            BindPath(unitSettingPanel, Visual.IsVisibleProperty, "IsUnitSettingVisible");
+            BindPath(unitSettingPanel, Visual.IsVisibleProperty, "HasSelectedProduct");
             priceStack.Children.Add(unitSettingPanel);
 
             var unitSettingStack = new StackPanel { Spacing = 6 };
@@ -292,12 +293,12 @@ namespace Solretor.Desktop.Views.Management
 
             var selectedProductName = new TextBlock();
             selectedProductName.Classes.Add("eyebrow");
-            BindPath(selectedProductName, TextBlock.TextProperty, "SelectedProductName");
+            BindPath(selectedProductName, TextBlock.TextProperty, "UnitSettingTitle");
             selectedProductName.TextWrapping = TextWrapping.Wrap;
             unitSettingStack.Children.Add(selectedProductName);
 
             var unitPriceStatus = Named(nameScope, "UnitPriceStatus", new TextBlock());
-            BindPath(unitPriceStatus, TextBlock.TextProperty, "UnitPriceStatus");
+            BindPath(unitPriceStatus, TextBlock.TextProperty, "UnitPriceStatusText");
             unitPriceStatus.FontWeight = FontWeight.SemiBold;
             unitPriceStatus.FontSize = 12.5;
             unitPriceStatus.TextWrapping = TextWrapping.Wrap;
@@ -312,20 +313,20 @@ namespace Solretor.Desktop.Views.Management
             checkRow.Children.Add(useCatalogPriceBox);
 
             var unitAvailableBox = new CheckBox { Content = "Disponível nesta unidade" };
-            BindPath(unitAvailableBox, ToggleButton.IsCheckedProperty, "UnitIsAvailable");
+            BindPath(unitAvailableBox, ToggleButton.IsCheckedProperty, "UnitAvailable");
             AutomationProperties.SetName(unitAvailableBox, "Disponível nesta unidade");
             checkRow.Children.Add(unitAvailableBox);
 
             var catalogActiveBox = Named(nameScope, "CatalogActiveBox", new CheckBox());
             catalogActiveBox.Content = "Ativo no catálogo";
-            BindPath(catalogActiveBox, ToggleButton.IsCheckedProperty, "CatalogIsActive");
-            BindPath(catalogActiveBox, Visual.IsVisibleProperty, "IsCatalogActiveVisible");
+            BindPath(catalogActiveBox, ToggleButton.IsCheckedProperty, "CatalogActive");
+            BindPath(catalogActiveBox, Visual.IsVisibleProperty, "IsEditMode");
             AutomationProperties.SetName(catalogActiveBox, "Ativo no catálogo");
             checkRow.Children.Add(catalogActiveBox);
 
             var unitSettingNotice = new TextBlock();
             unitSettingNotice.Classes.Add("muted");
-            BindPath(unitSettingNotice, TextBlock.TextProperty, "UnitSettingNotice");
+            BindPath(unitSettingNotice, TextBlock.TextProperty, "UnitAvailabilityStatusText");
             unitSettingNotice.TextWrapping = TextWrapping.Wrap;
             unitSettingStack.Children.Add(unitSettingNotice);
 
@@ -341,14 +342,14 @@ namespace Solretor.Desktop.Views.Management
             selectProductHint.TextWrapping = TextWrapping.Wrap;
             // Bound to the negation of the same flag as the unit-setting card, so exactly one of
             // the card and this hint is visible at a time.
-            BindPath(selectProductHint, Visual.IsVisibleProperty, "!IsUnitSettingVisible");
+            BindPath(selectProductHint, Visual.IsVisibleProperty, "!HasSelectedProduct");
             priceStack.Children.Add(selectProductHint);
 
             // Variations and modifier groups
             var extrasSection = CreateSectionBorder();
             // Variations and modifier groups are offered only while creating. For an existing
             // product the note below is shown instead.
-            BindPath(extrasSection, Visual.IsVisibleProperty, "IsCreating");
+            BindPath(extrasSection, Visual.IsVisibleProperty, "IsCreateMode");
             formStack.Children.Add(extrasSection);
 
             var extrasStack = new StackPanel { Spacing = 6 };
@@ -372,7 +373,7 @@ namespace Solretor.Desktop.Views.Management
             BindPath(variationList, ItemsControl.ItemsSourceProperty, "Variations");
             // Each item gets a fresh control tree. Bindings inside it resolve against that item's
             // VariationInputViewModel.
-            variationList.ItemTemplate = new FuncDataTemplate<VariationInputViewModel>((_, _) => CreateVariationItem());
+            variationList.ItemTemplate = new FuncDataTemplate<VariationInputViewModel>((_, _) => (Control)XamlClosure_14.Build_5(null));
             extrasStack.Children.Add(variationList);
 
             var modifierGroupsHead = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
@@ -381,7 +382,7 @@ namespace Solretor.Desktop.Views.Management
             var addModifierGroupButton = new Button { Content = "Adicionar grupo" };
             DockPanel.SetDock(addModifierGroupButton, Dock.Right);
             addModifierGroupButton.Classes.Add("ghost");
-            BindPath(addModifierGroupButton, Button.CommandProperty, "AddModifierGroupCommand");
+            BindPath(addModifierGroupButton, Button.CommandProperty, "AddGroupCommand");
             AutomationProperties.SetName(addModifierGroupButton, "Adicionar grupo de adicionais");
             modifierGroupsHead.Children.Add(addModifierGroupButton);
 
@@ -390,8 +391,8 @@ namespace Solretor.Desktop.Views.Management
             modifierGroupsHead.Children.Add(modifierGroupsTitle);
 
             var modifierGroupList = new ItemsControl();
-            BindPath(modifierGroupList, ItemsControl.ItemsSourceProperty, "ModifierGroups");
-            modifierGroupList.ItemTemplate = new FuncDataTemplate<ModifierGroupInputViewModel>((_, _) => CreateModifierGroupItem());
+            BindPath(modifierGroupList, ItemsControl.ItemsSourceProperty, "Groups");
+            modifierGroupList.ItemTemplate = new FuncDataTemplate<ModifierGroupInputViewModel>((_, _) => BuildOptionGroupCard());
             extrasStack.Children.Add(modifierGroupList);
 
             var existingProductNote = new TextBlock();
@@ -399,7 +400,7 @@ namespace Solretor.Desktop.Views.Management
             existingProductNote.TextWrapping = TextWrapping.Wrap;
             // Visibility follows IsCatalogActiveVisible, the same flag as the catalogue-active
             // checkbox and the recipe save button.
-            BindPath(existingProductNote, Visual.IsVisibleProperty, "IsCatalogActiveVisible");
+            BindPath(existingProductNote, Visual.IsVisibleProperty, "IsEditMode");
             existingProductNote.Text = "Variações e adicionais de um produto existente não são alterados aqui.";
             formStack.Children.Add(existingProductNote);
 
@@ -416,8 +417,8 @@ namespace Solretor.Desktop.Views.Management
 
             var newCategoryBox = new TextBox();
             Grid.SetColumn(newCategoryBox, 0);
-            BindPath(newCategoryBox, TextBox.TextProperty, "NewCategoryName");
-            newCategoryBox.PlaceholderText = "Nome (ex.: Sobremesas)";
+            BindPath(newCategoryBox, TextBox.TextProperty, "CategoryName");
+            newCategoryBox.Watermark = "Nome (ex.: Sobremesas)";
             newCategoryBox.MaxLength = 120;
             AutomationProperties.SetName(newCategoryBox, "Nome da categoria");
             newCategoryGrid.Children.Add(newCategoryBox);
@@ -448,8 +449,7 @@ namespace Solretor.Desktop.Views.Management
             var addIngredientButton = new Button { Content = "Adicionar ingrediente" };
             DockPanel.SetDock(addIngredientButton, Dock.Right);
             addIngredientButton.Classes.Add("ghost");
-            BindPath(addIngredientButton, Button.CommandProperty, "AddIngredientCommand");
-            BindPath(addIngredientButton, InputElement.IsEnabledProperty, "!CanEditRecipe");
+            BindPath(addIngredientButton, Button.CommandProperty, "AddRecipeRowCommand");
             AutomationProperties.SetName(addIngredientButton, "Adicionar ingrediente à ficha técnica");
             recipeHeadDock.Children.Add(addIngredientButton);
 
@@ -470,7 +470,7 @@ namespace Solretor.Desktop.Views.Management
             creationRecipeNote.TextWrapping = TextWrapping.Wrap;
             // Shown only while creating, when the recipe is sent with the product rather than
             // saved through its own button.
-            BindPath(creationRecipeNote, Visual.IsVisibleProperty, "IsCreating");
+            BindPath(creationRecipeNote, Visual.IsVisibleProperty, "IsCreateMode");
             creationRecipeNote.Text = "Na criação, a ficha técnica vai junto com o produto.";
             recipeFootStack.Children.Add(creationRecipeNote);
 
@@ -480,7 +480,7 @@ namespace Solretor.Desktop.Views.Management
             BindPath(saveRecipeButton, Button.CommandProperty, "SaveRecipeCommand");
             // Uses the same visibility flag as the catalogue-active checkbox. While creating, the
             // recipe is saved together with the product.
-            BindPath(saveRecipeButton, Visual.IsVisibleProperty, "IsCatalogActiveVisible");
+            BindPath(saveRecipeButton, Visual.IsVisibleProperty, "IsEditMode");
             saveRecipeButton.HorizontalAlignment = HorizontalAlignment.Left;
             AutomationProperties.SetName(saveRecipeButton, "Salvar ficha técnica");
             recipeFootStack.Children.Add(saveRecipeButton);
@@ -500,7 +500,7 @@ namespace Solretor.Desktop.Views.Management
             recipeInfoStack.Children.Add(stockNote);
 
             var ingredientWarning = new MessageBanner { Kind = BannerKind.Warning };
-            BindPath(ingredientWarning, MessageBanner.TextProperty, "IngredientWarning");
+            BindPath(ingredientWarning, MessageBanner.TextProperty, "IngredientsError");
             recipeInfoStack.Children.Add(ingredientWarning);
 
             var noIngredientsNote = new TextBlock();
@@ -519,7 +519,7 @@ namespace Solretor.Desktop.Views.Management
             BindPath(recipeRows, ItemsControl.ItemsSourceProperty, "RecipeRows");
             recipeRows.Margin = new Thickness(10, 0, 10, 0);
             // Rows bind against their RecipeRowViewModel, not against the view's own DataContext.
-            recipeRows.ItemTemplate = new FuncDataTemplate<RecipeRowViewModel>((_, _) => CreateRecipeRowItem());
+            recipeRows.ItemTemplate = new FuncDataTemplate<RecipeRowViewModel>((_, _) => BuildIngredientLinkRow());
             recipeScroll.Content = recipeRows;
 
             // End initialization only after every child exists, so the whole tree is set up in one

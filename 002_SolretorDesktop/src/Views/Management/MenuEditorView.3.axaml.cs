@@ -110,7 +110,7 @@ public partial class MenuEditorView : UserControl
             // Columns 1 and 3 are left empty as the spacers.
             Grid.SetColumn(nameBox, 0);
             nameBox.Bind(TextBox.TextProperty, new Binding("Name"));
-            nameBox.PlaceholderText = "Nome (ex.: Grande)";
+            nameBox.Watermark = "Nome (ex.: Grande)";
             AutomationProperties.SetName(nameBox, "Nome da variação");
 
             var priceBox = new TextBox();
@@ -119,8 +119,8 @@ public partial class MenuEditorView : UserControl
             // price as well as raise it.
             InputMask.SetKind(priceBox, MaskKind.SignedMoney);
             Grid.SetColumn(priceBox, 2);
-            priceBox.Bind(TextBox.TextProperty, new Binding("PriceDeltaText"));
-            priceBox.PlaceholderText = "R$ 0,00";
+            priceBox.Bind(TextBox.TextProperty, new Binding("DeltaText"));
+            priceBox.Watermark = "R$ 0,00";
             AutomationProperties.SetName(priceBox, "Diferença de preço da variação");
 
             var removeButton = new Button();
@@ -130,7 +130,7 @@ public partial class MenuEditorView : UserControl
             removeButton.Content = "✕";
             // The button has no command of its own; it runs the row item's Remove command through
             // the binding.
-            removeButton.Bind(Button.CommandProperty, new Binding("Remove"));
+            removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
             AutomationProperties.SetName(removeButton, "Remover variação");
 
             return grid;

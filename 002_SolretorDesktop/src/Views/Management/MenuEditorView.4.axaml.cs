@@ -43,7 +43,7 @@ public partial class MenuEditorView : UserControl
 
         var groupNameBox = new TextBox
         {
-            PlaceholderText = "Nome do grupo (ex.: Ponto da carne)",
+            Watermark = "Nome do grupo (ex.: Ponto da carne)",
             Margin = new Thickness(0, 0, 6, 0),
         };
         groupNameBox.Bind(TextBox.TextProperty, new Binding("Name"));
@@ -74,7 +74,7 @@ public partial class MenuEditorView : UserControl
             FormatString = "0",
             Width = 100,
         };
-        minChoices.Bind(NumericUpDown.ValueProperty, new Binding("MinChoices"));
+        minChoices.Bind(NumericUpDown.ValueProperty, new Binding("MinInput"));
         AutomationProperties.SetName(minChoices, "Mínimo de escolhas");
         limits.Children.Add(minChoices);
 
@@ -93,12 +93,12 @@ public partial class MenuEditorView : UserControl
             FormatString = "0",
             Width = 100,
         };
-        maxChoices.Bind(NumericUpDown.ValueProperty, new Binding("MaxChoices"));
+        maxChoices.Bind(NumericUpDown.ValueProperty, new Binding("MaxInput"));
         AutomationProperties.SetName(maxChoices, "Máximo de escolhas");
         limits.Children.Add(maxChoices);
 
         var requiredCheck = new CheckBox { Content = "Obrigatório" };
-        requiredCheck.Bind(CheckBox.IsCheckedProperty, new Binding("IsRequired"));
+        requiredCheck.Bind(CheckBox.IsCheckedProperty, new Binding("Required"));
         AutomationProperties.SetName(requiredCheck, "Grupo obrigatório");
         limits.Children.Add(requiredCheck);
 
@@ -134,17 +134,17 @@ public partial class MenuEditorView : UserControl
             Margin = new Thickness(0, 0, 0, 4),
         };
 
-        var optionNameBox = new TextBox { PlaceholderText = "Opção" };
+        var optionNameBox = new TextBox { Watermark = "Opção" };
         Grid.SetColumn(optionNameBox, 0);
         optionNameBox.Bind(TextBox.TextProperty, new Binding("Name"));
         AutomationProperties.SetName(optionNameBox, "Nome da opção");
         row.Children.Add(optionNameBox);
 
-        var priceDeltaBox = new TextBox { PlaceholderText = "R$ 0,00" };
+        var priceDeltaBox = new TextBox { Watermark = "R$ 0,00" };
         // Signed mask because a price difference can lower the price as well as raise it.
         InputMask.SetKind(priceDeltaBox, MaskKind.SignedMoney);
         Grid.SetColumn(priceDeltaBox, 2);
-        priceDeltaBox.Bind(TextBox.TextProperty, new Binding("PriceDelta"));
+        priceDeltaBox.Bind(TextBox.TextProperty, new Binding("DeltaText"));
         AutomationProperties.SetName(priceDeltaBox, "Diferença de preço da opção");
         row.Children.Add(priceDeltaBox);
 

@@ -46,7 +46,7 @@ public partial class MenuEditorView : UserControl
             })
         };
         Grid.SetColumn(ingredientPicker, 0);
-        ingredientPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Ingredients"));
+        ingredientPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
         // Selection is matched by reference against items from Ingredients, so SelectedIngredient
         // must be one of those instances to show as selected.
         ingredientPicker.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedIngredient"));
@@ -55,7 +55,7 @@ public partial class MenuEditorView : UserControl
 
         var quantityBox = new TextBox
         {
-            PlaceholderText = "0,000"
+            Watermark = "0,000"
         };
         Grid.SetColumn(quantityBox, 2);
         // Quantity is bound as text; the placeholder shows a comma decimal separator with three
@@ -71,7 +71,7 @@ public partial class MenuEditorView : UserControl
             FontSize = 12
         };
         Grid.SetColumn(unitText, 4);
-        unitText.Bind(TextBlock.TextProperty, new Binding("UnitLabel"));
+        unitText.Bind(TextBlock.TextProperty, new Binding("UnitText"));
         grid.Children.Add(unitText);
 
         var removeButton = new Button

@@ -161,6 +161,8 @@ public sealed class CashRegisterService(
                 after: new { Kind = WireEnum.ToWire(kind), AmountCents = signed });
             Publish(session, "cash_session.movement");
 
+            // Saved before the response reads the ledger back, so it includes this movement.
+            await db.SaveChangesAsync(token);
             return await ToResponseAsync(session, token);
         }, ct);
 
@@ -294,6 +296,8 @@ public sealed class CashRegisterService(
                 after: after);
             Publish(session, "cash_session.closed");
 
+            // Saved before the response reads the counts back, so the conference holds them.
+            await db.SaveChangesAsync(token);
             var response = await ToResponseAsync(session, token);
 
             // The cashier gets a copy of the count at the moment the turn closes, in the same

@@ -348,8 +348,8 @@ public sealed class CouvertService
         await db.SaveChangesAsync(ct);
 
         // duas conferências para a mesma conta não viram dois lançamentos
-        var already = await db.CouvertEntries.AnyAsync(
-            e => e.BillId == bill.Id && e.Kind == CouvertEntryKind.Accrual, ct);
+        // A reopened bill, its accrual reversed, posts again when it is closed again.
+        var already = await db.CouvertEntries.Where(e => e.BillId == bill.Id).SumAsync(e => e.AmountCents, ct) > 0;
         if (already) return;
 
         var settings = await db.CouvertSettings.AsNoTracking()

@@ -26,18 +26,7 @@ public static class PlatformEndpoints
     {
         publicApi.MapGet("/server/info", (InstallationIdentity identity, LicenseService license, SetupGate gate,
                 IOptions<SolretorOptions> options, TimeProvider time) =>
-            {
-                var settings = options.Value;
-                return new ServerInfoResponse("Solretor", LicenseService.ServerVersion, "v1", identity.Mode, identity.Id,
-                    identity.Name, time.GetUtcNow(), settings.MinDesktopVersion, ["password"],
-                    license.Current.Evaluation.State.ToWire(),
-                    settings.Demo ? Editions.Demo : Editions.Real,
-                    gate.Required,
-                    settings.Demo
-                        ? new DemoAccessResponse(DemoSeeder.OrganizationSlug, DemoSeeder.DemoPassword,
-                            DemoSeeder.Operators.Select(o => new DemoOperatorResponse(o.Login, o.DisplayName, o.Role)).ToList())
-                        : null);
-            })
+                Info(identity, license, gate, options.Value, time.GetUtcNow()))
            .WithTags("Platform");
 
         publicApi.MapGet("/tls", (IOptions<SolretorOptions> options, IServiceProvider services) =>
@@ -52,4 +41,17 @@ public static class PlatformEndpoints
             })
            .WithTags("Platform");
     }
+
+    /// <summary>Who the server is; also the head of the diagnostics report.</summary>
+    internal static ServerInfoResponse Info(InstallationIdentity identity, LicenseService license, SetupGate gate,
+        SolretorOptions settings, DateTimeOffset now) =>
+        new("Solretor", LicenseService.ServerVersion, "v1", identity.Mode, identity.Id,
+            identity.Name, now, settings.MinDesktopVersion, ["password"],
+            license.Current.Evaluation.State.ToWire(),
+            settings.Demo ? Editions.Demo : Editions.Real,
+            gate.Required,
+            settings.Demo
+                ? new DemoAccessResponse(DemoSeeder.OrganizationSlug, DemoSeeder.DemoPassword,
+                    DemoSeeder.Operators.Select(o => new DemoOperatorResponse(o.Login, o.DisplayName, o.Role)).ToList())
+                : null);
 }
