@@ -60,10 +60,12 @@ public class FloorPlanCanvas : Control
         (Brush.Parse("#F0F0F1"), Brush.Parse("#DCDCDF")),
     };
 
+    // The families the rest of the app uses (AppStyles.axaml): IBM Plex is not embedded, and a face
+    // that cannot be found throws while the plan is drawn.
     static readonly Typeface Sans =
-        new(new FontFamily("avares://Solretor.Desktop/Assets/fonts#IBM Plex Sans"), weight: FontWeight.SemiBold);
+        new(new FontFamily("fonts:Inter#Inter"), weight: FontWeight.SemiBold);
     static readonly Typeface Mono =
-        new(new FontFamily("avares://Solretor.Desktop/Assets/fonts#IBM Plex Mono"), weight: FontWeight.Bold);
+        new(new FontFamily("DejaVu Sans Mono, Consolas, fonts:Inter#Inter"), weight: FontWeight.Bold);
 
     static FloorPlanCanvas()
     {

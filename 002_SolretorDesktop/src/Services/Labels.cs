@@ -232,9 +232,9 @@ public static class Labels
 
     public static string InternetStatus(string? status) => Of(status, s => s switch
     {
-        "ONLINE" => "Conectado",
-        "OFFLINE" => "Sem internet",
-        "UNKNOWN" => "Não verificado",
+        "ONLINE" or "AVAILABLE" => "Conectado",
+        "OFFLINE" or "UNAVAILABLE" => "Sem internet",
+        "UNKNOWN" or "NOT_CHECKED" => "Não verificado",
         "DISABLED" => "Verificação desligada",
         _ => null,
     });

@@ -76,7 +76,7 @@ public sealed partial class BillViewModel : ViewModelBase, IPageViewModel, IReal
     public Task PendingRefresh => _refresh.Current;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Title), nameof(TablesText), nameof(SessionStatusText), nameof(IsReopenAvailable))]
+    [NotifyPropertyChangedFor(nameof(Title), nameof(TablesText), nameof(SessionStatusText), nameof(IsReopenAvailable), nameof(WaiterText))]
     private SessionResponse? _session;
 
     [ObservableProperty]

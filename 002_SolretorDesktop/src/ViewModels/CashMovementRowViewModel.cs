@@ -8,10 +8,10 @@ public sealed class CashMovementRowViewModel
     public CashMovementRowViewModel(CashMovementResponse movement)
     {
         KindText = Labels.CashMovementKind(movement.Kind);
-        // Only these three kinds count as money leaving the register; any other kind, including an
-        // unknown one, is shown with a plus sign.
-        IsOutflow = movement.Kind is "WITHDRAWAL" or "REFUND" or "SERVICE_FEE";
-        AmountText = (IsOutflow ? "- " : "+ ") + Money.Format(movement.AmountCents);
+        // These three kinds, and any amount the server sends negative (it signs withdrawals and
+        // adjustments), count as money leaving the register; the sign is shown once, before the value.
+        IsOutflow = movement.Kind is "WITHDRAWAL" or "REFUND" or "SERVICE_FEE" || movement.AmountCents < 0;
+        AmountText = (IsOutflow ? "- " : "+ ") + Money.Format(Math.Abs(movement.AmountCents));
         // The reason is appended only when it has visible text, so a blank reason leaves no
         // dangling separator.
         DetailsText = Labels.Time(movement.CreatedAt) + (string.IsNullOrWhiteSpace(movement.Reason) ? string.Empty : " · " + movement.Reason);

@@ -377,7 +377,7 @@ public sealed partial class FloorViewModel : ViewModelBase, IPageViewModel, IRea
         var released = new List<string>();
         var alreadyFree = new List<string>();
 
-        await RunAsync(async () =>
+        var succeeded = await RunAsync(async () =>
         {
             // The cleaning tiles are snapshotted with ToList because each loop pass deselects a
             // tile, which would otherwise change the sequence being enumerated.
@@ -399,6 +399,13 @@ public sealed partial class FloorViewModel : ViewModelBase, IPageViewModel, IRea
             }
         }, reportFailure: true);
 
+        UpdateSelection();
+        // Released tiles were updated from the response, but the legend, the area's "em uso" and the
+        // header are built on a load, and a table freed elsewhere is stale: either way, reload. The
+        // load clears the messages, so it is skipped when a release failed, and the summary is set
+        // after it.
+        if (succeeded && (released.Count > 0 || alreadyFree.Count > 0)) await _refresh.RequestAsync();
+
         if (released.Count > 0 || alreadyFree.Count > 0)
         {
             InfoMessage = string.Join(" ", new[]
@@ -407,11 +414,6 @@ public sealed partial class FloorViewModel : ViewModelBase, IPageViewModel, IRea
                 alreadyFree.Count > 0 ? $"Já liberada(s) por outro terminal: mesa {string.Join(", ", alreadyFree)}." : null,
             }.Where(m => m is not null));
         }
-
-        UpdateSelection();
-        // Only a table freed elsewhere leaves this tile's status stale, since released tiles were
-        // updated from the response, so only then is a full reload requested.
-        if (alreadyFree.Count > 0) _refresh.RequestAsync();
     }
 
     /// <summary>

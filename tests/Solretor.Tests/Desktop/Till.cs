@@ -9,11 +9,12 @@ namespace Solretor.Tests.Desktop;
 
 /// <summary>
 /// The till as <c>App.CreateServices</c> builds it, over a settings file in a folder of its own, with the
-/// synchronous dispatcher; the window's clipboard and file picker are this class, keeping what it gets.
+/// synchronous dispatcher and, when given, the server address of the command line; the window's clipboard
+/// and file pickers are this class, keeping what it gets and opening what the test set.
 /// </summary>
 public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposable
 {
-    public Till()
+    public Till(string? serverUrl = null)
     {
         var store = new SettingsStore(Path.Combine(Folder, "desktop.json"));
         var settings = store.Load();
@@ -31,6 +32,7 @@ public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposab
             Clipboard = this,
             Files = this,
             Client = new ClientInfo(ClientInfo.CurrentVersion, "CAIXA-TESTE", store.FilePath, settings.ClientId),
+            Startup = new StartupOptions(serverUrl),
             Updater = DesktopUpdater.Create(api, ClientInfo.CurrentVersion),
             Trust = trust,
         };
@@ -41,6 +43,9 @@ public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposab
     public AppServices Services { get; }
     public MainWindowViewModel Window { get; }
     public string? Copied { get; private set; }
+    public string? TextToOpen { get; set; }
+    public byte[]? BytesToOpen { get; set; }
+    public List<string> Saved { get; } = [];
 
     /// <summary>Connects the window's connection screen to the server and confirms it.</summary>
     public async Task ConnectAsync(ServerFixture server)
@@ -92,15 +97,17 @@ public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposab
     public Task<string?> SaveTextFileAsync(string title, string suggestedName, FileTypeFilter filter, string text) =>
         SaveBinaryFileAsync(title, suggestedName, filter, System.Text.Encoding.UTF8.GetBytes(text));
 
-    public Task<string?> SaveBinaryFileAsync(string title, string suggestedName, FileTypeFilter filter, byte[] content)
+    public async Task<string?> SaveBinaryFileAsync(string title, string suggestedName, FileTypeFilter filter, byte[] content)
     {
-        File.WriteAllBytes(Path.Combine(Folder, suggestedName), content);
-        return Task.FromResult<string?>(Path.Combine(Folder, suggestedName));
+        var path = Path.Combine(Folder, suggestedName);
+        await File.WriteAllBytesAsync(path, content);
+        Saved.Add(path);
+        return path;
     }
 
-    public Task<string?> OpenTextFileAsync(string title, FileTypeFilter filter) => Task.FromResult<string?>(null);
+    public Task<string?> OpenTextFileAsync(string title, FileTypeFilter filter) => Task.FromResult(TextToOpen);
 
-    public Task<byte[]?> OpenBinaryFileAsync(string title, FileTypeFilter filter) => Task.FromResult<byte[]?>(null);
+    public Task<byte[]?> OpenBinaryFileAsync(string title, FileTypeFilter filter) => Task.FromResult(BytesToOpen);
 
     public async ValueTask DisposeAsync()
     {
@@ -115,18 +122,8 @@ public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposab
 /// <summary>What a test sets up on the server through its routes before the screens take over.</summary>
 public static class Arrange
 {
-    public static async Task<T> ArrangeAsync<T>(this HttpClient owner, string url, object? body = null, HttpMethod? method = null)
-    {
-        using var request = new HttpRequestMessage(method ?? HttpMethod.Post, "api/v1/" + url)
-        {
-            Content = System.Net.Http.Json.JsonContent.Create(body ?? new { }, body?.GetType() ?? typeof(object)),
-        };
-        request.Headers.Add("Idempotency-Key", Guid.NewGuid().ToString());
-        using var response = await owner.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{request.Method} {url}: {(int)response.StatusCode} {text}");
-        return System.Text.Json.JsonSerializer.Deserialize<T>(text, System.Text.Json.JsonSerializerOptions.Web)!;
-    }
+    public static Task<T> ArrangeAsync<T>(this HttpClient owner, string url, object? body = null, HttpMethod? method = null) =>
+        owner.Call<T>(method ?? HttpMethod.Post, url, body ?? new { }, DiningCalls.Key());
 }
 
 /// <summary>A new installation: the first-run setup is left to the test.</summary>

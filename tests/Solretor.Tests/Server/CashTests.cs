@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using Solretor.Contracts;
 
@@ -35,12 +36,12 @@ public class CashTests(ServerFixture server) : IClassFixture<ServerFixture>
     {
         var owner = await server.SignInAsync();
         var open = await SaleFlow.OpenCashAsync(owner);
-        Assert.Equal("cash_session_already_open", (await owner.PostAsJsonAsync("api/v1/cash/sessions", new OpenCashSessionRequest(open.CashRegisterId, 0)).Refused(409)).Code);
+        Assert.Equal("cash_session_already_open", (await owner.PostAsJsonAsync("api/v1/cash/sessions", new OpenCashSessionRequest(open.CashRegisterId, 0)).RefusedWith(HttpStatusCode.Conflict)).Code);
         var movements = $"api/v1/cash/sessions/{open.Id}/movements";
-        Assert.Equal("business_rule_violation", (await owner.PostAsJsonAsync(movements, new CashMovementRequest("PAYMENT", 500, "Venda")).Refused(422)).Code);
+        Assert.Equal("business_rule_violation", (await owner.PostAsJsonAsync(movements, new CashMovementRequest("PAYMENT", 500, "Venda")).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
 
         await owner.PostFor<CashSessionResponse>($"cash/sessions/{open.Id}/close", new CloseCashSessionRequest(0));
-        await owner.PostAsJsonAsync(movements, new CashMovementRequest("SUPPLY", 100, "Depois")).Refused(409);
+        await owner.PostAsJsonAsync(movements, new CashMovementRequest("SUPPLY", 100, "Depois")).RefusedWith(HttpStatusCode.Conflict);
     }
 
     [Fact]
@@ -49,13 +50,13 @@ public class CashTests(ServerFixture server) : IClassFixture<ServerFixture>
         var owner = await server.SignInAsync();
         var open = await SaleFlow.OpenCashAsync(owner, floatCents: 1_000);
         var close = $"api/v1/cash/sessions/{open.Id}/close";
-        Assert.Equal("divergence_requires_justification", (await owner.PostAsJsonAsync(close, new CloseCashSessionRequest(900)).Refused(422)).Code);
+        Assert.Equal("divergence_requires_justification", (await owner.PostAsJsonAsync(close, new CloseCashSessionRequest(900)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
         var pix = (await owner.GetFromJsonAsync<List<PaymentCategoryResponse>>("api/v1/payment-categories"))!.First(c => c.Method == PaymentMethods.Pix);
         var debitAsPix = new CloseCashSessionRequest(1_000, null, [new MethodCount(PaymentMethods.Debit, 0, pix.Id)]);
-        Assert.Equal("payment_category_mismatch", (await owner.PostAsJsonAsync(close, debitAsPix).Refused(422)).Code);
+        Assert.Equal("payment_category_mismatch", (await owner.PostAsJsonAsync(close, debitAsPix).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
         Assert.Equal("OPEN", (await owner.GetFromJsonAsync<CashSessionResponse>($"api/v1/cash/sessions/{open.Id}"))!.Status);
 
         await owner.PostFor<CashSessionResponse>($"cash/sessions/{open.Id}/close", new CloseCashSessionRequest(1_000));
-        await owner.PostAsJsonAsync(close, new CloseCashSessionRequest(1_000)).Refused(409);
+        await owner.PostAsJsonAsync(close, new CloseCashSessionRequest(1_000)).RefusedWith(HttpStatusCode.Conflict);
     }
 }

@@ -1,4 +1,5 @@
 using System.Formats.Asn1;
+using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -71,7 +72,7 @@ public class FiscalTests(FiscalServer server) : IClassFixture<FiscalServer>
         var owner = await server.SignInAsync();
         await owner.PutFor<FiscalProfileResponse>("fiscal/profile", Profile(FiscalIssuers.Focus));
         async Task<string> Refusal(string pfx, string password) =>
-            (await owner.PutAsJsonAsync("api/v1/fiscal/certificate", new UploadFiscalCertificateRequest(pfx, password)).Refused(422)).Code;
+            (await owner.PutAsJsonAsync("api/v1/fiscal/certificate", new UploadFiscalCertificateRequest(pfx, password)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code;
 
         Assert.Equal("certificate_invalid", await Refusal(Pfx(Cnpj, "certa"), "errada"));
         Assert.Equal("certificate_invalid", await Refusal("não é base64", "x"));
@@ -94,9 +95,9 @@ public class FiscalTests(FiscalServer server) : IClassFixture<FiscalServer>
         await owner.PutFor<FiscalProfileResponse>("fiscal/profile", Profile(FiscalIssuers.Focus));
         var authorized = await owner.PostFor<FiscalDocumentResponse>($"fiscal/documents/{document.Id}/issue");
         Assert.Equal((FiscalStatuses.Authorized, 2, null), (authorized.Status, authorized.Attempts, authorized.LastError));
-        Assert.Equal("fiscal_document_settled", (await owner.PostAsync($"api/v1/fiscal/documents/{document.Id}/issue", null).Refused(409)).Code);
+        Assert.Equal("fiscal_document_settled", (await owner.PostAsync($"api/v1/fiscal/documents/{document.Id}/issue", null).RefusedWith(HttpStatusCode.Conflict)).Code);
         var series = Profile(FiscalIssuers.Focus) with { Series = 2 };
-        Assert.Equal("fiscal_series_in_use", (await owner.PutAsJsonAsync("api/v1/fiscal/profile", series).Refused(422)).Code);
+        Assert.Equal("fiscal_series_in_use", (await owner.PutAsJsonAsync("api/v1/fiscal/profile", series).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
     }
 
     [Fact]
@@ -116,7 +117,7 @@ public class FiscalTests(FiscalServer server) : IClassFixture<FiscalServer>
     {
         var owner = await server.SignInAsync();
         var kitchen = await SaleFlow.StaffAsync(server, owner, RoleCodes.Kitchen);
-        Assert.Equal("access_denied", (await kitchen.GetAsync("api/v1/fiscal/profile").Refused(403)).Code);
+        Assert.Equal("access_denied", (await kitchen.GetAsync("api/v1/fiscal/profile").RefusedWith(HttpStatusCode.Forbidden)).Code);
     }
 
     private static async Task<FiscalDocumentResponse> DocumentOfAsync(HttpClient owner, BillResponse bill) =>

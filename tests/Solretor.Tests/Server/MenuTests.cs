@@ -44,20 +44,20 @@ public class MenuTests(ServerFixture server) : IClassFixture<ServerFixture>
     {
         var owner = await server.SignInAsync();
         var category = await owner.Call<CategoryResponse>(Post, "menu/categories", new CategoryRequest("Porções"));
-        Assert.Equal("invalid_modifier_group", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, "menu/products",
-            new ProductRequest(category.Id, "FR", "Fritas", BasePriceCents: 2000, ModifierGroups: [new("Molhos", 3, 2)])));
+        Assert.Equal("invalid_modifier_group", (await owner.SendRawAsync(Post, "menu/products",
+            new ProductRequest(category.Id, "FR", "Fritas", BasePriceCents: 2000, ModifierGroups: [new("Molhos", 3, 2)])).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
         Assert.DoesNotContain(await owner.Call<List<ProductResponse>>(Get, "menu/products"), p => p.Sku == "FR");
 
         var fries = await owner.Call<ProductResponse>(Post, "menu/products", new ProductRequest(category.Id, "FR", "Fritas", BasePriceCents: 2000));
         var potato = await owner.Call<IngredientResponse>(Post, "stock/ingredients", new IngredientRequest("Batata", "KG"));
         var recipe = $"menu/products/{fries.Id}/recipe";
-        Assert.Equal("duplicated_ingredient", await owner.Fails(HttpStatusCode.UnprocessableEntity, Put, recipe, new RecipeRequest([new(potato.Id, 0.3m), new(potato.Id, 0.1m)])));
-        Assert.Equal("not_found", await owner.Fails(HttpStatusCode.NotFound, Put, recipe, new RecipeRequest([new(Guid.NewGuid(), 0.3m)])));
+        Assert.Equal("duplicated_ingredient", (await owner.SendRawAsync(Put, recipe, new RecipeRequest([new(potato.Id, 0.3m), new(potato.Id, 0.1m)])).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
+        Assert.Equal("not_found", (await owner.SendRawAsync(Put, recipe, new RecipeRequest([new(Guid.NewGuid(), 0.3m)])).RefusedWith(HttpStatusCode.NotFound)).Code);
 
         Assert.False((await owner.Call<ProductResponse>(Put, "menu/unit-settings", new UnitSettingRequest(fries.Id, Available: false))).Available);
         var session = await Kitchen.CounterAsync(owner);
-        Assert.Equal("product_unavailable", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, "orders",
-            new CreateOrderRequest(session.Id, Items: [new AddItemRequest(fries.Id, 1)])));
+        Assert.Equal("product_unavailable", (await owner.SendRawAsync(Post, "orders",
+            new CreateOrderRequest(session.Id, Items: [new AddItemRequest(fries.Id, 1)])).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
     }
 
     [Fact]
@@ -67,8 +67,8 @@ public class MenuTests(ServerFixture server) : IClassFixture<ServerFixture>
         var status = await owner.Call<PublicMenuStatusResponse>(Get, "public-menu");
         Assert.False(status.Enabled);
         Assert.Contains(PublicMenuService.EndpointKey, status.LastError);
-        Assert.Equal("public_menu_unconfigured", await owner.Fails(HttpStatusCode.UnprocessableEntity, Put, "public-menu", new PublicMenuRequest(true)));
-        Assert.Equal("public_menu_unconfigured", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, "public-menu/publish"));
+        Assert.Equal("public_menu_unconfigured", (await owner.SendRawAsync(Put, "public-menu", new PublicMenuRequest(true)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
+        Assert.Equal("public_menu_unconfigured", (await owner.SendRawAsync(Post, "public-menu/publish").RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
     }
 }
 
@@ -135,7 +135,7 @@ public class PublicMenuTests(MenuHostFixture server) : IClassFixture<MenuHostFix
     {
         var owner = await server.SignInAsync();
         var burger = await Kitchen.BurgerAsync(owner);
-        Assert.Equal("public_menu_disabled", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, "public-menu/publish"));
+        Assert.Equal("public_menu_disabled", (await owner.SendRawAsync(Post, "public-menu/publish").RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
 
         var status = await owner.Call<PublicMenuStatusResponse>(Put, "public-menu", new PublicMenuRequest(true));
         Assert.Equal((true, null), (status.Enabled, status.PublishedAt));

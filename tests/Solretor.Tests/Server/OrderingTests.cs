@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using Solretor.Api.Modules.Ordering;
 using Solretor.Api.Shared;
 using Solretor.Contracts;
@@ -7,30 +6,9 @@ using static System.Net.Http.HttpMethod;
 
 namespace Solretor.Tests.Server;
 
-/// <summary>Calls through the routes, and what a kitchen needs first: a station, a burger with options, a counter session.</summary>
+/// <summary>What a kitchen needs first, through the routes: a station, a burger with options, a counter session.</summary>
 public static class Kitchen
 {
-    public static async Task<HttpResponseMessage> Raw(this HttpClient client, HttpMethod method, string url, object? body = null, string? key = null)
-    {
-        var request = new HttpRequestMessage(method, "api/v1/" + url) { Content = body is null ? null : JsonContent.Create(body, body.GetType()) };
-        if (key is not null) request.Headers.Add("Idempotency-Key", key);
-        return await client.SendAsync(request);
-    }
-
-    public static async Task<T> Call<T>(this HttpClient client, HttpMethod method, string url, object? body = null, string? key = null)
-    {
-        var response = await client.Raw(method, url, body, key);
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return (await response.Content.ReadFromJsonAsync<T>())!;
-    }
-
-    public static async Task<string> Fails(this HttpClient client, HttpStatusCode status, HttpMethod method, string url, object? body = null, string? key = null)
-    {
-        var response = await client.Raw(method, url, body, key);
-        Assert.Equal(status, response.StatusCode);
-        return (await response.Content.ReadFromJsonAsync<ApiErrorBody>())!.Code;
-    }
-
     /// <summary>X-Burger 30,00 at station CHAPA: variation Duplo +8,00, required Ponto, up to two Extras.</summary>
     public static async Task<ProductResponse> BurgerAsync(HttpClient owner, IReadOnlyList<RecipeItemRequest>? recipe = null)
     {
@@ -48,7 +26,7 @@ public static class Kitchen
         => owner.Call<SessionResponse>(Post, "service-sessions", new OpenSessionRequest(SessionKinds.Counter, null, 2, null, "Ana"));
 
     public static Task<OrderResponse> SubmitAsync(HttpClient owner, Guid orderId, string? key = null)
-        => owner.Call<OrderResponse>(Post, $"orders/{orderId}/submit", null, key ?? Guid.NewGuid().ToString());
+        => owner.Call<OrderResponse>(Post, $"orders/{orderId}/submit", null, key ?? DiningCalls.Key());
 }
 
 public class OrderingTests(ServerFixture server) : IClassFixture<ServerFixture>
@@ -123,7 +101,7 @@ public class OrderingTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Equal("READY", ticket.Status);
 
         foreach (var item in ticket.Items)
-            Assert.Equal(HttpStatusCode.NoContent, (await owner.Raw(Post, $"production/items/{item.OrderItemId}/deliver")).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await owner.SendRawAsync(Post, $"production/items/{item.OrderItemId}/deliver")).StatusCode);
         Assert.Equal("DELIVERED", (await owner.Call<OrderResponse>(Get, $"orders/{order.Id}")).Status);
         Assert.DoesNotContain(await TicketsAsync(), t => t.Id == ticket.Id);
         Assert.Equal(before + 3, (await owner.Call<ProductionSummaryResponse>(Get, "production/summary")).ItemsToday);
@@ -135,18 +113,18 @@ public class OrderingTests(ServerFixture server) : IClassFixture<ServerFixture>
         await StartAsync();
         var order = await owner.Call<OrderResponse>(Post, "orders", new CreateOrderRequest(session.Id));
         var items = $"orders/{order.Id}/items";
-        Assert.Equal("modifier_group_required", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, items, new AddItemRequest(burger.Id, 1)));
-        Assert.Equal("modifier_group_max", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, items, new AddItemRequest(burger.Id, 1, null, [burger.Option("Bem passado"), burger.Option("Mal passado")])));
-        Assert.Equal("validation_failed", await owner.Fails(HttpStatusCode.BadRequest, Post, items, new AddItemRequest(burger.Id, 0)));
+        Assert.Equal("modifier_group_required", (await owner.SendRawAsync(Post, items, new AddItemRequest(burger.Id, 1)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
+        Assert.Equal("modifier_group_max", (await owner.SendRawAsync(Post, items, new AddItemRequest(burger.Id, 1, null, [burger.Option("Bem passado"), burger.Option("Mal passado")])).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
+        Assert.Equal("validation_failed", (await owner.SendRawAsync(Post, items, new AddItemRequest(burger.Id, 0)).RefusedWith(HttpStatusCode.BadRequest)).Code);
 
         order = await owner.Call<OrderResponse>(Post, items, Duplo(1));
-        Assert.Equal(HttpStatusCode.BadRequest, (await owner.Raw(Post, $"orders/{order.Id}/submit")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await owner.SendRawAsync(Post, $"orders/{order.Id}/submit")).StatusCode);
         await Kitchen.SubmitAsync(owner, order.Id, "k-" + order.Id);
-        Assert.Equal("order_not_draft", await owner.Fails(HttpStatusCode.Conflict, Post, items, Duplo(1)));
+        Assert.Equal("order_not_draft", (await owner.SendRawAsync(Post, items, Duplo(1)).RefusedWith(HttpStatusCode.Conflict)).Code);
         var other = await owner.Call<OrderResponse>(Post, "orders", new CreateOrderRequest(session.Id, Items: [Duplo(1)]));
-        Assert.Equal("idempotency_key_reused", await owner.Fails(HttpStatusCode.Conflict, Post, $"orders/{other.Id}/submit", null, "k-" + order.Id));
+        Assert.Equal("idempotency_key_reused", (await owner.SendRawAsync(Post, $"orders/{other.Id}/submit", null, "k-" + order.Id).RefusedWith(HttpStatusCode.Conflict)).Code);
         // With the kitchen board on, only a ready item is delivered.
-        await owner.Fails(HttpStatusCode.Conflict, Post, $"production/items/{order.Items[0].Id}/deliver");
+        await owner.SendRawAsync(Post, $"production/items/{order.Items[0].Id}/deliver").RefusedWith(HttpStatusCode.Conflict);
     }
 
     [Fact]
@@ -162,7 +140,7 @@ public class OrderingTests(ServerFixture server) : IClassFixture<ServerFixture>
             var slip = Assert.Single(await owner.Call<List<PrintJobResponse>>(Get, "print-jobs"), j => j.ReferenceId == order.Id);
             Assert.Equal("CHAPA", slip.StationCode);
             Assert.Contains("Extras: Bacon", slip.Payload);
-            Assert.Equal(HttpStatusCode.NoContent, (await owner.Raw(Post, $"production/items/{order.Items[0].Id}/deliver")).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await owner.SendRawAsync(Post, $"production/items/{order.Items[0].Id}/deliver")).StatusCode);
         }
         finally
         {

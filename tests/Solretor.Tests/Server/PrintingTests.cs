@@ -50,7 +50,7 @@ public class PrintingTests(ServerFixture server) : IClassFixture<ServerFixture>
         await owner.PutFor<PrinterResponse>($"printers/{broken.Id}", new PrinterRequest("QB", "Quebrada", "QUEBRADA", Active: false));
 
         Assert.Equal(1, (await owner.PostFor<PrintRetryResponse>("print-jobs/retry-failed")).Retried);
-        Assert.Equal("print_job_not_failed", (await owner.PostAsync($"api/v1/print-jobs/{job.Id}/retry", null).Refused(409)).Code);
+        Assert.Equal("print_job_not_failed", (await owner.PostAsync($"api/v1/print-jobs/{job.Id}/retry", null).RefusedWith(HttpStatusCode.Conflict)).Code);
         Assert.Contains(await owner.GetFromJsonAsync<List<PrintJobResponse>>("api/v1/print-jobs")!, j => j.Id == job.Id);
     }
 
@@ -58,7 +58,7 @@ public class PrintingTests(ServerFixture server) : IClassFixture<ServerFixture>
     public async Task A_printer_takes_a_known_kind_and_an_agent_and_register_of_its_unit()
     {
         var owner = await server.SignInAsync();
-        async Task<string> Refusal(PrinterRequest request) => (await owner.PostAsJsonAsync("api/v1/printers", request).Refused(422)).Code;
+        async Task<string> Refusal(PrinterRequest request) => (await owner.PostAsJsonAsync("api/v1/printers", request).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code;
 
         Assert.Equal("printer_kind_invalid", await Refusal(new PrinterRequest("L", "Laser", Kind: "LASER")));
         Assert.Equal("print_agent_invalid", await Refusal(new PrinterRequest("A", "Agente", AgentId: Guid.NewGuid())));

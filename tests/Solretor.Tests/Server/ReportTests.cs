@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using Solretor.Contracts;
 
@@ -47,9 +48,9 @@ public class ReportTests(ServerFixture server) : IClassFixture<ServerFixture>
     {
         var owner = await server.SignInAsync();
         var waiter = await SaleFlow.StaffAsync(server, owner, RoleCodes.Waiter);
-        await waiter.GetAsync("api/v1/reports/day-view").Refused(403);
+        await waiter.GetAsync("api/v1/reports/day-view").RefusedWith(HttpStatusCode.Forbidden);
     }
 
     private static Task<DayViewResponse> DayAsync(HttpClient owner, string? period) =>
-        owner.GetAsync("api/v1/reports/day-view" + (period is null ? "" : "?period=" + period)).Reply<DayViewResponse>();
+        owner.GetAsync("api/v1/reports/day-view" + (period is null ? "" : "?period=" + period)).Ok<DayViewResponse>();
 }

@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using Solretor.Contracts;
 
 namespace Solretor.Tests.Server;
@@ -10,28 +8,6 @@ namespace Solretor.Tests.Server;
 /// </summary>
 public static class SaleFlow
 {
-    public static async Task<T> Reply<T>(this Task<HttpResponseMessage> call) => Read<T>(await Expect(call, null));
-
-    public static async Task<ApiErrorBody> Refused(this Task<HttpResponseMessage> call, int status) => Read<ApiErrorBody>(await Expect(call, status));
-
-    /// <summary>The body of a reply that succeeded, or else had the given status.</summary>
-    private static async Task<string> Expect(Task<HttpResponseMessage> call, int? status)
-    {
-        using var response = await call;
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(status is null ? response.IsSuccessStatusCode : (int)response.StatusCode == status,
-            $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
-        return body;
-    }
-
-    private static T Read<T>(string body) => JsonSerializer.Deserialize<T>(body, JsonSerializerOptions.Web)!;
-
-    /// <summary>POST or PUT under api/v1 and the reply's body, after checking it succeeded.</summary>
-    public static Task<T> PostFor<T>(this HttpClient client, string path, object? body = null) =>
-        (body is null ? client.PostAsync("api/v1/" + path, null) : client.PostAsJsonAsync("api/v1/" + path, body)).Reply<T>();
-
-    public static Task<T> PutFor<T>(this HttpClient client, string path, object body) => client.PutAsJsonAsync("api/v1/" + path, body).Reply<T>();
-
     /// <summary>An open cash session on a new register, so cash can be taken.</summary>
     public static async Task<CashSessionResponse> OpenCashAsync(HttpClient owner, long floatCents = 0)
     {
@@ -44,7 +20,7 @@ public static class SaleFlow
     {
         var (session, _) = await OrderAsync(owner, priceCents, stationCode);
         var bill = await owner.PostFor<BillResponse>($"service-sessions/{session.Id}/bill", new GenerateBillRequest(0m));
-        await Once(owner, $"api/v1/bills/{bill.Id}/payments", new RegisterPaymentRequest(PaymentMethods.Cash, bill.TotalCents)).Reply<PaymentResponse>();
+        await owner.PostFor<PaymentResponse>($"bills/{bill.Id}/payments", new RegisterPaymentRequest(PaymentMethods.Cash, bill.TotalCents), DiningCalls.Key());
         return await owner.PostFor<BillResponse>($"bills/{bill.Id}/close");
     }
 
@@ -59,7 +35,7 @@ public static class SaleFlow
         var product = await owner.PostFor<ProductResponse>("menu/products", new ProductRequest(category.Id, "SKU" + tag, "Moqueca", BasePriceCents: priceCents, DefaultStationCode: stationCode));
         var session = await owner.PostFor<SessionResponse>("service-sessions", new OpenSessionRequest(SessionKinds.DineIn, [table.Id], 2, null, null));
         var order = await owner.PostFor<OrderResponse>("orders", new CreateOrderRequest(session.Id, Items: [new AddItemRequest(product.Id, 1)]));
-        return (session, await Once(owner, $"api/v1/orders/{order.Id}/submit", null).Reply<OrderResponse>());
+        return (session, await owner.PostFor<OrderResponse>($"orders/{order.Id}/submit", null, DiningCalls.Key()));
     }
 
     /// <summary>A new person of <paramref name="role"/>, signed in.</summary>
@@ -68,14 +44,6 @@ public static class SaleFlow
         var login = role.ToLowerInvariant() + Tag().ToLowerInvariant();
         await owner.PostFor<PersonResponse>("people", new PersonRequest("Pessoa " + login, login, "senha-forte-9", role));
         return await server.SignInAsync(login, "senha-forte-9");
-    }
-
-    /// <summary>A POST with its Idempotency-Key, as the desktop sends payments and kitchen submissions.</summary>
-    private static Task<HttpResponseMessage> Once(HttpClient owner, string path, object? body)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = body is null ? null : JsonContent.Create(body) };
-        request.Headers.Add("Idempotency-Key", Guid.NewGuid().ToString());
-        return owner.SendAsync(request);
     }
 
     public static string Tag() => Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();

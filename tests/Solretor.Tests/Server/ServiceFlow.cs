@@ -9,62 +9,29 @@ namespace Solretor.Tests.Server;
 /// </summary>
 public static class ServiceFlow
 {
-    /// <summary>A fresh Idempotency-Key.</summary>
-    public static string Key() => Guid.NewGuid().ToString();
-
-    public static async Task<T> SendAsync<T>(this HttpClient client, HttpMethod method, string url, object? body = null,
-        string? idempotencyKey = null)
-    {
-        var response = await client.SendRawAsync(method, url, body, idempotencyKey);
-        if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"{method} {url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
-        return (await response.Content.ReadFromJsonAsync<T>())!;
-    }
-
-    public static Task<T> PostAsync<T>(this HttpClient client, string url, object? body = null, string? idempotencyKey = null) =>
-        client.SendAsync<T>(HttpMethod.Post, url, body ?? new { }, idempotencyKey);
-
-    public static Task<HttpResponseMessage> SendRawAsync(this HttpClient client, HttpMethod method, string url,
-        object? body = null, string? idempotencyKey = null)
-    {
-        var request = new HttpRequestMessage(method, "api/v1/" + url);
-        if (body is not null) request.Content = JsonContent.Create(body, body.GetType());
-        if (idempotencyKey is not null) request.Headers.Add("Idempotency-Key", idempotencyKey);
-        return client.SendAsync(request);
-    }
-
-    /// <summary>The error code of a refused request, after checking the status.</summary>
-    public static async Task<string> RefusedAsync(this Task<HttpResponseMessage> sending, int status)
-    {
-        var response = await sending;
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True((int)response.StatusCode == status, $"{(int)response.StatusCode} {text}");
-        return System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("code").GetString()!;
-    }
-
     /// <summary>A table session with the given items (name, price, quantity) submitted to the kitchen.</summary>
     public static async Task<SessionResponse> SessionWithItemsAsync(this HttpClient client, int guests,
         (string Name, long PriceCents, int Quantity)[] items, Guid? areaId = null)
     {
         var tag = Guid.NewGuid().ToString("N")[..6];
-        areaId ??= (await client.PostAsync<AreaResponse>("areas", new AreaRequest("Salão " + tag))).Id;
-        var table = await client.PostAsync<TableResponse>("tables", new TableRequest(areaId, "M" + tag, Seats: 4));
-        var category = await client.PostAsync<CategoryResponse>("menu/categories", new CategoryRequest("Pratos " + tag));
-        var session = await client.PostAsync<SessionResponse>("service-sessions",
+        areaId ??= (await client.PostFor<AreaResponse>("areas", new AreaRequest("Salão " + tag))).Id;
+        var table = await client.PostFor<TableResponse>("tables", new TableRequest(areaId, "M" + tag, Seats: 4));
+        var category = await client.PostFor<CategoryResponse>("menu/categories", new CategoryRequest("Pratos " + tag));
+        var session = await client.PostFor<SessionResponse>("service-sessions",
             new OpenSessionRequest(SessionKinds.DineIn, [table.Id], guests, null, null));
-        var order = await client.PostAsync<OrderResponse>("orders", new CreateOrderRequest(session.Id));
+        var order = await client.PostFor<OrderResponse>("orders", new CreateOrderRequest(session.Id));
         foreach (var (name, price, quantity) in items)
         {
-            var product = await client.PostAsync<ProductResponse>("menu/products",
+            var product = await client.PostFor<ProductResponse>("menu/products",
                 new ProductRequest(category.Id, name + tag, name, BasePriceCents: price));
-            await client.PostAsync<OrderResponse>($"orders/{order.Id}/items", new AddItemRequest(product.Id, quantity));
+            await client.PostFor<OrderResponse>($"orders/{order.Id}/items", new AddItemRequest(product.Id, quantity));
         }
-        await client.PostAsync<OrderResponse>($"orders/{order.Id}/submit", null, Guid.NewGuid().ToString());
+        await client.PostFor<OrderResponse>($"orders/{order.Id}/submit", null, DiningCalls.Key());
         return session;
     }
 
     public static Task<BillResponse> BillAsync(this HttpClient client, Guid sessionId, decimal? serviceFeeRate = null) =>
-        client.PostAsync<BillResponse>($"service-sessions/{sessionId}/bill", new GenerateBillRequest(serviceFeeRate));
+        client.PostFor<BillResponse>($"service-sessions/{sessionId}/bill", new GenerateBillRequest(serviceFeeRate));
 
     /// <summary>The unit's open cash session, or a new register opened with a float of 100,00.</summary>
     public static async Task<CashSessionResponse> DrawerAsync(this HttpClient client)
@@ -72,9 +39,9 @@ public static class ServiceFlow
         var current = await client.GetAsync("api/v1/cash/sessions/current");
         if (current.IsSuccessStatusCode)
             return (await current.Content.ReadFromJsonAsync<CashSessionResponse>())!;
-        var register = await client.PostAsync<CashRegisterResponse>("cash/registers",
+        var register = await client.PostFor<CashRegisterResponse>("cash/registers",
             new CashRegisterRequest("CX" + Guid.NewGuid().ToString("N")[..6], "Caixa"));
-        return await client.PostAsync<CashSessionResponse>("cash/sessions", new OpenCashSessionRequest(register.Id, 10000));
+        return await client.PostFor<CashSessionResponse>("cash/sessions", new OpenCashSessionRequest(register.Id, 10000));
     }
 
     /// <summary>
@@ -86,9 +53,9 @@ public static class ServiceFlow
     {
         var me = (await client.GetFromJsonAsync<MeResponse>("api/v1/me"))!;
         var now = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(me.AvailableUnits[0].Timezone));
-        await client.SendAsync<CouvertSettingsResponse>(HttpMethod.Put, "couvert/settings", new CouvertSettingsRequest(
+        await client.PutFor<CouvertSettingsResponse>("couvert/settings", new CouvertSettingsRequest(
             true, amountCents, "20:00", "23:00", "PER_PERSON", PayoutMode: payoutMode, PayoutRate: payoutRate, AreaIds: [areaId]));
-        return await client.SendAsync<CouvertAttractionResponse>(HttpMethod.Put, "couvert/attractions", new CouvertAttractionRequest(
+        return await client.PutFor<CouvertAttractionResponse>("couvert/attractions", new CouvertAttractionRequest(
             DateOnly.FromDateTime(now.DateTime), "Trio Forró", now.AddHours(-1).ToString("HH:mm"), now.AddHours(1).ToString("HH:mm"), amountCents));
     }
 }

@@ -53,19 +53,19 @@ public class StockTests(ServerFixture server) : IClassFixture<ServerFixture>
     public async Task Units_are_fixed_once_used_and_only_active_ingredients_move()
     {
         owner = await server.SignInAsync();
-        Assert.Equal("validation_failed", await owner.Fails(HttpStatusCode.BadRequest, Post, "stock/ingredients", new IngredientRequest("Óleo", "galão")));
+        Assert.Equal("validation_failed", (await owner.SendRawAsync(Post, "stock/ingredients", new IngredientRequest("Óleo", "galão")).RefusedWith(HttpStatusCode.BadRequest)).Code);
         var oil = await IngredientAsync("Óleo", "L");
         var path = $"stock/ingredients/{oil.Id}";
         oil = await owner.Call<IngredientResponse>(Put, path, new IngredientRequest("Óleo de soja", "ML"));
         Assert.Equal(("Óleo de soja", "ML"), (oil.Name, oil.Unit));
 
         await owner.Call<StockLevelResponse>(Post, "stock/counts", new StockCountRequest(oil.Id, 900));
-        Assert.Equal("unit_in_use", await owner.Fails(HttpStatusCode.UnprocessableEntity, Put, path, new IngredientRequest("Óleo de soja", "L")));
+        Assert.Equal("unit_in_use", (await owner.SendRawAsync(Put, path, new IngredientRequest("Óleo de soja", "L")).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
         // A count that matches the balance records nothing.
         await owner.Call<StockLevelResponse>(Post, "stock/counts", new StockCountRequest(oil.Id, 900));
         Assert.Single(await owner.Call<List<StockMovementResponse>>(Get, $"stock/movements?ingredientId={oil.Id}"));
 
         await owner.Call<IngredientResponse>(Put, path, new IngredientRequest("Óleo de soja", "ML", false));
-        Assert.Equal("ingredient_inactive", await owner.Fails(HttpStatusCode.UnprocessableEntity, Post, "stock/losses", new StockLossRequest(oil.Id, 100, "Queimou")));
+        Assert.Equal("ingredient_inactive", (await owner.SendRawAsync(Post, "stock/losses", new StockLossRequest(oil.Id, 100, "Queimou")).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
     }
 }

@@ -28,7 +28,9 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
 
         Blockers = new ObservableCollection<string>();
         Documents = new ObservableCollection<FiscalDocumentRowViewModel>();
-        IssuerOptions = new ObservableCollection<FiscalChoice>();
+        // The default issuer is offered from the start, so the selector shows it before the
+        // server names the ones it offers (and when the unit has no profile yet).
+        IssuerOptions = new ObservableCollection<FiscalChoice> { AllIssuers[0] };
     }
 
     public string Title => "Fiscal";
@@ -121,7 +123,7 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
     /// por uma API externa, com DIRECT o próprio servidor assina. Usuário nenhum entende
     /// isso sozinho na hora de escolher.
     /// </summary>
-    public string IssuerHint => Issuer.Value switch
+    public string IssuerHint => Issuer?.Value switch
     {
         "DIRECT" => "Este servidor assina com o certificado A1 da empresa. Sem custo por nota.",
         "FOCUS" => "A Focus guarda o certificado e o CSC. Precisa de internet para emitir.",

@@ -304,7 +304,7 @@ namespace Solretor.Desktop.Views.Management
             unitPriceStatus.TextWrapping = TextWrapping.Wrap;
             unitSettingStack.Children.Add(unitPriceStatus);
 
-            var checkRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16 };
+            var checkRow = new WrapPanel { ItemSpacing = 16, LineSpacing = 4 };
             unitSettingStack.Children.Add(checkRow);
 
             var useCatalogPriceBox = new CheckBox { Content = "Usar o preço do catálogo" };
