@@ -118,7 +118,11 @@ public static class DocumentRenderer
         Amount(page, root, "Descontos nos itens", "itemDiscountCents");
         var rate = root.Number("serviceFeeRate");
         Amount(page, root, rate is > 0 ? $"Serviço ({(rate.Value * 100).ToString("0.##", Brazilian)}%)" : "Serviço", "serviceFeeCents", "serviceAmountCents");
-        Amount(page, root, root.Text("couvertAttraction") is { } attraction ? "Couvert - " + attraction : "Couvert", "couvertCents");
+        // The bill's payload nests the couvert ({attraction, totalCents, ...}); the statement's is flat.
+        if (root.Field("couvert") is { ValueKind: JsonValueKind.Object } couvert)
+            Amount(page, couvert, couvert.Text("attraction") is { } named ? "Couvert - " + named : "Couvert", "totalCents");
+        else
+            Amount(page, root, root.Text("couvertAttraction") is { } attraction ? "Couvert - " + attraction : "Couvert", "couvertCents");
         Amount(page, root, "Desconto", "billDiscountCents", "discountCents");
         Amount(page, root, "Acréscimo", "surchargeCents");
         if (root.Number("totalCents") is { } total)

@@ -31,6 +31,17 @@ public sealed class DesktopConnectionTests(SecureServerFixture server) : IClassF
         Assert.Equal(connection.ServerUrl, saved.ServerUrl);
         Assert.Equal(connection.Info!.InstallationId, saved.PinnedInstallationId);
         Assert.Equal(till.Services.Trust.Authority!.RawData, ServerTrust.FromSettings(saved.PinnedAuthority)!.RawData);
+
+        // Another installation answers at the saved address: the till stops at the warning until trusted.
+        till.Services.Settings.Save(saved with { PinnedInstallationId = Guid.NewGuid(), PinnedInstallationName = "Bar Antigo" });
+        await till.Window.StartAsync();
+        var changed = Assert.IsType<ConnectionViewModel>(till.Window.CurrentScreen);
+        Assert.StartsWith("Atenção: este servidor não é o que este terminal conhece. Esperado: \"Bar Antigo\"", changed.MismatchWarning);
+        Assert.False(changed.SaveAndContinueCommand.CanExecute(null) || changed.UseSecureConnectionCommand.CanExecute(null));
+        changed.TrustServerCommand.Execute(null);
+        Assert.IsType<LoginViewModel>(till.Window.CurrentScreen);
+        var trusted = till.Services.Settings.Load();
+        Assert.Equal((saved.ServerUrl, saved.PinnedInstallationId, changed.Info!.InstallationName), (trusted.ServerUrl, trusted.PinnedInstallationId, trusted.PinnedInstallationName));
     });
 }
 
@@ -70,7 +81,7 @@ public sealed class DesktopSetupTests(NewServerFixture server) : IClassFixture<N
     });
 }
 
-/// <summary>D3 and D4: the keypad login, the shell's sections by permission, logout.</summary>
+/// <summary>D3 and D4: the keypad login, the shell's sections by permission, its banners, logout.</summary>
 public sealed class DesktopLoginTests(TillServerFixture server) : IClassFixture<TillServerFixture>
 {
     [Fact]
@@ -98,6 +109,8 @@ public sealed class DesktopLoginTests(TillServerFixture server) : IClassFixture<
         var owner = await server.SignInAsync();
         var tag = Till.Tag().ToLowerInvariant();
         await owner.ArrangeAsync<PersonResponse>("people", new PersonRequest("Beto Garçom", "beto" + tag, "senha-do-beto", RoleCodes.Waiter));
+        var stage = await owner.ArrangeAsync<AreaResponse>("areas", new AreaRequest("Palco " + tag));
+        var attraction = await owner.CouvertTonightAsync(stage.Id, 1500);
 
         await using var till = new Till();
         await till.ConnectAsync(server);
@@ -121,9 +134,10 @@ public sealed class DesktopLoginTests(TillServerFixture server) : IClassFixture<
         var shell = (ShellViewModel)till.Window.CurrentScreen;
         Assert.True(shell.CanServe && shell.CanCash && shell.CanManage && shell.CanDiagnose);
         Assert.Equal("floor", shell.CurrentSection);
-        for (var i = 0; i < 100 && !(shell.IsRealtimeActive && shell.IsLicenseWarning); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && !(shell.IsRealtimeActive && shell.IsLicenseWarning && shell.IsCouvertActive); i++) await Task.Delay(100);
         Assert.True(shell.IsRealtimeActive, shell.RealtimeStatusText);
         Assert.True(shell.IsLicenseWarning, shell.LicenseStateText);
+        Assert.Equal($"Couvert artístico: Trio Forró, {attraction.StartsAt} às {attraction.EndsAt}, R$ 15,00 por pessoa", shell.CouvertStatusText);
         till.Window.NavigateCommand.Execute("cash");
         Assert.IsType<CashViewModel>(shell.CurrentPage);
         Assert.True(shell.IsCashSection);

@@ -1,4 +1,5 @@
 using Solretor.Contracts;
+using Solretor.Desktop.Controls;
 using Solretor.Desktop.ViewModels;
 
 namespace Solretor.Tests.Desktop;
@@ -58,7 +59,7 @@ public sealed class DesktopServiceTests(TillServerFixture server) : IClassFixtur
     });
 
     [Fact]
-    public void Sessions_list_shows_the_board_finds_a_comanda_and_opens_a_new_one() => UiThread.Run(async () =>
+    public void Sessions_list_shows_the_board_finds_a_comanda_opens_a_new_one_and_takes_a_scan() => UiThread.Run(async () =>
     {
         var owner = await server.SignInAsync();
         var tag = Till.Tag();
@@ -87,6 +88,14 @@ public sealed class DesktopServiceTests(TillServerFixture server) : IClassFixtur
         Assert.Equal("Balcão · Joana", list.InUseComandas.Single(c => c.NumberText == "101").PlaceText);
         list.ComandaNumber = "101";
         await list.FindComandaCommand.ExecuteAsync(null);
+        Assert.Equal(opened.SessionId, (await Till.PageAsync<BillViewModel>(shell)).SessionId);
+
+        // A scanner types the digits milliseconds apart and ends with Enter; from the floor it reaches the comanda too.
+        shell.ShowFloor();
+        var scan = new ScanBuffer(ScanBuffer.DefaultGap);
+        var at = TimeSpan.Zero;
+        foreach (var digit in "101") Assert.Null(scan.Hold(digit.ToString(), at += TimeSpan.FromMilliseconds(8)));
+        await shell.OnComandaScannedAsync(scan.Complete(at + TimeSpan.FromMilliseconds(8))!.Value);
         Assert.Equal(opened.SessionId, (await Till.PageAsync<BillViewModel>(shell)).SessionId);
     });
 

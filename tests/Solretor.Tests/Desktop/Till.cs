@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Solretor.Contracts;
 using Solretor.Desktop.Services;
 using Solretor.Desktop.ViewModels;
+using Solretor.Licensing;
 using Solretor.Tests.Server;
 
 namespace Solretor.Tests.Desktop;
@@ -10,11 +11,13 @@ namespace Solretor.Tests.Desktop;
 /// <summary>
 /// The till as <c>App.CreateServices</c> builds it, over a settings file in a folder of its own, with the
 /// synchronous dispatcher and, when given, the server address of the command line; the window's clipboard
-/// and file pickers are this class, keeping what it gets and opening what the test set.
+/// and file pickers are this class, keeping what it gets and opening what the test set. Given
+/// <paramref name="installedAt"/>, it updates itself as an installed desk whose executable is that file,
+/// trusting the test's release key as well.
 /// </summary>
 public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposable
 {
-    public Till(string? serverUrl = null)
+    public Till(string? serverUrl = null, string? installedAt = null)
     {
         var store = new SettingsStore(Path.Combine(Folder, "desktop.json"));
         var settings = store.Load();
@@ -33,7 +36,9 @@ public sealed class Till : IClipboardService, IFileDialogService, IAsyncDisposab
             Files = this,
             Client = new ClientInfo(ClientInfo.CurrentVersion, "CAIXA-TESTE", store.FilePath, settings.ClientId),
             Startup = new StartupOptions(serverUrl),
-            Updater = DesktopUpdater.Create(api, ClientInfo.CurrentVersion),
+            Updater = installedAt is null ? DesktopUpdater.Create(api, ClientInfo.CurrentVersion)
+                : new DesktopUpdater(api, ReleaseKeys.Embedded().Add("teste", ReleasePackages.Key.ExportSubjectPublicKeyInfoPem()),
+                    ClientInfo.CurrentVersion, installedAt, System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier, startProcess: false),
             Trust = trust,
         };
         Window = new MainWindowViewModel(Services);

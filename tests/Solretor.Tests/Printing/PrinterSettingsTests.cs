@@ -44,4 +44,19 @@ public class PrinterSettingsTests
         Assert.Contains("+ Ponto: sem pimenta", text);
         Assert.Contains("Obs.: sem cebola", text);
     }
+
+    [Fact]
+    public void Pre_bill_prints_the_couvert_the_bill_payload_nests()
+    {
+        var printer = PrinterSettings.Parse("A4", """{"transport":"cups","queue":"caixa"}""");
+        const string payload = """
+            {"subtotalCents":10000,"serviceFeeCents":1000,"totalCents":15500,
+             "couvert":{"attraction":"Trio Forró","people":3,"totalCents":4500}}
+            """;
+
+        var text = Encoding.UTF8.GetString(DocumentRenderer.Render("PRE_BILL", payload, printer));
+
+        Assert.Matches(@"Couvert - Trio Forró\s+R\$\s45,00", text);
+        Assert.DoesNotMatch(@"Couvert.*155,00", text);
+    }
 }

@@ -7,13 +7,15 @@ using Npgsql;
 using Solretor.Api.Hosting;
 using Solretor.Api.Modules.Updates;
 using Solretor.Contracts;
+using Solretor.Desktop.ViewModels;
+using Solretor.Tests.Desktop;
 
 namespace Solretor.Tests.Server;
 
 public class SupervisorTests
 {
     [Fact]
-    public async Task The_supervisor_runs_the_server_as_its_child_restarts_it_on_an_applied_update_and_stops_it_through_stdin()
+    public async Task The_supervisor_runs_the_server_as_its_child_restarts_it_on_an_applied_update_that_tills_are_offered_and_stops_it_through_stdin()
     {
         // The install layout the supervisor expects: <root>/servidor/Solretor.Api, here the built server.
         var repository = AppContext.BaseDirectory;
@@ -69,6 +71,22 @@ public class SupervisorTests
             Assert.Equal("1.0.1", status.Desktop!.Version);
             Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(release, "caixa", "Solretor.Desktop")),
                 await http.GetByteArrayAsync("api/v1/updates/desktop/file"));
+
+            // D3: a till one version behind is offered the new desktop on its login screen, and installs it over itself.
+            var desk = Path.Combine(data, "Solretor.Desktop");
+            await File.WriteAllTextAsync(desk, "caixa de antes");
+            await using (var till = new Till(installedAt: desk))
+            {
+                var connection = till.Window.ShowConnection(address);
+                await connection.TestConnectionCommand.ExecuteAsync(null);
+                connection.SaveAndContinueCommand.Execute(null);
+                var screen = Assert.IsType<LoginViewModel>(till.Window.CurrentScreen);
+                await screen.LoadAsync();
+                Assert.Equal("Nova versão do caixa no servidor: 1.0.1 (esta é 1.0.0).", screen.DesktopUpdateText);
+                await screen.UpdateDesktopCommand.ExecuteAsync(null);
+                Assert.True(screen.DesktopUpdateError is null, screen.DesktopUpdateError);
+                Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(release, "caixa", "Solretor.Desktop")), await File.ReadAllBytesAsync(desk));
+            }
 
             // A service stop: the supervisor closes the child's stdin and the child ends on its own.
             Process.Start("kill", ["-TERM", supervisor.Id.ToString()])!.WaitForExit();
