@@ -348,7 +348,7 @@ public sealed class CouvertService
         await db.SaveChangesAsync(ct);
 
         // duas conferências para a mesma conta não viram dois lançamentos
-        // A reopened bill, its accrual reversed, posts again when it is closed again.
+        // conta reaberta, com o lançamento estornado, lança de novo ao fechar
         var already = await db.CouvertEntries.Where(e => e.BillId == bill.Id).SumAsync(e => e.AmountCents, ct) > 0;
         if (already) return;
 
