@@ -175,3 +175,25 @@ internal sealed class LoopbackPrinter : IDisposable
         return connection;
     }
 }
+
+public class PrintAgentPinningTests(Desktop.SecureServerFixture server) : IClassFixture<Desktop.SecureServerFixture>
+{
+    [Fact]
+    public async Task P1_an_agent_pairs_over_the_servers_own_authority_once_its_short_code_is_confirmed()
+    {
+        var owner = await server.SignInAsync();
+        var tls = (await server.Client.GetFromJsonAsync<TlsInfoResponse>("api/v1/tls"))!;
+        var url = server.Client.BaseAddress!.ToString();
+        var refused = Directory.CreateTempSubdirectory("agente-").FullName;
+        var code = await owner.PostFor<PrintAgentPairingResponse>("print-agents/pairing-code");
+        Assert.Equal(1, await AgentProgram.RunAsync(["pair", "--server", url, "--code", code.Code, "--confirm", "0000 0000", "--data", refused]));
+        Assert.Null(new AgentStore(refused).Load());
+
+        var data = Directory.CreateTempSubdirectory("agente-").FullName;
+        Assert.Equal(0, await AgentProgram.RunAsync(["pair", "--server", url, "--code", code.Code, "--confirm", tls.ShortCode!.ToLowerInvariant(), "--data", data]));
+        var state = new AgentStore(data).Load()!;
+        Assert.StartsWith($"https://127.0.0.1:{tls.HttpsPort}/", state.ServerUrl);
+        Assert.NotNull(state.PinnedAuthority);
+        Assert.Null(await AgentClient.Network().Source(state).NextAsync(CancellationToken.None));
+    }
+}
