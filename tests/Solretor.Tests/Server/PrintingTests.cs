@@ -116,6 +116,34 @@ public class PrintAgentServerTests(ServerFixture server) : IClassFixture<ServerF
         await Assert.ThrowsAsync<AgentException>(() => source.AcknowledgeAsync(job.Id, true, null, CancellationToken.None));
     }
 
+    [Fact]
+    public async Task P4_the_agents_run_command_prints_and_acknowledges_its_jobs()
+    {
+        using var printer = new LoopbackPrinter();
+        var owner = await server.SignInAsync();
+        var code = await owner.PostFor<PrintAgentPairingResponse>("print-agents/pairing-code");
+        var data = Temp();
+        Assert.Equal(0, await AgentProgram.RunAsync(["pair", "--server", Url, "--code", code.Code, "--name", "Caixa", "--data", data]));
+        var created = await owner.PostFor<PrinterResponse>("printers", new PrinterRequest("CX", "Caixa", "CAIXA", "THERMAL_80", printer.Connection, AgentId: new AgentStore(data).Load()!.AgentId));
+        var job = await owner.PostFor<PrintJobResponse>($"printers/{created.Id}/test");
+
+        // The agent as it is installed: its own build, started as a program.
+        var repository = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repository, "Solretor.slnx"))) repository = Path.GetDirectoryName(repository)!;
+        var built = Path.Combine(repository, "001_SolretorPrintAgent", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0");
+        using var agent = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            [Path.Combine(built, "Solretor.PrintAgent.dll"), "run", "--data", data]))!;
+        try
+        {
+            await printer.WaitForAsync("PÁGINA DE TESTE");
+            await PrintingTests.JobAsync(owner, job.Id, "PRINTED");
+        }
+        finally
+        {
+            agent.Kill(entireProcessTree: true);
+        }
+    }
+
     private string Url => server.Client.BaseAddress!.ToString();
 
     private async Task<(PrintAgentResponse Agent, IPrintJobSource Source)> PairAsync(HttpClient owner, string name)
