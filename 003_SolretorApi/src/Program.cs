@@ -364,6 +364,11 @@ public partial class Program
             Console.WriteLine($"Backup restaurado no banco {result.Database}.");
             return 0;
         }
+        catch (BackupFormatException exception)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return 1;
+        }
         finally
         {
             if (embedded?.StartedHere == true) embedded.Stop();

@@ -1,4 +1,5 @@
 using System.Text;
+using Solretor.ServiceDefaults;
 
 namespace Solretor.Api.Shared;
 
@@ -29,14 +30,13 @@ public static class WireEnum
         Names<T>.ToWire.TryGetValue(value, out var wire) ? wire : Convert.ToInt64(value).ToString();
 
     /// <summary>
-    /// Throws <see cref="FormatException"/> for text that is not a wire value of
-    /// <typeparamref name="T"/>; requests reach this after their WireValues check, so a failure
-    /// here is a stored value the code no longer knows.
+    /// Refuses text that is not a wire value of <typeparamref name="T"/> with a 422 naming it:
+    /// request text (a query value, a field with no WireValues check) reaches this unchecked.
     /// </summary>
     public static T Parse<T>(string value) where T : struct, Enum =>
         TryParse(value, out T parsed)
             ? parsed
-            : throw new FormatException($"'{value}' não é um valor válido de {typeof(T).Name}.");
+            : throw new BusinessRuleException("invalid_value", $"'{value}' não é um valor válido de {typeof(T).Name}.");
 
     public static bool TryParse<T>(string? value, out T result) where T : struct, Enum
     {

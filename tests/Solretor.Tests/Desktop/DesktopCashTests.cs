@@ -11,9 +11,7 @@ public class DesktopCashTests(ServerFixture server) : IClassFixture<ServerFixtur
     [Fact]
     public async Task D9_a_shift_is_opened_moved_paid_out_and_closed_with_a_count_per_method()
     {
-        // The till has no screen for registers: the first one is made through the server.
-        var owner = await server.SignInAsync();
-        (await owner.PostAsJsonAsync("api/v1/cash/registers", new CashRegisterRequest("CX1", "Caixa 1"))).EnsureSuccessStatusCode();
+        // The till has no screen for registers: it opens the one the setup made.
         await using var desk = await Desk.SignInAsync(server);
         var cash = await desk.OpenAsync<CashViewModel>("cash");
         await cash.PendingRefresh;

@@ -54,7 +54,8 @@ public class BackupFixture : ServerFixture
         {
             await using var admin = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(connection.ConnectionString) { Database = "postgres", Pooling = false }.ConnectionString);
             await admin.OpenAsync();
-            await using var names = new NpgsqlCommand($"select datname from pg_database where datname like '{connection.Database}%'", admin);
+            await using var names = new NpgsqlCommand("select datname from pg_database where datname like @name || '%'", admin);
+            names.Parameters.AddWithValue("name", connection.Database!);
             var databases = new List<string>();
             await using (var reader = await names.ExecuteReaderAsync())
                 while (await reader.ReadAsync()) databases.Add(reader.GetString(0));
@@ -134,7 +135,7 @@ public class BackupTests(BackupFixture server) : IClassFixture<BackupFixture>
     public async Task Closing_the_cash_asks_the_scheduler_for_a_backup()
     {
         var owner = await server.SignInAsync();
-        var register = await Post<CashRegisterResponse>(owner, "api/v1/cash/registers", new CashRegisterRequest("CX1", "Caixa 1"));
+        var register = (await owner.GetFromJsonAsync<List<CashRegisterResponse>>("api/v1/cash/registers"))!.Single();
         var session = await Post<CashSessionResponse>(owner, "api/v1/cash/sessions", new OpenCashSessionRequest(register.Id, 0));
         await Post<CashSessionResponse>(owner, $"api/v1/cash/sessions/{session.Id}/close", new CloseCashSessionRequest(0));
 
@@ -173,11 +174,20 @@ public class BackupTests(BackupFixture server) : IClassFixture<BackupFixture>
 
         Assert.Equal(2, (await server.AdminRestoreAsync(server.DataDirectory, "--file", File(run))).Exit);
         var elsewhere = Directory.CreateTempSubdirectory("solretor-outra").FullName;
-        var foreign = await Assert.ThrowsAsync<BackupFormatException>(() => server.AdminRestoreAsync(elsewhere, "--file", File(run), "--yes"));
-        Assert.StartsWith("Este backup é de outra instalação", foreign.Message);
-        var wrongKey = await Assert.ThrowsAsync<BackupFormatException>(() =>
-            server.AdminRestoreAsync(elsewhere, "--file", File(run), "--recovery-key", "AAAA-BBBB-CCCC-DDDD-EEEE-FFFF-GGGG-HHHH", "--yes"));
-        Assert.Equal("A chave de recuperação informada não abre este backup.", wrongKey.Message);
+        var error = new StringWriter();
+        var console = Console.Error;
+        Console.SetError(error);
+        try
+        {
+            Assert.Equal(1, (await server.AdminRestoreAsync(elsewhere, "--file", File(run), "--yes")).Exit);
+            Assert.Equal(1, (await server.AdminRestoreAsync(elsewhere, "--file", File(run), "--recovery-key", "AAAA-BBBB-CCCC-DDDD-EEEE-FFFF-GGGG-HHHH", "--yes")).Exit);
+        }
+        finally
+        {
+            Console.SetError(console);
+        }
+        Assert.StartsWith("Este backup é de outra instalação", error.ToString());
+        Assert.Contains("A chave de recuperação informada não abre este backup.", error.ToString());
     }
 
     private string File(BackupRunResponse run) => Path.Combine(server.DataDirectory, "backups", run.FileName!);

@@ -21,6 +21,8 @@ public class IdentityTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Equal("Dona Rosa", me!.DisplayName);
         Assert.Contains(RoleCodes.Owner, me.Roles);
         Assert.Contains("cash.read", me.Permissions);
+        var register = Assert.Single((await owner.GetFromJsonAsync<List<CashRegisterResponse>>("api/v1/cash/registers"))!);
+        Assert.Equal(("CX1", "Caixa 1"), (register.Code, register.Name));
         var session = await owner.GetFromJsonAsync<SessionInfo>("api/v1/auth/session");
         Assert.Equal("DESKTOP", session!.ClientKind);
 

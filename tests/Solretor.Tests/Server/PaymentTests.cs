@@ -143,6 +143,8 @@ public class PaymentTests(PaymentSimulatorsFixture server) : IClassFixture<Payme
             new PaymentSettingsRequest("+5581999990000", "Bar", null)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
         Assert.Equal("payment_category_method_not_allowed", (await owner.SendRawAsync(HttpMethod.Post, "payment-categories",
             new PaymentCategoryRequest("Dinheiro 2", PaymentMethods.Cash)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
+        Assert.Equal("CNPJ da credenciadora inválido.", (await owner.SendRawAsync(HttpMethod.Post, "payment-categories",
+            new PaymentCategoryRequest("Débito", PaymentMethods.Debit, AcquirerCnpj: "123")).RefusedWith(HttpStatusCode.BadRequest)).Violations![0].Message);
         var cash = (await owner.GetFromJsonAsync<PaymentCategoryResponse[]>("api/v1/payment-categories"))!.Single(c => c.Method == PaymentMethods.Cash);
         Assert.Equal("payment_category_required", (await owner.SendRawAsync(HttpMethod.Put, $"payment-categories/{cash.Id}",
             new PaymentCategoryRequest(cash.Name, cash.Method, Active: false)).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);

@@ -44,11 +44,12 @@ public class ReportTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task The_day_view_needs_report_read()
+    public async Task An_unknown_period_is_refused_naming_it()
     {
         var owner = await server.SignInAsync();
-        var waiter = await SaleFlow.StaffAsync(server, owner, RoleCodes.Waiter);
-        await waiter.GetAsync("api/v1/reports/day-view").RefusedWith(HttpStatusCode.Forbidden);
+        var refusal = await owner.GetAsync("api/v1/reports/day-view?period=XYZ").RefusedWith(HttpStatusCode.UnprocessableEntity);
+        Assert.Equal("invalid_value", refusal.Code);
+        Assert.Contains("'XYZ'", refusal.Message);
     }
 
     private static Task<DayViewResponse> DayAsync(HttpClient owner, string? period) =>

@@ -146,7 +146,7 @@ public static class PixCode
             var remainder = sum % 11;
             return remainder < 2 ? 0 : 11 - remainder;
         }
-        if (digits.Distinct().Count() == 1) return false;
+        if (digits.Length != 14 || digits.Distinct().Count() == 1) return false;
         int[] first = [5, 4, 3, 2, 9, 8, 7, 6, 5, 4, 3, 2], second = [6, 5, 4, 3, 2, 9, 8, 7, 6, 5, 4, 3, 2];
         return CheckDigit(digits[..12], first) == digits[12] - '0' && CheckDigit(digits[..13], second) == digits[13] - '0';
     }

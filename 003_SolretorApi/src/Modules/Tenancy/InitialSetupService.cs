@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using Solretor.Api.Infrastructure;
+using Solretor.Api.Modules.Cash;
 using Solretor.Api.Modules.Licensing;
 using Solretor.Api.Shared;
 using Solretor.Contracts;
@@ -53,6 +54,12 @@ public sealed class InitialSetupService(
         var (organization, unit, owner) = await provisioning.ProvisionAsync(new ProvisionRequest(
             slug, name, name, "matriz", unitName,
             request.OwnerLogin, request.OwnerName.Trim(), request.OwnerPassword), ct);
+        // A casa nova já nasce com o seu primeiro caixa, para o turno abrir no balcão.
+        db.CashRegisters.Add(new CashRegister
+        {
+            Id = Guid.NewGuid(), OrganizationId = organization.Id, RestaurantUnitId = unit.Id,
+            Code = "CX1", Name = "Caixa 1", CreatedAt = organization.CreatedAt,
+        });
 
         audit.RecordAs(organization.Id, unit.Id, owner.Id, owner.Subject, "CREATE",
             nameof(Organization), organization.Id, "Configuração inicial", null,
