@@ -1130,8 +1130,8 @@ public sealed partial class BillViewModel : ViewModelBase, IPageViewModel, IReal
         }
     }
 
-    /// <summary>Reabertura só no pós-fecho (AWAITING_PAYMENT) ou já fechado (CLOSED).</summary>
-    public bool IsReopenAvailable => CanReopen && Session?.Status is "AWAITING_PAYMENT" or "CLOSED";
+    /// <summary>Reabertura só de atendimento já encerrado (CLOSED), o único que o servidor reabre.</summary>
+    public bool IsReopenAvailable => CanReopen && Session?.Status is "CLOSED";
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ReopenCommand))]

@@ -593,9 +593,10 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
         Counts.Clear();
         if (Current is null)
         {
-            // With no open shift there is no drawer to pay from, so the payout defaults back to
-            // not-from-drawer; an open shift turns it on again below.
+            // With no open shift there is no drawer to pay from, so both payouts default back to
+            // not-from-drawer; an open shift turns the waiter's on again below.
             PayoutFromDrawer = false;
+            CouvertPayoutFromDrawer = false;
             // Counts is empty at this point, so this sets CountedDifferenceCents to null and hides
             // the stale drawer difference.
             UpdateCountedDifference();

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solretor.Contracts;
@@ -346,6 +347,26 @@ public sealed partial class LoginViewModel : ViewModelBase
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanBackspace))]
     private void Backspace() => Password = Password[..^1];
+
+    /// <summary>
+    /// A key that reaches the screen works the keypad: a digit is typed, Backspace removes the last
+    /// character and Enter signs in. Returns whether the key was used.
+    /// </summary>
+    public bool HandleLoginKey(Key key)
+    {
+        if (key is >= Key.D0 and <= Key.D9 or >= Key.NumPad0 and <= Key.NumPad9)
+        {
+            AppendDigit((key >= Key.NumPad0 ? key - Key.NumPad0 : key - Key.D0).ToString());
+            return true;
+        }
+        var command = key switch { Key.Back => BackspaceCommand, Key.Enter => LoginCommand, _ => null };
+        if (command?.CanExecute(null) != true)
+        {
+            return false;
+        }
+        command.Execute(null);
+        return true;
+    }
 
     /// <summary>
     /// The login is checked after trimming whitespace; the password is not trimmed, so it is sent

@@ -322,7 +322,7 @@ public sealed partial class SessionViewModel
                 await Task.WhenAll(sessionTask, ordersTask);
                 Session = sessionTask.Result;
                 ApplyOrders(ordersTask.Result);
-            }, showBusy: false);
+            }, clearMessages: false, showBusy: false);
         }
         finally
         {
@@ -824,7 +824,7 @@ public sealed partial class SessionViewModel
         // is cleared.
         SelectedFreeTable = FreeTables.FirstOrDefault(t => t.TableId == selected);
         OnPropertyChanged(nameof(HasFreeTables));
-    }, showBusy: false);
+    }, clearMessages: false, showBusy: false);
 
     private bool CanJoin() => CanTransfer && SelectedFreeTable is not null;
 

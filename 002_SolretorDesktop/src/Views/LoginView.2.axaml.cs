@@ -730,6 +730,20 @@ public partial class LoginView : UserControl
             : null;
 
     /// <summary>
+    /// The view model gets the first chance at every key press that reaches this view from outside
+    /// the text boxes, which type their own keys. If it reports the key as consumed, the event is
+    /// marked handled and the base class does not run. If DataContext is not a LoginViewModel, the
+    /// key passes through unchanged.
+    /// </summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        if (e.Source is not TextBox && DataContext is LoginViewModel vm && vm.HandleLoginKey(e.Key))
+            e.Handled = true;
+        else
+            base.OnKeyDown(e);
+    }
+
+    /// <summary>
     /// Up to two columns of shortcuts, each at least 200 pixels wide.
     /// </summary>
     private static Panel BuildRecentOperatorsPanel() =>

@@ -89,9 +89,12 @@ public sealed class DesktopBillTests(PaymentsServerFixture server) : IClassFixtu
         await bill.ConfirmChargeCommand.ExecuteAsync(null);
         Assert.True(bill.IsSettled, bill.ErrorMessage);
 
+        Assert.False(bill.IsReopenAvailable);
         await bill.CloseBillCommand.ExecuteAsync(null);
         Assert.IsType<FloorViewModel>(shell.CurrentPage);
         Assert.Equal("CLOSED", bill.Bill.Status);
+        await bill.LoadAsync();
+        Assert.True(bill.IsReopenAvailable);
         bill.ReopenReason = "Faltou lançar a sobremesa";
         await bill.ReopenCommand.ExecuteAsync(null);
         Assert.Equal("Atendimento e conta reabertos.", bill.InfoMessage);

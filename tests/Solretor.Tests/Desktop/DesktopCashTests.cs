@@ -63,7 +63,10 @@ public class DesktopCashTests(ServerFixture server) : IClassFixture<ServerFixtur
             count.CountedText = MoneyInput.Format(count.ExpectedCents - (count.IsDrawer ? 100 : 0));
         Assert.Equal(-100, cash.CountedDifferenceCents);
         cash.CloseNotes = "Faltou um real";
+        cash.CouvertPayoutFromDrawer = true;
         await cash.CloseShiftCommand.ExecuteAsync(null);
+        // No drawer is left to pay from.
+        Assert.False(cash.PayoutFromDrawer || cash.CouvertPayoutFromDrawer);
         Assert.True(cash.HasClosedDivergence, cash.ErrorMessage);
         Assert.Equal(-100, cash.LastClosed!.TotalDifferenceCents);
         Assert.Contains(cash.LastClosed.Conference, l => l.Method == PaymentMethods.Pix && l.DifferenceCents == 0);

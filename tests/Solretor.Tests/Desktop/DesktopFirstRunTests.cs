@@ -1,3 +1,4 @@
+using Avalonia.Input;
 using Solretor.Contracts;
 using Solretor.Desktop.Services;
 using Solretor.Desktop.ViewModels;
@@ -91,7 +92,12 @@ public sealed class DesktopLoginTests(TillServerFixture server) : IClassFixture<
         await till.ConnectAsync(server);
         var login = Assert.IsType<LoginViewModel>(till.Window.CurrentScreen);
         login.Login = ServerFixture.OwnerLogin;
-        await Till.TypeAndSignInAsync(login, "12345");
+        // Keys that reach the screen work the keypad: digits type, Backspace removes, Enter signs in.
+        foreach (var key in (Key[])[Key.D1, Key.NumPad2, Key.D3, Key.D9, Key.Back]) Assert.True(login.HandleLoginKey(key));
+        Assert.False(login.HandleLoginKey(Key.A));
+        Assert.Equal("123", login.Password);
+        Assert.True(login.HandleLoginKey(Key.Enter));
+        await login.LoginCommand.ExecutionTask!;
         Assert.Same(login, till.Window.CurrentScreen);
         Assert.Equal("Login ou senha incorretos.", login.ErrorMessage);
 

@@ -159,6 +159,9 @@ public sealed class DesktopServiceTests(TillServerFixture server) : IClassFixtur
         await session.TransferTableCommand.ExecuteAsync(null);
         await session.CurrentTables.Single(t => t.TableId == tables[1].Id).DetachCommand!.ExecuteAsync(null);
         Assert.Equal(tables[2].Id, Assert.Single(session.CurrentTables).TableId);
+        // The last table stays, and the refusal stays on screen after the free tables reload.
+        await session.CurrentTables.Single().DetachCommand!.ExecuteAsync(null);
+        Assert.Equal("Atendimento no salão precisa manter ao menos uma mesa.", session.ErrorMessage);
 
         await session.PrintStatementCommand.ExecuteAsync(null);
         // Its total carries the unit's 10% service fee.
