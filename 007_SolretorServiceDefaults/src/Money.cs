@@ -51,24 +51,6 @@ public readonly record struct Money(long Cents) : IComparable<Money>
         return result;
     }
 
-    /// <summary>
-    /// Parts in proportion to the ratios, each rounded down; the cents left over go one each to
-    /// the first parts, so the parts always add back to the whole.
-    /// </summary>
-    public Money[] SplitByRatios(IReadOnlyList<decimal> ratios)
-    {
-        ArgumentOutOfRangeException.ThrowIfZero(ratios.Count);
-        var sum = ratios.Sum();
-        if (sum <= 0 || ratios.Any(r => r < 0))
-            throw new ArgumentException("ratios must be non-negative with a positive sum", nameof(ratios));
-        var whole = Cents;
-        var result = ratios.Select(r => (long)Math.Truncate(whole * r / sum)).ToArray();
-        var left = whole - result.Sum();
-        for (var i = 0; left != 0; i = (i + 1) % result.Length, left -= Math.Sign(left))
-            result[i] += Math.Sign(left);
-        return result.Select(OfCents).ToArray();
-    }
-
     public Money ClampAtZero() => Cents < 0 ? Zero : this;
 
     public bool IsZero => Cents == 0;

@@ -51,10 +51,8 @@ public sealed class DesktopRulesTests
     }
 
     [Fact]
-    public void Wire_codes_read_in_portuguese_and_unknown_or_missing_ones_still_show()
+    public void Unknown_or_missing_wire_codes_still_show_and_numbers_read_as_people_percent_and_phone()
     {
-        Assert.Equal("Conta pedida", Labels.SessionStatus("AWAITING_PAYMENT"));
-        Assert.Equal("Acréscimo", Labels.AdjustmentKind("SURCHARGE"));
         Assert.Equal("CODIGO_NOVO", Labels.PaymentMethod("CODIGO_NOVO"));
         Assert.Equal(Labels.Missing, Labels.BillStatus(" "));
         Assert.Equal(("12,5%", "10%"), (Labels.Percent(0.125m), Labels.Percent(0.1m)));

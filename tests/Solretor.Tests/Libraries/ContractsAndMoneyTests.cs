@@ -27,7 +27,5 @@ public class ContractsAndMoneyTests
         Assert.Equal(1, Money.OfCents(5).ApplyRate(0.1m).Cents);
         Assert.Equal([34, 33, 33], Money.OfCents(100).SplitEvenly(3));
         Assert.Equal("R$ 1.234,56", Money.OfCents(123456).Display());
-        Assert.Equal([34, 33, 33], Money.OfCents(100).SplitByRatios([1m, 1m, 1m]).Select(m => m.Cents));
-        Assert.Equal([-34, -33, -33], Money.OfCents(-100).SplitByRatios([1m, 1m, 1m]).Select(m => m.Cents));
     }
 }

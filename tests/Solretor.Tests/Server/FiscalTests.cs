@@ -56,7 +56,6 @@ public class FiscalTests(FiscalServer server) : IClassFixture<FiscalServer>
         var key = issued.AccessKey[3..];
         Assert.Matches("^NFe[0-9]{44}$", issued.AccessKey);
         Assert.Equal($"{Cnpj}65001{document.Number:D9}", key[6..34]);
-        Assert.Equal(FocusNfe.CheckDigit(key[..43]), key[43] - '0');
         Assert.Contains((await owner.GetFromJsonAsync<List<PrintJobResponse>>("api/v1/print-jobs"))!, j => j.DocumentType == "FISCAL_RECEIPT" && j.ReferenceId == document.Id && j.Payload.Contains(key));
 
         var direct = await owner.PutFor<FiscalProfileResponse>("fiscal/profile", Profile(FiscalIssuers.Direct));

@@ -207,7 +207,7 @@ internal sealed class LoopbackPrinter : IDisposable
 public class PrintAgentPinningTests(Desktop.SecureServerFixture server) : IClassFixture<Desktop.SecureServerFixture>
 {
     [Fact]
-    public async Task P1_an_agent_pairs_over_the_servers_own_authority_once_its_short_code_is_confirmed()
+    public async Task P1_P3_an_agent_pairs_over_the_servers_own_authority_once_its_short_code_is_confirmed_and_shows_the_pairing()
     {
         var owner = await server.SignInAsync();
         var tls = (await server.Client.GetFromJsonAsync<TlsInfoResponse>("api/v1/tls"))!;
@@ -223,5 +223,19 @@ public class PrintAgentPinningTests(Desktop.SecureServerFixture server) : IClass
         Assert.StartsWith($"https://127.0.0.1:{tls.HttpsPort}/", state.ServerUrl);
         Assert.NotNull(state.PinnedAuthority);
         Assert.Null(await AgentClient.Network().Source(state).NextAsync(CancellationToken.None));
+
+        var shown = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(shown);
+        try
+        {
+            Assert.Equal(0, await AgentProgram.RunAsync(["status", "--data", data]));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains($"({state.AgentId}) de {state.UnitName}", shown.ToString());
+        Assert.Contains($"Servidor: {state.ServerUrl} (certificado fixado)", shown.ToString());
     }
 }
