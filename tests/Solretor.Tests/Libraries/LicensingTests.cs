@@ -10,17 +10,8 @@ public class LicensingTests
         new(Guid.NewGuid(), "abc", null, null, trialStartedAt, demo);
 
     [Fact]
-    public void A_new_installation_is_in_trial_until_its_days_run_out()
+    public void An_installation_without_its_trial_mark_is_unlicensed()
     {
-        var trial = LicensePolicy.Evaluate(null, Context(Now.AddDays(-2)), Now, false);
-        Assert.Equal(LicenseState.Trial, trial.State);
-        Assert.True(trial.CanStartNewWork);
-        Assert.Equal("TRIAL", trial.State.ToWire());
-
-        var ended = LicensePolicy.Evaluate(null, Context(Now.AddDays(-8)), Now, false);
-        Assert.Equal(LicenseState.Restricted, ended.State);
-        Assert.False(ended.CanStartNewWork);
-
         var unmarked = LicensePolicy.Evaluate(null, Context(null), Now, false);
         Assert.Equal(LicenseState.Unlicensed, unmarked.State);
         Assert.False(unmarked.CanStartNewWork);

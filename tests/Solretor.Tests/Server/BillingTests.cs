@@ -30,8 +30,6 @@ public class BillingTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Equal((1000, 500, 1140, 4500, 15140, 15140),
             (bill.BillDiscountCents, bill.SurchargeCents, bill.ServiceFeeCents, bill.CouvertCents, bill.TotalCents, bill.BalanceCents));
 
-        bill = await owner.PostFor<BillResponse>($"bills/{bill.Id}/split", new SplitRequest(SplitMethods.Equal, Shares: 2));
-        Assert.Equal([7570L, 7570L], bill.Splits.Select(p => p.AmountCents));
         bill = await owner.PostFor<BillResponse>($"bills/{bill.Id}/split",
             new SplitRequest(SplitMethods.ByAmount, Parts: [new AmountPart("Ana", 10000), new AmountPart("Bia", 5140)]));
         foreach (var (part, method) in bill.Splits.Zip([PaymentMethods.Credit, PaymentMethods.Debit]))

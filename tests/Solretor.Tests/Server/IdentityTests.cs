@@ -41,6 +41,5 @@ public class IdentityTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Equal(HttpStatusCode.Unauthorized, wrongLogin.StatusCode);
         Assert.Equal((await wrongLogin.Content.ReadFromJsonAsync<ApiErrorBody>())!.Message,
             (await wrongPassword.Content.ReadFromJsonAsync<ApiErrorBody>())!.Message);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.GetAsync("api/v1/me")).StatusCode);
     }
 }

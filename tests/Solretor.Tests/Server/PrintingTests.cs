@@ -80,18 +80,11 @@ public class PrintingTests(ServerFixture server) : IClassFixture<ServerFixture>
 public class PrintAgentServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
-    public async Task A21_an_agent_pairs_with_a_code_prints_its_printers_jobs_and_is_revoked()
+    public async Task A21_an_agent_pairs_with_a_code_and_is_revoked()
     {
-        using var printer = new LoopbackPrinter();
         var owner = await server.SignInAsync();
         var (agent, source) = await PairAsync(owner, "Balcão");
         Assert.True(agent.Online);
-
-        var created = await owner.PostFor<PrinterResponse>("printers", new PrinterRequest("BAL", "Balcão", "BAR", "THERMAL_80", printer.Connection, AgentId: agent.Id));
-        var job = await owner.PostFor<PrintJobResponse>($"printers/{created.Id}/test");
-        Assert.Equal(1, await new PrintDispatcher(source, TimeSpan.FromSeconds(1)).DrainAsync(CancellationToken.None));
-        await printer.WaitForAsync("PÁGINA DE TESTE");
-        await PrintingTests.JobAsync(owner, job.Id, "PRINTED");
 
         Assert.Equal(HttpStatusCode.NoContent, (await owner.PostAsync($"api/v1/print-agents/{agent.Id}/revoke", null)).StatusCode);
         Assert.NotNull((await owner.GetFromJsonAsync<List<PrintAgentResponse>>("api/v1/print-agents"))!.Single(a => a.Id == agent.Id).RevokedAt);

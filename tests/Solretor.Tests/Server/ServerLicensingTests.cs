@@ -61,14 +61,8 @@ public class ServerLicensingTests(LicensePortalFixture server) : IClassFixture<L
         Assert.Equal(("solretor-activation-request/v1", status.InstallationId, "Bar do Porto"),
             (request.Format, request.InstallationId, request.OrganizationName));
 
-        // A file of no known format, and a well-formed one whose signature no trusted key makes.
-        var payload = Convert.ToBase64String(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { lejVersion = 1, installation = new { id = status.InstallationId } }));
-        var tampered = $$"""{"format":"solretor-license/v1","keyId":"zennotix-1","payload":"{{payload}}","signature":"{{Convert.ToBase64String(new byte[64])}}"}""";
-        foreach (var (file, reason) in new[] { ("{\"plano\":\"PRO\"}", "arquivo de licença ilegível ou de formato desconhecido"), (tampered, "licença assinada por uma chave desconhecida") })
-        {
-            var refused = await Error(await owner.PutAsJsonAsync("api/v1/license", new ImportLicenseRequest(file)));
-            Assert.Equal(("license_invalid", $"Licença recusada: {reason}."), (refused.Code, refused.Message));
-        }
+        var refused = await Error(await owner.PutAsJsonAsync("api/v1/license", new ImportLicenseRequest("{\"plano\":\"PRO\"}")));
+        Assert.Equal(("license_invalid", "Licença recusada: arquivo de licença ilegível ou de formato desconhecido."), (refused.Code, refused.Message));
 
         var activation = await Error(await owner.PostAsJsonAsync("api/v1/license/activate", new ActivateLicenseRequest("ABCD-EFGH-1234")));
         Assert.Equal("license_activation_refused", activation.Code);

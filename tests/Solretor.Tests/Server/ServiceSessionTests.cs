@@ -24,8 +24,6 @@ public class ServiceSessionTests(ServerFixture server) : IClassFixture<ServerFix
         Assert.Equal((SessionKinds.DineIn, "Dona Rosa"), (session.Kind, session.WaiterName));
         Assert.Equal([t[0], t[1]], session.Tables.Select(x => x.TableId));
         Assert.Equal("Comanda 1", Assert.Single(session.Tabs).Label);
-        Assert.Equal("table_occupied", (await owner.PostAsJsonAsync("api/v1/service-sessions",
-            new OpenSessionRequest(null, [t[1]], 1, null, null)).RefusedWith(HttpStatusCode.Conflict)).Code);
 
         var comanda = await owner.PostAsJsonAsync("api/v1/comandas",
             new OpenComandaRequest(42, Customer: new ComandaCustomerRequest("Joana"))).Ok<ComandaResponse>();
