@@ -1528,7 +1528,6 @@ ALTER TABLE floor_level ALTER COLUMN active SET DEFAULT true;
 ALTER TABLE floor_level ALTER COLUMN created_at SET DEFAULT now();
 ALTER TABLE floor_level ALTER COLUMN updated_at SET DEFAULT now();
 ALTER TABLE floor_level ALTER COLUMN version SET DEFAULT 0;
-ALTER TABLE outbox_event ALTER COLUMN attempts SET DEFAULT 0;
 
 -- Unique indexes the code relies on.
 -- ON CONFLICT DO NOTHING of the built-in payment forms: one system form per method and unit.

@@ -12,14 +12,11 @@ public sealed class WireValuesAttribute : ValidationAttribute
 {
     public WireValuesAttribute(Type valuesType)
     {
-        ValuesType = valuesType;
         Values = valuesType.GetFields(BindingFlags.Public | BindingFlags.Static)
             .Where(f => f.IsLiteral && f.FieldType == typeof(string))
             .Select(f => (string)f.GetRawConstantValue()!)
             .ToArray();
     }
-
-    public Type ValuesType { get; }
 
     public IReadOnlyList<string> Values { get; }
 

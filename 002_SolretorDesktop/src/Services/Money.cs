@@ -36,8 +36,6 @@ public static class Money
 /// </summary>
 public static class MoneyInput
 {
-    private static readonly CultureInfo Br = CultureInfo.GetCultureInfo("pt-BR");
-
     /// <summary>The largest amount accepted: R$ 10 milhões, far beyond any bill.</summary>
     private const long MaxCents = 1_000_000_000;
 

@@ -40,11 +40,11 @@ public partial class CashView : UserControl
                 TextWrapping = TextWrapping.Wrap
             };
             Grid.SetColumn(description, 0);
-            description.Bind(TextBlock.TextProperty, new Binding(nameof(ConferenceRowViewModel.MethodText)));
+            description.Bind(TextBlock.TextProperty, new Binding("Description"));
             grid.Children.Add(description);
 
             var amount = CreateNumberCell(1);
-            amount.Bind(TextBlock.TextProperty, new Binding(nameof(ConferenceRowViewModel.ExpectedText)));
+            amount.Bind(TextBlock.TextProperty, new Binding("Amount"));
             grid.Children.Add(amount);
 
             var firstPlaceholder = CreateNumberCell(2);

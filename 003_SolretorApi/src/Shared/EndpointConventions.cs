@@ -18,7 +18,6 @@ public static class EndpointConventions
     {
         builder.Add(endpoint =>
         {
-            endpoint.Metadata.Add(new PermissionRequirement(permission));
             endpoint.FilterFactories.Insert(0, (_, next) => context =>
             {
                 context.HttpContext.RequestServices.GetRequiredService<TenantContext>().RequirePermission(permission);
@@ -28,6 +27,3 @@ public static class EndpointConventions
         return builder;
     }
 }
-
-/// <summary>The permission an endpoint requires, as endpoint metadata for diagnostics and documentation.</summary>
-public sealed record PermissionRequirement(string Permission);

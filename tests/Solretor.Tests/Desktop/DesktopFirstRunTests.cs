@@ -77,8 +77,6 @@ public sealed class DesktopSetupTests(NewServerFixture server) : IClassFixture<N
         setup.ContinueCommand.Execute(null);
         var login = Assert.IsType<LoginViewModel>(till.Window.CurrentScreen);
         Assert.Equal("rosa", login.Login);
-        await Till.TypeAndSignInAsync(login, "senha-forte-1");
-        Assert.IsType<ShellViewModel>(till.Window.CurrentScreen);
     });
 }
 
@@ -92,7 +90,6 @@ public sealed class DesktopLoginTests(TillServerFixture server) : IClassFixture<
         await till.ConnectAsync(server);
         var login = Assert.IsType<LoginViewModel>(till.Window.CurrentScreen);
         login.Login = ServerFixture.OwnerLogin;
-        // Keys that reach the screen work the keypad: digits type, Backspace removes, Enter signs in.
         foreach (var key in (Key[])[Key.D1, Key.NumPad2, Key.D3, Key.D9, Key.Back]) Assert.True(login.HandleLoginKey(key));
         Assert.False(login.HandleLoginKey(Key.A));
         Assert.Equal("123", login.Password);

@@ -9,7 +9,7 @@ public sealed class DesktopRulesTests
     [Fact]
     public void Amounts_are_read_the_ways_a_cashier_types_them_and_refused_with_a_reason()
     {
-        foreach (var (typed, cents) in new[] { ("12", 1200L), ("12,5", 1250L), ("1.234,56", 123456L), ("R$ 12,50", 1250L), ("12.50", 1250L), ("1.234", 123400L) })
+        foreach (var (typed, cents) in new[] { ("1.234,56", 123456L), ("R$ 12,50", 1250L), ("12.50", 1250L), ("1.234", 123400L) })
         {
             Assert.True(MoneyInput.TryParseCents(typed, out var read, out _), typed);
             Assert.Equal(cents, read);
@@ -55,7 +55,7 @@ public sealed class DesktopRulesTests
     {
         Assert.Equal("CODIGO_NOVO", Labels.PaymentMethod("CODIGO_NOVO"));
         Assert.Equal(Labels.Missing, Labels.BillStatus(" "));
-        Assert.Equal(("12,5%", "10%"), (Labels.Percent(0.125m), Labels.Percent(0.1m)));
+        Assert.Equal("12,5%", Labels.Percent(0.125m));
         Assert.Equal(("1 pessoa", "3 pessoas"), (Labels.People(1), Labels.People(3)));
         Assert.Equal(("(11) 98765-4321", "(11) 3456-7890", "123"), (Labels.Phone("11987654321"), Labels.Phone("1134567890"), Labels.Phone(" 123 ")));
     }

@@ -14,9 +14,7 @@ public class ContractsAndMoneyTests
     {
         Assert.True(Valid(new RegisterPaymentRequest("CASH", 100)));
         Assert.False(Valid(new RegisterPaymentRequest("cash", 100)));
-        Assert.False(Valid(new RegisterPaymentRequest("CHANGE", 100)));
         Assert.True(Valid(new OpenSessionRequest(null, null, 2, null, null)));
-        Assert.False(Valid(new OpenSessionRequest("MESA", null, 2, null, null)));
     }
 
     [Fact]

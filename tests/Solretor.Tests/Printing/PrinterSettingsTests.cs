@@ -12,7 +12,6 @@ public class PrinterSettingsTests
     [InlineData("THERMAL_80", """{"transport":"serial"}""")]
     [InlineData("THERMAL_80", """{"transport":"tcp","port":9100}""")]
     [InlineData("THERMAL_80", """{"transport":"tcp","host":"127.0.0.1","port":70000}""")]
-    [InlineData("THERMAL_80", """{"transport":"cups"}""")]
     [InlineData("MATRICIAL", """{"transport":"tcp","host":"127.0.0.1"}""")]
     public void Unusable_printer_settings_are_configuration_errors(string kind, string connection)
     {

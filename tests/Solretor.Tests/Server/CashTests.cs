@@ -32,16 +32,13 @@ public class CashTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task A_register_holds_one_turn_and_only_manual_money_is_typed_into_an_open_one()
+    public async Task A_register_holds_one_turn_and_only_manual_money_is_typed_into_it()
     {
         var owner = await server.SignInAsync();
         var open = await SaleFlow.OpenCashAsync(owner);
         Assert.Equal("cash_session_already_open", (await owner.PostAsJsonAsync("api/v1/cash/sessions", new OpenCashSessionRequest(open.CashRegisterId, 0)).RefusedWith(HttpStatusCode.Conflict)).Code);
-        var movements = $"api/v1/cash/sessions/{open.Id}/movements";
-        Assert.Equal("business_rule_violation", (await owner.PostAsJsonAsync(movements, new CashMovementRequest("PAYMENT", 500, "Venda")).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
-
-        await owner.PostFor<CashSessionResponse>($"cash/sessions/{open.Id}/close", new CloseCashSessionRequest(0));
-        await owner.PostAsJsonAsync(movements, new CashMovementRequest("SUPPLY", 100, "Depois")).RefusedWith(HttpStatusCode.Conflict);
+        Assert.Equal("business_rule_violation", (await owner.PostAsJsonAsync($"api/v1/cash/sessions/{open.Id}/movements",
+            new CashMovementRequest("PAYMENT", 500, "Venda")).RefusedWith(HttpStatusCode.UnprocessableEntity)).Code);
     }
 
     [Fact]

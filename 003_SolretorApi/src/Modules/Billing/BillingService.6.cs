@@ -45,7 +45,7 @@ public sealed partial class BillingService
         Money grandTotal = subtotal.Plus(tip);
 
         return new ConsumptionStatementResponse(
-            sessionId, orderNumbers, session.OpenedAt,
+            sessionId, orderNumbers, session.StartedAt,
             items.Select(i => new BillOrderItem(i.Id, i.TabId, i.ProductName, i.Quantity)).ToList(),
             BillingEngine.Lines(items),
             subtotal.Cents, tip.Cents, grandTotal.Cents);
