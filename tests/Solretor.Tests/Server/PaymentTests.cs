@@ -5,13 +5,16 @@ using static Solretor.Tests.Server.DiningCalls;
 
 namespace Solretor.Tests.Server;
 
-/// <summary>The server with the code's own card terminal and Pix bank simulators, polled every second.</summary>
+/// <summary>
+/// The server with the code's own card terminal and Pix bank simulators, polled every second; they approve
+/// after ten seconds, so a busy machine still cancels or confirms a charge while it waits.
+/// </summary>
 public sealed class PaymentSimulatorsFixture : ServerFixture
 {
     protected override IEnumerable<string> Settings =>
     [
         "Solretor:Payments:Terminal=simulator", "Solretor:Payments:Bank=simulator",
-        "Solretor:Payments:PollSeconds=1", "Solretor:Payments:Simulator:ApproveAfterSeconds=2",
+        "Solretor:Payments:PollSeconds=1", "Solretor:Payments:Simulator:ApproveAfterSeconds=10",
     ];
 }
 
@@ -30,7 +33,7 @@ public class PaymentTests(PaymentSimulatorsFixture server) : IClassFixture<Payme
     /// </summary>
     private static async Task<BillResponse> SettledAsync(HttpClient owner, Guid billId, Guid chargeId)
     {
-        for (var waited = 0; waited < 20000; waited += 250)
+        for (var waited = 0; waited < 40000; waited += 250)
         {
             var bill = (await owner.GetFromJsonAsync<BillResponse>($"api/v1/bills/{billId}"))!;
             if (bill.Charges!.Single(c => c.Id == chargeId).Status != ChargeStatuses.Pending) break;
