@@ -110,6 +110,12 @@ public sealed class DesktopUpdater
                 $"A versão oferecida é para {manifest.Rid}; este caixa roda em {_rid}.");
         }
 
+        if (ReleaseVersions.Compare(manifest.Version, _currentVersion) <= 0)
+        {
+            throw new ReleaseVerificationException(
+                $"A versão assinada {manifest.Version} não é mais nova que {_currentVersion}.");
+        }
+
         var downloaded = _executable + DownloadSuffix;
         try
         {
