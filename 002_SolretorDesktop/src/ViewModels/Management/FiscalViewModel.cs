@@ -351,8 +351,8 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
 
             // Consultar a identificação de novo faz as mensagens do que ainda falta virem
             // do servidor, uma fonte só.
-            var profile = await _api.GetFiscalProfileAsync().ConfigureAwait(true);
-            Apply(profile);
+            await RunAsync(async () => { Apply(await _api.GetFiscalProfileAsync()); }, reportError: true)
+                .ConfigureAwait(true);
 
             InfoMessage = $"Certificado do CNPJ {saved.SubjectCnpj} guardado, válido até {saved.NotAfter.UtcDateTime:dd/MM/yyyy}.";
         }
@@ -377,8 +377,8 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
         // unidade parou de emitir. Consultar de novo deixa a mensagem nascer no servidor.
         Certificate = null;
 
-        var profile = await _api.GetFiscalProfileAsync().ConfigureAwait(true);
-        Apply(profile);
+        await RunAsync(async () => { Apply(await _api.GetFiscalProfileAsync()); }, reportError: true)
+            .ConfigureAwait(true);
 
         InfoMessage = "Certificado removido deste servidor.";
     }
@@ -421,8 +421,8 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
 
             // The list is reloaded even when the document stays pending, so the row shows the
             // status and reply the server now holds.
-            var documents = await _api.GetFiscalDocumentsAsync().ConfigureAwait(true);
-            FillDocuments(documents);
+            await RunAsync(async () => { FillDocuments(await _api.GetFiscalDocumentsAsync()); }, clearMessages: false)
+                .ConfigureAwait(true);
         }
     }
 
