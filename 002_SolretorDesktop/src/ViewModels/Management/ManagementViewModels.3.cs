@@ -59,7 +59,11 @@ public sealed class UnitOperationViewModel : ObservableObject
             }
             // Parsed with pt-BR, so a comma is the decimal separator: "12,5" becomes 12.5. Blank
             // or whitespace text becomes 0.
-            var tax = decimal.Parse(string.IsNullOrWhiteSpace(ServiceFeePercentText) ? "0" : ServiceFeePercentText, CultureInfo.GetCultureInfo("pt-BR"));
+            if (!decimal.TryParse(string.IsNullOrWhiteSpace(ServiceFeePercentText) ? "0" : ServiceFeePercentText, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out var tax))
+            {
+                Notice = "Informe a taxa de serviço em número.";
+                return;
+            }
             // The draft takes SLA, table values, service fee flag, fee percent and kitchen
             // minutes. RequiresCouvert is not part of it.
             await backend.SaveManagementUnitOperationAsync(new ManagementUnitOperationDraft(Id, EstablishmentId, slaInput, ShowTableValues, ChargeServiceFee, tax, KitchenNotice.Minutes), CancellationToken.None);
