@@ -256,6 +256,7 @@ public sealed partial class SessionViewModel
                 // GUID string is skipped rather than failing the parse.
                 foreach (var property in document.RootElement.EnumerateObject())
                     if (property.NameEquals("serviceSessionId")
+                        && property.Value.ValueKind == System.Text.Json.JsonValueKind.String
                         && property.Value.TryGetGuid(out var guid)) return guid;
             }
         }
