@@ -55,7 +55,7 @@ public sealed class EmbeddedPostgres
         {
             Directory.CreateDirectory(Path.GetDirectoryName(logFile)!);
             Run("pg_ctl", ["start", "-D", clusterDirectory, "-l", logFile, "-w", "-t", "120",
-                "-o", $"-p {options.Port} -c listen_addresses=127.0.0.1"]);
+                "-o", $"-p {options.Port} -c listen_addresses=127.0.0.1"], TimeSpan.FromSeconds(120) + CommandTimeout);
             StartedHere = true;
             log($"PostgreSQL embutido iniciado em 127.0.0.1:{options.Port}");
         }
@@ -141,7 +141,10 @@ public sealed class EmbeddedPostgres
     }
     private string Tool(string name) => Path.Combine(binDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
 
-    private int Run(string tool, IReadOnlyList<string> arguments, bool allowFailure = false)
+    private int Run(string tool, IReadOnlyList<string> arguments, bool allowFailure = false) =>
+        Run(tool, arguments, CommandTimeout, allowFailure);
+
+    private int Run(string tool, IReadOnlyList<string> arguments, TimeSpan timeout, bool allowFailure = false)
     {
         var start = new ProcessStartInfo(Tool(tool))
         {
@@ -157,12 +160,12 @@ public sealed class EmbeddedPostgres
         // block its own exit.
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
-        // A tool still running after 90 s is killed with its whole process tree, and the call
-        // throws whether or not allowFailure is set.
-        if (!process.WaitForExit(CommandTimeout))
+        // A tool still running after its time limit (90 s unless the caller gives another) is killed
+        // with its whole process tree, and the call throws whether or not allowFailure is set.
+        if (!process.WaitForExit(timeout))
         {
             process.Kill(entireProcessTree: true);
-            throw new InvalidOperationException($"{tool} não terminou em {CommandTimeout.TotalSeconds:0} s.");
+            throw new InvalidOperationException($"{tool} não terminou em {timeout.TotalSeconds:0} s.");
         }
 
         // With allowFailure the exit code is returned to the caller, as pg_ctl status needs.
