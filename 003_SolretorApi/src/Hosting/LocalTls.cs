@@ -197,7 +197,8 @@ public sealed class LocalTls : IDisposable
             .Select(a => a.ToString());
 
         // Only what the authority constrains may be issued under it.
-        return wanted.Where(Permits)
+        return wanted.Where(h => Permits(h) && (!IPAddress.TryParse(h, out var a) ||
+                PermittedNetworks.Any(n => InNetwork(a, n.Network, n.Prefix))))
             .Distinct(StringComparer.Ordinal)
             .Concat(ips.Append("127.0.0.1").Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal))
             .ToList();
