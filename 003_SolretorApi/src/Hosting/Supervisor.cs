@@ -92,6 +92,7 @@ public sealed class Supervisor(SupervisorSettings settings, ILogger log)
                 failures++;
                 // A child that never becomes ready is restarted: the first start of a freshly built
                 // binary on a machine the developer does not control is still an ordinary start.
+                await child.StopAsync(settings.StopTimeout);
                 await BackoffAsync(failures, ct);
                 continue;
             }
