@@ -45,14 +45,13 @@ public sealed partial class BillingService(
                         && e.PaymentId != null)
             .ToDictionaryAsync(e => e.PaymentId!.Value, ct);
 
-        // The name lookup covers the accrual owners plus the waiter. An id with no entry in the
-        // result simply produces a null name rather than an error.
+        // The name lookup covers the accrual owners, the waiter and the split parts' payers. An id
+        // with no entry in the result simply produces a null name rather than an error.
         var ids = accruals.Values.Select(e => e.UserId);
         // The waiter id is appended only when it is known, so the name lookup never receives a
         // null id.
         if (waiterId is { } waiterUserId)
             ids = ids.Append(waiterUserId);
-        var names = await staff.NamesAsync(ids, ct);
 
         // Ascending order fixes the positions that split-part lines report through linePosition.
         var lines = await OrderedLinesAsync(bill.Id, descending: false, ct);
@@ -79,6 +78,8 @@ public sealed partial class BillingService(
             .Where(p => p.BillId == bill.Id)
             .OrderBy(p => p.CreatedAt).ThenBy(p => p.Id)
             .ToListAsync(ct);
+        ids = ids.Concat(parts.Select(p => p.Payer.Id));
+        var names = await staff.NamesAsync(ids, ct);
         // Materialised to a list so that Contains can be translated into a single SQL membership
         // test, and not evaluated per row.
         var partIds = parts.Select(p => p.Id).ToList();
@@ -176,7 +177,9 @@ public sealed partial class BillingService(
                         l.CouvertPeople,
                         l.VatUnitCents)).ToList(),
                 new AccrualResponse(
-                    accruals.TryGetValue(p.Id, out var accrual) ? accrual.AmountCents : 0,
+                    accruals.TryGetValue(
+                        paidByPart.TryGetValue(p.Id, out var paid) ? paid.PaymentId : default,
+                        out var accrual) ? accrual.AmountCents : 0,
                     accrual is not null && names.TryGetValue(accrual.UserId, out var waiter)
                         ? new ActorResponse(accrual.UserId, waiter)
                         : null),
