@@ -85,6 +85,11 @@ public class PeopleAndUnitTests(ServerFixture server) : IClassFixture<ServerFixt
         var beach = await owner.PostAsJsonAsync("api/v1/units", new UnitRequest("praia", "Unidade Praia")).Ok<UnitResponse>();
         Assert.Equal(("America/Sao_Paulo", "BRL", 0.1m), (beach.Timezone, beach.Currency, beach.ServiceFeeRate));
         Assert.Equal(["Matriz", "Unidade Praia"], (await owner.GetFromJsonAsync<List<UnitResponse>>("api/v1/units"))!.Select(u => u.Name));
+        // The owner edits, from here, a person who works only at the other unit.
+        var rui = await owner.PostAsJsonAsync("api/v1/users", new GrantRequest(null, "Rui", RoleCodes.Waiter,
+            RestaurantUnitId: beach.Id, Login: "rui", Password: "senha-do-rui")).Ok<MembershipResponse>();
+        var edited = await owner.PutAsJsonAsync($"api/v1/people/{rui.UserId}", new PersonUpdateRequest("Rui da Praia")).Ok<PersonResponse>();
+        Assert.Equal(("Rui da Praia", "NONE"), (edited.DisplayName, edited.Access));
 
         var saved = await owner.PutAsJsonAsync("api/v1/units/current/operation",
             new OperationSettingsRequest(20, false, KitchenNotices.Both, 0.125m)).Ok<OperationSettingsResponse>();

@@ -111,7 +111,7 @@ public sealed class PeopleAdmin(
         audit.Record("UPDATE", "Person", person.Id, null, before,
             new { person.DisplayName, Phone = Sensitive.Mask(person.Phone) });
         await db.SaveChangesAsync(token);
-        return (await PeopleAsync(person.Id, token)).Single();
+        return await PersonAsync(person.Id, token);
     }, ct);
 
     /// <summary>Concede acesso à unidade em trabalho: substitui a pertença ativa da unidade.</summary>
@@ -201,8 +201,31 @@ public sealed class PeopleAdmin(
         }
 
         await db.SaveChangesAsync(token);
-        return (await PeopleAsync(userId, token)).Single();
+        return await PersonAsync(userId, token);
     }, ct);
+
+    /// <summary>
+    /// The person as the listing shows them; one the owner changed whose memberships are all in
+    /// other units has no access to this unit.
+    /// </summary>
+    private async Task<PersonResponse> PersonAsync(Guid userId, CancellationToken ct)
+    {
+        var shown = await PeopleAsync(userId, ct);
+        if (shown.Count > 0)
+        {
+            return shown.Single();
+        }
+
+        var organizationId = tenant.OrganizationId;
+        var person = await db.AppUsers.AsNoTracking().SingleAsync(u => u.Id == userId, ct);
+        var credential = await db.StaffCredentials.AsNoTracking()
+            .SingleOrDefaultAsync(c => c.OrganizationId == organizationId && c.UserId == userId, ct);
+        var latest = await db.Memberships.AsNoTracking()
+            .Where(m => m.UserId == userId && m.OrganizationId == organizationId)
+            .OrderByDescending(m => m.CreatedAt).FirstAsync(ct);
+        return new PersonResponse(person.Id, person.DisplayName, credential?.Login, person.Phone, latest.RoleCode,
+            "NONE", null, credential?.LastLoginAt, false);
+    }
 
     private async Task<IReadOnlyList<PersonResponse>> PeopleAsync(Guid? onlyUserId, CancellationToken ct)
     {
