@@ -22,8 +22,15 @@ public sealed class PublicMenuWorker(IServiceScopeFactory scopes, Npgsql.NpgsqlD
                     // Each unit gets its own scope so scoped services such as a DbContext are not
                     // shared between units.
                     await using var scope = scopes.CreateAsyncScope();
-                    // A failure here skips the remaining units until the next tick.
-                    await scope.ServiceProvider.GetRequiredService<PublicMenuService>().PublishAsync(unitId, stoppingToken);
+                    // A failure here is logged and the remaining units are still published.
+                    try
+                    {
+                        await scope.ServiceProvider.GetRequiredService<PublicMenuService>().PublishAsync(unitId, stoppingToken);
+                    }
+                    catch (Exception unitFailure) when (unitFailure is not OperationCanceledException)
+                    {
+                        log.LogWarning(unitFailure, "Public menu publication failed for unit {UnitId}; will try again", unitId);
+                    }
                 }
             }
             // Graceful shutdown stops the timer wait; must not be logged as failure.
