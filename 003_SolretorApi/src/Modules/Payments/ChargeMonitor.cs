@@ -33,6 +33,11 @@ public sealed class ChargeMonitor(
     /// </summary>
     private static readonly IReadOnlySet<string> Nothing = new HashSet<string>();
 
+    /// <summary>
+    ///     Number of pending charges to skip on the next sweep, so later sweeps move on past charges that stay pending.
+    /// </summary>
+    private int skip;
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // A standalone (no card terminal and no PIX bank) or a dev one (mock only) exits.
@@ -77,14 +82,16 @@ public sealed class ChargeMonitor(
         using (IServiceScope discovery = scopes.CreateScope())
         {
             MesaDbContext db = discovery.ServiceProvider.GetRequiredService<MesaDbContext>();
-            // Ordering by creation time with Take means the oldest 50 pending charges are polled
-            // first. Charges that stay pending keep their place at the head of later sweeps.
+            // Ordering by creation time with Skip and Take walks the pending charges oldest first,
+            // one batch per sweep, and starts again from the oldest after a short batch.
             waiting = await db.PaymentCharges.AsNoTracking()
                 .Where(c => c.Status == ChargeStatus.Pending && c.Provider != ChargeProvider.PixQr)
                 .OrderBy(c => c.CreatedAt)
+                .Skip(skip)
                 .Take(Batch)
                 .Select(c => new Waiting(c.Id, c.OrganizationId, c.RestaurantUnitId, c.CreatedByUserId))
                 .ToListAsync(ct);
+            skip = waiting.Count < Batch ? 0 : skip + Batch;
         }
 
         // Step 2: poll each one in its own scope, under the charge's tenant.
