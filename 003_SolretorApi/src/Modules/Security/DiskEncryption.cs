@@ -127,10 +127,11 @@ public static class DiskEncryption
             UseShellExecute = false, CreateNoWindow = true,
         };
         using var p = Process.Start(psi) ?? throw new InvalidOperationException($"{file} did not start");
-        output = p.StandardOutput.ReadToEnd();
+        var reading = p.StandardOutput.ReadToEndAsync();
         // After 15 seconds the process is killed and -1 is returned, which callers treat as
         // failure.
-        if (!p.WaitForExit(TimeSpan.FromSeconds(15))) { p.Kill(); return -1; }
+        if (!p.WaitForExit(TimeSpan.FromSeconds(15))) { p.Kill(); output = string.Empty; return -1; }
+        output = reading.Result;
         return p.ExitCode;
     }
 }
