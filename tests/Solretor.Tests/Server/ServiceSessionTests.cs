@@ -77,6 +77,11 @@ public class ServiceSessionTests(ServerFixture server) : IClassFixture<ServerFix
         // The refused transfer left the source table where it was.
         Assert.Equal([t[0]], (await owner.GetFromJsonAsync<SessionResponse>($"api/v1/service-sessions/{first.Id}"))!.Tables.Select(x => x.TableId));
         Assert.Equal(second.Id, (await owner.GetFromJsonAsync<List<TableMapEntry>>("api/v1/tables/map"))!.Single(x => x.Id == t[1]).ServiceSessionId);
+        // A move onto a table the session already holds is refused as well, and both tables stay.
+        await owner.PostAsJsonAsync($"api/v1/service-sessions/{first.Id}/tables", new AttachTableRequest(t[2])).Ok<SessionResponse>();
+        Assert.Equal("table_occupied", (await owner.PostAsJsonAsync($"api/v1/service-sessions/{first.Id}/transfer",
+            new TransferTableRequest(t[0], t[2])).RefusedWith(HttpStatusCode.Conflict)).Code);
+        Assert.Equal([t[0], t[2]], (await owner.GetFromJsonAsync<SessionResponse>($"api/v1/service-sessions/{first.Id}"))!.Tables.Select(x => x.TableId));
 
         Assert.Equal("table_not_cleaning", (await owner.PostAsync($"api/v1/tables/{t[2]}/release", null).RefusedWith(HttpStatusCode.Conflict)).Code);
     }

@@ -289,14 +289,17 @@ public sealed class ServiceSessionService
                         && l.ReleasedAt == null, token)
                     ?? throw new NotFoundException("A mesa de origem não está neste atendimento.");
 
+                if (await db.ServiceSessionTables.AnyAsync(l => l.ServiceSessionId == session.Id
+                        && l.RestaurantTableId == to && l.ReleasedAt == null, token))
+                    throw new ConflictException("table_occupied", "A mesa de destino já está neste atendimento.");
+
                 // The old link and the new one share one timestamp, so the table history has no
                 // gap between release and join.
                 var now = clock.GetUtcNow();
                 link.ReleasedAt = now;
-                // The source link is released and saved before the target is attached. This is
-                // needed when the target is refused as occupied by this very session: with the
-                // release saved first, transferring between two tables of the same session is
-                // still refused and does not silently merge. A refusal throws, and the unit of
+                // The source link is released and saved before the target is attached. A target
+                // already held by this very session is refused above, so transferring between two
+                // tables of the same session does not silently merge. A refusal throws, and the unit of
                 // work is expected to roll the release back.
                 await db.SaveChangesAsync(token);
 
