@@ -7,7 +7,7 @@ namespace Solretor.Contracts;
 /// </summary>
 public sealed record RecipeItemRequest(
     [property: Required] Guid? IngredientId,
-    [property: Range(typeof(decimal), "0.001", "1000000")] decimal Quantity);
+    [property: Range(typeof(decimal), "0.001", "1000000", ParseLimitsInInvariantCulture = true)] decimal Quantity);
 
 /// <summary>
 /// Allows at most 50 items; an empty list still passes.
