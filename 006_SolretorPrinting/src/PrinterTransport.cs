@@ -124,6 +124,12 @@ public static class PrinterTransport
         {
             throw new PrinterUnavailableException("O CUPS (comando lp) não está instalado neste computador.", exception);
         }
+        catch (IOException exception)
+        {
+            throw new PrinterUnavailableException(
+                $"O lp encerrou antes de receber todo o trabalho da fila {printer.Queue} ({exception.Message}).",
+                exception);
+        }
     }
 
     private static string Reason(Exception exception)
