@@ -108,9 +108,9 @@ public sealed class ApiExceptionHandler : IExceptionHandler
             }
         }
 
-        // Database reachable but failing (connection dropped, timeout) is NOT a bug: it gets
-        // its own 503 so the logs distinguish outage from error.
-        if (exception is NpgsqlException or TimeoutException)
+        // Database reachable but failing (connection dropped, timeout, a transient server state)
+        // is NOT a bug: it gets its own 503 so the logs distinguish outage from error.
+        if (pg is not { IsTransient: false } && IsOutage(exception))
         {
             _log.LogError(exception, "Database unavailable");
             return Error(correlationId, "database_unavailable", "Banco de dados indisponível no servidor. Tente novamente em instantes.", 503);
@@ -138,5 +138,15 @@ public sealed class ApiExceptionHandler : IExceptionHandler
         for (var current = exception; current is not null; current = current.InnerException)
             if (current is PostgresException pg) return pg;
         return null;
+    }
+
+    /// <summary>
+    /// Navigates the exception chain looking for a client-side Npgsql failure or a timeout.
+    /// </summary>
+    private static bool IsOutage(Exception? exception)
+    {
+        for (var current = exception; current is not null; current = current.InnerException)
+            if (current is NpgsqlException or TimeoutException) return true;
+        return false;
     }
 }
