@@ -8,7 +8,7 @@ namespace Solretor.Contracts;
 /// </summary>
 public sealed record StockEntryRequest(
     [property: Required] Guid? IngredientId,
-    [property: Range(typeof(decimal), "0.001", "1000000")] decimal Quantity,
+    [property: Range(typeof(decimal), "0.001", "1000000", ParseLimitsInInvariantCulture = true)] decimal Quantity,
     [property: Range(0, long.MaxValue)] long? CostCents = null,
     [property: MaxLength(400)] string? Reason = null);
 
@@ -17,7 +17,7 @@ public sealed record StockEntryRequest(
 /// </summary>
 public sealed record StockLossRequest(
     [property: Required] Guid? IngredientId,
-    [property: Range(typeof(decimal), "0.001", "1000000")] decimal Quantity,
+    [property: Range(typeof(decimal), "0.001", "1000000", ParseLimitsInInvariantCulture = true)] decimal Quantity,
     [property: Required, MaxLength(400)] string Reason);
 
 /// <summary>
