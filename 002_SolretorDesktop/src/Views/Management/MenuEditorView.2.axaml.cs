@@ -373,7 +373,7 @@ namespace Solretor.Desktop.Views.Management
             BindPath(variationList, ItemsControl.ItemsSourceProperty, "Variations");
             // Each item gets a fresh control tree. Bindings inside it resolve against that item's
             // VariationInputViewModel.
-            variationList.ItemTemplate = new FuncDataTemplate<VariationInputViewModel>((_, _) => (Control)XamlClosure_14.Build_5(null));
+            variationList.ItemTemplate = new FuncDataTemplate<VariationInputViewModel>((_, _) => (Control)ItemTemplates.BuildVariationRow(null));
             extrasStack.Children.Add(variationList);
 
             var modifierGroupsHead = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };

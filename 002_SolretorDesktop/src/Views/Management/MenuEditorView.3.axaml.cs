@@ -12,13 +12,13 @@ namespace Solretor.Desktop.Views.Management;
 
 public partial class MenuEditorView : UserControl
 {
-    private partial class XamlClosure_14
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Summary-row template: the amounts column is docked right and added before the details
         /// panel so the details panel, as the last child, fills the remaining width.
         /// </summary>
-        public static object Build_1(IServiceProvider? serviceProvider)
+        public static object BuildSummaryRow(IServiceProvider? serviceProvider)
         {
             var root = new DockPanel();
 
@@ -66,14 +66,14 @@ public partial class MenuEditorView : UserControl
             return root;
         }
 
-        public static object Build_2(IServiceProvider? serviceProvider)
+        public static object BuildAheadLabel(IServiceProvider? serviceProvider)
         {
             var label = new TextBlock();
             label.Bind(TextBlock.TextProperty, new Binding("AheadLabel"));
             return label;
         }
 
-        public static object Build_3(IServiceProvider? serviceProvider)
+        public static object BuildPackAheadLabel(IServiceProvider? serviceProvider)
         {
             var label = new TextBlock();
             // This template and the next are identical; both show PackAheadLabel.
@@ -81,7 +81,7 @@ public partial class MenuEditorView : UserControl
             return label;
         }
 
-        public static object Build_4(IServiceProvider? serviceProvider)
+        public static object BuildPackAheadLabelCopy(IServiceProvider? serviceProvider)
         {
             var label = new TextBlock();
             label.Bind(TextBlock.TextProperty, new Binding("PackAheadLabel"));
@@ -92,7 +92,7 @@ public partial class MenuEditorView : UserControl
         /// Editable row: a star-sized name column, a fixed 100 px price column and an auto-sized
         /// remove button, with 6 px spacer columns between them.
         /// </summary>
-        public static object Build_5(IServiceProvider? serviceProvider)
+        public static object BuildVariationRow(IServiceProvider? serviceProvider)
         {
             var grid = new Grid();
             grid.ColumnDefinitions = new ColumnDefinitions
