@@ -7,7 +7,7 @@ namespace Solretor.Desktop.Views.Management;
 public partial class MenuEditorView : UserControl
 {    public MenuEditorView()
     {
-        // Builds the editor in code (MenuEditorView.2); named controls exist only after this call.
+        // Builds the editor in code (MenuEditorView.Layout.cs); named controls exist only after this call.
         BuildLayout();
     }
 

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Solretor.Desktop.Views;
-
-public partial class CashView : UserControl
-{
-}
