@@ -260,7 +260,7 @@ public sealed class ApiClient : IDisposable
     public Task<DiagnosticsResponse> GetDiagnosticsAsync(CancellationToken ct = default) =>
         GetAsync<DiagnosticsResponse>("api/v1/diagnostics", ct);
 
-    // ---- phase 5: bill & payments ------------------------------------------------------------
+    // ---- bill & payments ------------------------------------------------------------
 
     /// <summary>Null when no bill has been issued yet for the session.</summary>
     public async Task<BillResponse?> GetSessionBillAsync(Guid sessionId, CancellationToken ct = default)
@@ -346,7 +346,7 @@ public sealed class ApiClient : IDisposable
     public Task<DayViewResponse> GetDayViewAsync(string period, CancellationToken ct = default) =>
         GetAsync<DayViewResponse>($"api/v1/reports/day-view?period={Uri.EscapeDataString(period)}", ct);
 
-    // ---- phase 6: floor plan & structure ------------------------------------------------------
+    // ---- floor plan & structure ------------------------------------------------------
 
     public Task<FloorLayoutResponse> GetFloorLayoutAsync(CancellationToken ct = default) =>
         GetAsync<FloorLayoutResponse>("api/v1/floor-plan/layout", ct);
@@ -421,7 +421,7 @@ public sealed class ApiClient : IDisposable
         return (bytes, fileName);
     }
 
-    // ---- phase 9: comandas & printing ------------------------------------------------------
+    // ---- comandas & printing ------------------------------------------------------
 
     /// <summary>The comanda with its open tab.</summary>
     public Task<ComandaResponse> GetComandaAsync(int number, CancellationToken ct = default) =>
@@ -442,7 +442,7 @@ public sealed class ApiClient : IDisposable
     public Task<PrintRetryResponse> RetryFailedPrintsAsync(CancellationToken ct = default) =>
         PostEmptyAsync<PrintRetryResponse>("api/v1/print-jobs/retry-failed", ct);
 
-    // ---- phase 8: updates ---------------------------------------------------------------------
+    // ---- updates ---------------------------------------------------------------------
 
     public Task<UpdateStatusResponse> GetUpdatesAsync(CancellationToken ct = default) =>
         GetAsync<UpdateStatusResponse>("api/v1/updates", ct);
@@ -500,7 +500,7 @@ public sealed class ApiClient : IDisposable
         await response.Content.CopyToAsync(output, ct).ConfigureAwait(false);
     }
 
-    // ---- phase 8: electronic fiscal documents --------------------------------------------------
+    // ---- electronic fiscal documents --------------------------------------------------
 
     public Task<FiscalCertificateResponse?> GetFiscalCertificateAsync(CancellationToken ct = default) =>
         GetOrNullAsync<FiscalCertificateResponse>("api/v1/fiscal/certificate", ct);

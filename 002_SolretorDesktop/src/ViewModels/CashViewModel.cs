@@ -12,7 +12,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     private readonly ApiClient _api;
     private readonly RefreshCoalescer _refresh;
 
-    // Anti-duplo-envio: repasse a garçom (FEAT-134) e repasse de couvert (FEAT-135) são pedidos
+    // Anti-duplo-envio: repasse a garçom e repasse de couvert são pedidos
     // não repetíveis. Mantidos por ocorrência, para não bloquearem um ao outro.
     private readonly IdempotentAction<PayoutRequest> _payout = new();
     private readonly IdempotentAction<CouvertPayoutRequest> _couvertPayout = new();
@@ -57,7 +57,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     ];
 
     /// <summary>Um campo de contagem por linha da conferência do turno (dinheiro, cartão, PIX…),
-    /// usado no formulário de fechamento — ver FEAT-136.</summary>
+    /// usado no formulário de fechamento.</summary>
     public ObservableCollection<ConferenceCountViewModel> Counts { get; } = new();
     public ObservableCollection<ConferenceRowViewModel> ClosedConference { get; } = new();
     public ObservableCollection<WaiterFeeRowViewModel> Waiters { get; } = new();
@@ -172,7 +172,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     [ObservableProperty]
     private string _closeNotes = string.Empty;
 
-    /// <summary>Diferença (contado − esperado) do dinheiro na gaveta, calculada conforme a digitação (FEAT-136).</summary>
+    /// <summary>Diferença (contado − esperado) do dinheiro na gaveta, calculada conforme a digitação.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CountedDifferenceText), "HasCountedDifference", nameof(IsCountedDivergent))]
     public partial long? CountedDifferenceCents { get; private set; }
@@ -221,7 +221,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
         }
 
         // Todo método que entrou no turno (cartão, PIX…), mesmo zerado, precisa de um valor
-        // próprio contado na fechadora — ver FEAT-136.
+        // próprio contado na fechadora.
         var byMethod = new List<MethodCount>();
         // Rows that are not countable are skipped and sent nowhere; the drawer row travels
         // separately as the counted balance.
@@ -286,7 +286,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     public bool HasClosedDivergence => LastClosed?.TotalDifferenceCents is not (null or 0);
     public string ClosedNotesText => string.IsNullOrWhiteSpace(LastClosed?.Notes) ? "—" : LastClosed!.Notes!;
 
-    // ---- taxa de serviço (FEAT-068) ----
+    // ---- taxa de serviço ----
     /// <summary>Resumo das taxas de serviço dos garçons.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasFees), nameof(FeesAccruedText), nameof(FeesPaidOutText), nameof(FeesPendingText))]
@@ -358,13 +358,13 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
             // is needed.
             if (request.FromDrawer)
             {
-                // Repasse novo em dinheiro: o dinheiro esperado na gaveta mudou (RF-08/FEAT-134).
+                // Repasse novo em dinheiro: o dinheiro esperado na gaveta mudou.
                 _refresh.RequestAsync();
             }
         }
     }
 
-    // ---- couvert (FEAT-135) ----
+    // ---- couvert ----
     /// <summary>Resumo do couvert do turno.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasCouvert), nameof(CouvertAccruedText), nameof(CouvertPaidOutText),
@@ -419,7 +419,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
             return;
         }
 
-        // Pedido não repetível: chave por ocorrência; re-tentar reusa a chave (FEAT-135).
+        // Pedido não repetível: chave por ocorrência; re-tentar reusa a chave.
         var request = new CouvertPayoutRequest(
             amount, CouvertPayoutFromDrawer, Current?.Id, string.IsNullOrWhiteSpace(CouvertPayoutNotes) ? null : CouvertPayoutNotes.Trim());
         CouvertSummaryResponse? result = null;
@@ -433,7 +433,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
             InfoMessage = "Repasse de " + Money.Format(amount) + " ao artista registrado.";
             if (request.FromDrawer)
             {
-                // Repasse em dinheiro: o dinheiro esperado na gaveta mudou (RF-08).
+                // Repasse em dinheiro: o dinheiro esperado na gaveta mudou.
                 _refresh.RequestAsync();
             }
         }
@@ -482,7 +482,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
         }
     }
 
-    // ---- notas fiscais pendentes (FEAT-103) ----
+    // ---- notas fiscais pendentes ----
     /// <summary>Contingência + pendentes: notas não transmitidas, que a contabilidade cobra do fechamento.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasPendingFiscal), nameof(PendingFiscalText))]
@@ -503,8 +503,8 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     public void OnRealtimeMessage(RealtimeMessage message)
     {
         // Abertura/movimento/fechamento e taxas de serviço (baixa/pagamento/estorno) de qualquer
-        // terminal (FEAT-063): eventos de caixa, da taxa de serviço (FEAT-068/FEAT-069) e das
-        // contas, que mudam a taxa (adição/recálculo) e o dinheiro esperado na gaveta (FEAT-134).
+        // terminal: eventos de caixa, da taxa de serviço e das
+        // contas, que mudam a taxa (adição/recálculo) e o dinheiro esperado na gaveta.
         var type = message.EventType ?? string.Empty;
         // Ordinal prefix match on the event type; a null type becomes empty and matches nothing.
         if (type.StartsWith("cash_session.", StringComparison.Ordinal)
@@ -516,7 +516,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
     }
 
     // Carga principal e refresh manual compartilham a mesma execução coalescida: vários
-    // mensagens de SignalR ou reentradas na aba colapsam em menos requisições (RNF-21, FEAT-120).
+    // mensagens de SignalR ou reentradas na aba colapsam em menos requisições.
     [RelayCommand]
     private Task RefreshAsync() => _refresh.RequestAsync();
 
@@ -540,7 +540,7 @@ public sealed partial class CashViewModel : ViewModelBase, IPageViewModel, IReal
         await LoadFiscalAsync();
     }
 
-    /// <summary>Quantas notas estão fora da SEFAZ — falha de transmissão e ilhada em contingência (FEAT-103).</summary>
+    /// <summary>Quantas notas estão fora da SEFAZ — falha de transmissão e ilhada em contingência.</summary>
     private async Task LoadFiscalAsync()
     {
         try

@@ -12,7 +12,7 @@ public sealed class Supervisor(SupervisorSettings settings, ILogger log)
 {
     /// <summary>
     /// How many times the same update is started before it is abandoned. Confirming the start here also
-    /// confirms it for the updater, so this bound is the reliability the plan asks for in the trial phase.
+    /// confirms it for the updater, so this bound is how many tries an update gets in the trial phase.
     /// </summary>
     const int MaxAttempts = 2;
 
@@ -120,8 +120,8 @@ public sealed class Supervisor(SupervisorSettings settings, ILogger log)
 
     /// <summary>
     /// Drops state the disk disagrees with: a version that has gone or a pending update whose release is not
-    /// there. Half a copy that never got down classifies as an ordinary start failure, which is the behaviour
-    /// the plan asks for when the update program dies mid-way — the supervisor never touches a folder itself.
+    /// there. Half a copy that never got down classifies as an ordinary start failure, also when the update
+    /// program dies mid-way — the supervisor never touches a folder itself.
     /// </summary>
     UpdateState Normalize(UpdateState state)
     {

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Solretor.Api.Modules.Identity;
 
-/// <summary>Cadastro de pessoas e papéis (RF-02, RF-51).</summary>
+/// <summary>Cadastro de pessoas e papéis.</summary>
 public sealed class PeopleAdmin(
     MesaDbContext db,
     TenantContext tenant,
