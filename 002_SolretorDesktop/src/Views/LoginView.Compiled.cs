@@ -20,12 +20,12 @@ namespace Solretor.Desktop.Views;
 
 public partial class LoginView : UserControl {
     private static void PopulateTrampoline(LoginView view) {
-        // When wv is set it is the only populate step; the return keeps xa from also running.
-        if (wv != null) {
-            wv(view);
+        // When populateOverride is set it is the only populate step; the return keeps populate from also running.
+        if (populateOverride != null) {
+            populateOverride(view);
             return;
         }
-        xa(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
+        populate(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
     }
 
     private static class XamlClosure_9 {
