@@ -431,8 +431,7 @@ public sealed partial class ShellViewModel : ViewModelBase, INavigator
     {
         try
         {
-            var settings = await _services.Api.GetCouvertSettingsAsync();
-            Couvert = settings;
+            Couvert = await _services.Api.GetCouvertSettingsAsync();
         }
         catch (Exception exception) when (exception is ApiException or ServerUnreachableException)
         {

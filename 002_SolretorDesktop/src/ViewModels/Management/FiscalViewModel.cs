@@ -297,8 +297,7 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
         // save.
         var success = await RunAsync(async () =>
         {
-            var response = await _api.SaveFiscalProfileAsync(request);
-            saved = response;
+            saved = await _api.SaveFiscalProfileAsync(request);
         }, reportError: true);
 
         if (success && saved is not null)
@@ -338,8 +337,7 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
 
         var success = await RunAsync(async () =>
         {
-            var response = await _api.UploadFiscalCertificateAsync(request);
-            saved = response;
+            saved = await _api.UploadFiscalCertificateAsync(request);
         }, reportError: true);
 
         if (success && saved is not null)
@@ -408,8 +406,7 @@ public sealed partial class FiscalViewModel : ViewModelBase, IPageViewModel
 
         var success = await RunAsync(async () =>
         {
-            var response = await _api.IssueFiscalDocumentAsync(row.Id);
-            document = response;
+            document = await _api.IssueFiscalDocumentAsync(row.Id);
         }, reportError: true);
 
         if (success && document is not null)
