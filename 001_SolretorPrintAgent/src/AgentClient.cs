@@ -42,8 +42,8 @@ public sealed class AgentClient
     /// Exchanges the one-time pairing code for an agent identity, pinning the server's private
     /// authority first when it publishes one. Production callers go through the single
     /// authority-publication confirmation in <see cref="AgentProgram.PairAsync"/>: the CA is
-    /// fetched publicly and the operator is shown the server's published short code. No bytes of
-    /// the authority are trusted before that confirmation.
+    /// fetched publicly and the operator is shown the short code of the authority received. No bytes
+    /// of the authority are trusted before that confirmation.
     public async Task<AgentState> PairAsync(
         Uri server,
         string code,
@@ -58,21 +58,22 @@ public sealed class AgentClient
             if (server.Scheme == Uri.UriSchemeHttp)
             {
                 // Where the server advertises an authority, the pairing itself travels over it: the
-                // CA is fetched publicly, and the operator confirms a short code the server publishes
-                // instead of re-reading a hex string off a screen.
+                // CA is fetched publicly, and the operator confirms the short code of the CA received
+                // against the server's window instead of re-reading a hex string off a screen.
                 TlsInfoResponse? tls = await plain.GetFromJsonAsync<TlsInfoResponse>("api/v1/tls", Json, ct);
-                if (tls is { Enabled: true, HttpsPort: { } tlsPort, Fingerprint: { } fingerprint, ShortCode: { } shortCode })
+                if (tls is { Enabled: true, HttpsPort: { } tlsPort, Fingerprint: { } fingerprint, ShortCode: not null })
                 {
                     byte[] ca = await plain.GetByteArrayAsync("tls/solretor-ca.crt", ct);
+                    string received = Convert.ToHexString(SHA256.HashData(ca));
                     if (!string.Equals(
-                            Convert.ToHexString(SHA256.HashData(ca)),
+                            received,
                             fingerprint,
                             StringComparison.OrdinalIgnoreCase))
                     {
                         throw new AgentException(
                             "O certificado recebido não confere com o código publicado pelo servidor. Não continue: chame o responsável.");
                     }
-                    if (!confirm(shortCode))
+                    if (!confirm(string.Join(' ', received[..32].Chunk(4).Select(c => new string(c)))))
                     {
                         throw new AgentException(
                             "Pareamento cancelado: o código do certificado não foi confirmado.");

@@ -39,7 +39,7 @@ public static class AgentProgram
         string? confirmed = options.GetValueOrDefault("confirm");
 
         // The one-time code is never the only check: before the CA is trusted, the operator sees
-        // the short code the SERVER published and confirms it matches the one they hold. With
+        // the short code of the CA received and confirms it matches the one the SERVER shows. With
         // --confirm the code is checked instead of asked for.
         AgentState state = await AgentClient.Network().PairAsync(
             server,

@@ -167,8 +167,10 @@ public sealed partial class ConnectionViewModel : ViewModelBase
         {
             var der = await _services.Api.GetAuthorityCertificateAsync(plainUri);
             // The fingerprint is computed from the bytes actually downloaded and compared without
-            // regard to case. The short code shown to the operator comes from the same offer.
-            if (!string.Equals(ServerTrust.Fingerprint(der), fingerprint, StringComparison.OrdinalIgnoreCase))
+            // regard to case. The short code shown to the operator must be cut from that same fingerprint.
+            var received = ServerTrust.Fingerprint(der);
+            if (!string.Equals(received, fingerprint, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(offer.ShortCode, string.Join(' ', received[..32].Chunk(4).Select(c => new string(c))), StringComparison.OrdinalIgnoreCase))
             {
                 ErrorMessage = "O certificado recebido não confere com o código mostrado. Não continue: chame o responsável.";
                 return;

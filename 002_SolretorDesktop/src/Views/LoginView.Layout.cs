@@ -41,15 +41,17 @@ public partial class LoginView : UserControl
     {
         DataContext = vm;
 
-        // This check always passes for the vm passed in. Once a non-blank login code is set, focus
-        // moves to the password box, so picking a recent operator or typing a login leads straight
-        // into the password. The handler stays attached for as long as the view model lives.
+        // This check always passes for the vm passed in. Once a non-blank login code is set from
+        // outside the login box, focus moves to the password box, so picking a recent operator
+        // leads straight into the password while a login being typed stays in its box. The
+        // handler stays attached for as long as the view model lives.
         if (DataContext is LoginViewModel loginModel)
         {
             loginModel.PropertyChanged += (_, args) =>
             {
                 if (args.PropertyName == nameof(LoginViewModel.Login)
-                    && !string.IsNullOrWhiteSpace(loginModel.Login))
+                    && !string.IsNullOrWhiteSpace(loginModel.Login)
+                    && !LoginBox.IsFocused)
                     PasswordBox.Focus();
             };
         }

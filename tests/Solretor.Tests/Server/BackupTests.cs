@@ -199,3 +199,34 @@ public class BackupTests(BackupFixture server) : IClassFixture<BackupFixture>
         return (await response.Content.ReadFromJsonAsync<T>())!;
     }
 }
+
+/// <summary>A server whose daily backup is due at any hour, and whose run of today was cut off by a crash.</summary>
+public class DailyBackupFixture : ServerFixture
+{
+    protected override IEnumerable<string> Settings => ["Solretor:Backup:DailyHour=0"];
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        // What a run leaves when the process stops during it: the row written before any work.
+        await using var connection = await App.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        await new NpgsqlCommand("insert into backup_run (id, reason, started_at) values (gen_random_uuid(), 'diario', now())", connection).ExecuteNonQueryAsync();
+    }
+}
+
+public class DailyBackupTests(DailyBackupFixture server) : IClassFixture<DailyBackupFixture>
+{
+    [Fact]
+    public async Task A_daily_backup_cut_off_by_a_crash_is_taken_again_the_same_day()
+    {
+        var owner = await server.SignInAsync();
+        // The scheduler looks once a minute.
+        for (var wait = 0; wait < 180; wait++)
+        {
+            var status = (await owner.GetFromJsonAsync<BackupStatusResponse>("api/v1/backups"))!;
+            if (status.Runs.Any(r => r.Reason == "diario" && r.FileName is not null)) return;
+            await Task.Delay(500);
+        }
+        Assert.Fail("O backup diário que não terminou não foi refeito.");
+    }
+}

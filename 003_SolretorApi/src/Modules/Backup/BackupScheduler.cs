@@ -74,7 +74,8 @@ public sealed class BackupScheduler : BackgroundService
     }
 
     // The daily backup is due once the configured hour of the day has
-    // passed and no daily backup exists yet for the current local day.
+    // passed and no daily backup file exists yet for the current local day;
+    // a run that failed or never finished leaves none, so it is retried.
     // Days are measured in local time, not UTC.
     private async Task<bool> DailyDueAsync(CancellationToken ct)
     {
@@ -86,7 +87,7 @@ public sealed class BackupScheduler : BackgroundService
 
         await using var connection = await dataSource.OpenConnectionAsync(ct);
         return !await connection.ExecuteScalarAsync<bool>(
-            "select exists (select 1 from backup_run where reason = @reason and started_at >= @todayStart)",
+            "select exists (select 1 from backup_run where reason = @reason and started_at >= @todayStart and file_name is not null)",
             new { reason = "diario", todayStart });
     }
 
